@@ -7,7 +7,7 @@ namespace PelmeTec
 {
     public partial class AutoPilot : MonoBehaviour
     {
-        IEnumerator HandlingTest()
+        IEnumerator HandlingCheck()
         {
             WorkTruck truck = WorkTruck.Instance;
             Vector3 myPos = Me.transform.position;

@@ -55,5 +55,19 @@ namespace PelmeTec {
             if (!p || p.UgsId.Length == 0) { return; }
             if (on) { muted.Add(p.UgsId); } else { muted.Remove(p.UgsId); }
         }
+
+        // The pause menu's one control per coworker: volume 0 is the mute, and the last audible
+        // volume is kept so unmuting brings it back.
+        static readonly Dictionary<string, float> unmuteTo = new Dictionary<string, float>();
+        public static void SetVolume(NetworkPlayer p, float v) {
+            if (!p || p.UgsId.Length == 0) { return; }
+            float was = PlayerVolume(p);
+            if (was > 0f) { unmuteTo[p.UgsId] = was; }
+            SetPlayerVolume(p, v);
+            SetMuted(p, v <= 0f);
+        }
+        public static float UnmutePercent(NetworkPlayer p) {
+            return p && unmuteTo.TryGetValue(p.UgsId, out float v) ? v : 1f;
+        }
     }
 }

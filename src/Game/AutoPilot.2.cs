@@ -12,7 +12,7 @@ namespace PelmeTec
     /// </summary>
     public partial class AutoPilot : MonoBehaviour
     {
-        private IEnumerator Run(ulong client)
+        private IEnumerator HostRun(ulong client = 0)
         {
             yield return new WaitForSecondsRealtime(3f);
             Capture("menu");
@@ -299,21 +299,21 @@ namespace PelmeTec
             Log($"exited truck at {Me.transform.position}");
 
             SM.StartShiftRpc();
-            yield return Until(() => SM.State.Value == ShiftState.AtSite, NetLap, "dispatch");
+            yield return Until(() => SM.State.Value == ShiftState.Dispatching, NetLap, "dispatch");
             if (failed) yield break;
             int planCount = SM.Plan.Value.Count;
             Log("plan: " + string.Join(",", Enumerable.Range(0, planCount).Select(i => SM.Plan.Value.Id(i))));
 
             for (int pos = 0; pos < planCount; pos++)
             {
-                yield return Until(() => SM.State.Value == ShiftState.AtSite &&
-                    SM.Plan.Value.Id(pos) == SM.Plan.Value.Id(SM.CurrentIndex.Value),
+                yield return Until(() => SM.State.Value == ShiftState.Dispatching &&
+                    SM.Plan.Value.Id(pos) == SM.Plan.Value.Id(SM.PlanPos.Value),
                     30f, "dispatch " + pos);
                 if (failed) yield break;
                 int jobNo = SM.Plan.Value.Id(pos);
                 yield return new WaitForSecondsRealtime(1.3f);
                 Capture($"j{jobNo:00}_dispatch");
-                yield return Until(() => SM.State.Value == ShiftState.JobActive && SM.Active != null, NetLap, "incident active");
+                yield return Until(() => SM.State.Value == ShiftState.IncidentActive && SM.Active != null, NetLap, "incident active");
                 if (failed) yield break;
                 var inc = SM.Active;
                 if (pos == 0) {
@@ -411,7 +411,7 @@ namespace PelmeTec
                 else if (inc is WaterIncident) yield return SolveWater();
                 else if (inc is JobIncident job) yield return SolveJob(job, jobNo);
                 if (failed) yield break;
-                yield return Until(() => SM.State.Value != ShiftState.JobActive, 30f, $"job {jobNo} complete");
+                yield return Until(() => SM.State.Value != ShiftState.IncidentActive, 30f, $"job {jobNo} complete");
                 if (failed) yield break;
                 Log($"job {jobNo} {inc.Def.Title} complete in {Time.realtimeSinceStartup - activeAt:0}s; score {SM.LastScore.Value}");
                 yield return new WaitForSecondsRealtime(1.15f);
@@ -421,13 +421,13 @@ namespace PelmeTec
                 if (inc is JobIncident) yield return SiteShot(inc, $"j{jobNo:00}_after");
             }
 
-            yield return Until(() => SM.State.Value == ShiftState.ReturnToYard || SM.State.Value == ShiftState.Results, 15f, "shift wrap-up");
+            yield return Until(() => SM.State.Value == ShiftState.ReturnToYard || SM.State.Value == ShiftState.ShiftComplete, 15f, "shift wrap-up");
             if (failed) yield break;
             if (SM.State.Value == ShiftState.ReturnToYard) {
                 yield return ReturnLegCheck();
             }
             if (failed) yield break;
-            yield return Until(() => SM.State.Value == ShiftState.Results, 15f, "shift complete");
+            yield return Until(() => SM.State.Value == ShiftState.ShiftComplete, 15f, "shift complete");
             if (failed) yield break;
             // results reveal is delayed: wait for it, so stats sit in their final form
             for (float t = 0; !(GameHud.Instance && GameHud.Instance.ResultsRevealed) && t < CargoDriveMin; t += 0.25f) yield return new WaitForSecondsRealtime(0.25f);
@@ -439,7 +439,7 @@ namespace PelmeTec
             yield return PaycheckCheck();
             if (failed) yield break;
             Log($"stats kicks={st.HoseKicks} barrowTips={st.WheelbarrowTips} fallenIn={st.FallenIn} thingsIn={st.ThingsFallenIn} escaped={st.AnimalsEscaped} carriedAnimals={st.AnimalsCarried} paintPrints={st.PaintFootprints} supervisor={st.SupervisorVisits} shocked={st.Shocked} buried={st.Buried} shutIn={st.ShutIn} loadsLost={st.LoadsLost} hammers={st.WaterHammers} pipeBlasts={st.PipeBlasts}");
-            int abandoned = Enumerable.Range(0, SM.Plan.Value.Count).Count(i => SM.IsReturnGear(i));
+            int abandoned = Enumerable.Range(0, SM.Plan.Value.Count).Count(i => SM.Plan.Value.Score(i) == ShiftManager.CalledOffScore);
             if (st.JobsCompleted + abandoned != SM.Plan.Value.Count)
             { Fail($"jobs completed {st.JobsCompleted} + called off {abandoned} != {SM.Plan.Value.Count}"); yield break; }
             foreach (var (np, title, why) in ShiftManager.Titles()) Log($"title {np.DisplayName}: {title} ({why})");

@@ -28,7 +28,7 @@ namespace PelmeTec
                 .Select(g => g.First()).OrderBy(x => x.name).ToList();
             Log($"grips: {prefabs.Count} prefabs");
 
-            if (SM.State.Value == DayState.Isolated) { yield return NextJob(); if (failed) yield break; }
+            if (SM.State.Value == ShiftState.Lobby) { yield return NextJob(); if (failed) yield break; }
             Vector3 yardSpot = new Vector3(-135f, 0.2f, -33f);
             Vector3 roadSpot = new Vector3(-170f, 0.2f, -6f);
             Vector3 s = yardSpot;
@@ -103,6 +103,16 @@ namespace PelmeTec
                 yield return null;
             }
             if (p) p.transform.eulerAngles = new Vector3(0, y0, 0);
+        }
+
+        // The point of the prop's solid surface nearest its holder's hand (its middle when nobody holds it).
+        private Vector3 SurfacePoint(Grabbable g)
+        {
+            var hand = g.Holder ? g.Holder.GetComponent<ReachIK>().HoldEnd : g.transform.position;
+            return g.GetComponentsInChildren<Collider>()
+                .Where(c => c.enabled && !c.isTrigger && (!(c is MeshCollider mc) || mc.convex))
+                .Select(c => c.ClosestPoint(hand)).DefaultIfEmpty(g.transform.position)
+                .OrderBy(x => Vector3.Distance(x, hand)).First();
         }
 
         // Ram test for the parked work truck: knock over a civilian, shove a light street prop, then

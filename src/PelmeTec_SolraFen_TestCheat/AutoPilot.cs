@@ -11,7 +11,7 @@ namespace PelmeTec
     public partial class AutoPilot : MonoBehaviour
     {
         // HUD stills: a couch carried by two of the crew toward the truck, then the crew around a geyser.
-        IEnumerator HudStills()
+        IEnumerator ShotHud()
         {
             var keep = new[] { "HUD", "NameplateCanvas" };
             foreach (var k in keep) hudKeep.Add(k);
@@ -67,7 +67,7 @@ namespace PelmeTec
             Directed(true);
         }
 
-        IEnumerator StrandedJob(JobIncident job)
+        IEnumerator StrandedCheck(JobIncident job)
         {
             var site = job.WaypointPosition;
             bool OnLedge(Grabbable g) => g && g.transform.position.y > site.y + 2f;
@@ -109,7 +109,7 @@ namespace PelmeTec
 
         // A washer wand linked by hose to its motor: it sprays near the motor, not beyond the hose,
         // and carrying the motor drags the wand along.
-        IEnumerator WasherJob()
+        IEnumerator WasherHoseCheck()
         {
             var nm = NetworkManager.Singleton;
             GameObject WasherP(string name) { return nm.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab).FirstOrDefault(p => p && p.name == name); }
@@ -182,7 +182,7 @@ namespace PelmeTec
         }
 
         // The host drives the truck into a standing coworker; the hit must visibly throw them.
-        IEnumerator CoworkerHitJob()
+        IEnumerator TruckHitsCoworkerCheck()
         {
             var truck = WorkTruck.Instance;
             var coworker = NetworkPlayer.ByClient.Values.FirstOrDefault(v => v != Me);

@@ -411,6 +411,20 @@ namespace PelmeTec
             nextFumble = Time.time + 1f;
         }
 
+        /// <summary>Everyone sees the snack go down; the eater is told what it does to them.</summary>
+        [Rpc(SendTo.ClientsAndHost)]
+        void AteFxRpc(string display, SnackEffect eaten, ulong byClient)
+        {
+            Vector3 at = transform.position + Vector3.up * 1.7f;
+            Sfx.PlayAt(SfxId.Pop, at, 0.9f, UnityEngine.Random.Range(0.8f, 1f), 30f);
+            Fx.Poof(at, new Color(1f, 0.8f, 0.4f));
+            var hud = GameHud.Instance;
+            if (!hud) return;
+            string by = byClient != NoCarrier && ByClient.TryGetValue(byClient, out var f) && f ? f.DisplayName.ToUpper() : null;
+            if (IsOwner) hud.Toast((by != null ? by + " FED YOU THE " : "YOU ATE THE ") + display + ": " + Snack.Label(eaten));
+            else hud.Toast(DisplayName.ToUpper() + " ATE THE " + display + (by != null ? " (FED BY " + by + ")" : ""));
+        }
+
         [Rpc(SendTo.ClientsAndHost)]
         void BurpFxRpc(Vector3 at)
         {
@@ -1081,7 +1095,7 @@ namespace PelmeTec
             }
             if (Vector3.Distance(target.transform.position, transform.position) > target.UseRange + 1.5f)
             { if (CS.HasArg("-cs-autotest")) UnityEngine.Debug.Log($"[Use] {target.name} out of range {Vector3.Distance(target.transform.position, transform.position):0.0}"); return; }
-            target.ServerApplyUse(held ? held.Type : ToolType.None, held, this, UseDt(dt));
+            target.ServerApplyUse(held ? held.Type : ToolType.Hands, held, this, UseDt(dt));
         }
 
         /// <summary>A non-finite dt counts as 0; otherwise clamped to 0..0.3.</summary>
@@ -1100,7 +1114,7 @@ namespace PelmeTec
         public void SawPropRpc(NetworkObjectReference targetObj, float dt)
         {
             var g = Held;
-            if (!g || !g.TryGetComponent<Tool>(out var held) || held.Type != ToolType.Saw) return;
+            if (!g || !g.TryGetComponent<Tool>(out var held) || held.Type != ToolType.Chainsaw) return;
             if (!targetObj.TryGet(out NetworkObject obj)
                 || !obj.TryGetComponent<Grabbable>(out var target) || target == g) return;
             if (Vector3.Distance(target.transform.position, transform.position) > 4.1f)
@@ -1182,6 +1196,18 @@ namespace PelmeTec
             foreach (Collider col in truck.GetComponentsInChildren<Collider>())
                 if (!col.isTrigger) Physics.IgnoreCollision(col, body, true);
         }
+
+        /// <summary>OWNER: a hard landing (or the like) knocks us out; the server runs the KO.</summary>
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        public void KnockoutRpc(KoCause cause) => ServerKnockOut(cause);
+
+        /// <summary>OWNER: mark a spot for the crew; everyone paints it in our colour.</summary>
+        [Rpc(SendTo.ClientsAndHost)]
+        public void PingRpc(Vector3 point, Vector3 normal, PingMarker.Mark mark, float size) =>
+            PingMarker.Show(OwnerClientId, point, normal, mark, size, Color);
+
+        /// <summary>In the truck: at the wheel, or riding in the bed.</summary>
+        public bool InTruck => Driving.Value || (WorkTruck.Instance && WorkTruck.Instance.OverBed(transform.position));
 
         [Rpc(SendTo.Owner)]
         public void PushRpc(Vector3 impulse, bool knockdown)

@@ -119,7 +119,7 @@ namespace PelmeTec
             if (failed) yield break;
             int before = SM.Stats.Value.PropertyDamage;
             int extra = SM.SupervisorBilled.Value;
-            SM.AddDamage(DamageKind.Vehicle, 500, Me, Me.transform.position + Me.transform.forward * 3f + Vector3.up * 1.5f);
+            SM.AddDamage(DamageKind.Dents, 500, Me, Me.transform.position + Me.transform.forward * 3f + Vector3.up * 1.5f);
             yield return new WaitForSecondsRealtime(0.5f);
             int billed = SM.Stats.Value.PropertyDamage - before;
             Log($"supervisor watching: $500 of dents billed ${billed:N0}, supervisor extra ${SM.SupervisorBilled.Value - extra:N0}");

@@ -82,7 +82,7 @@ namespace PelmeTec
             truck.ServerTeleport(new Vector3(-75.8f, 0.3f, 37.5f), Quaternion.Euler(0, 200, 0));
             var saw = Object.FindObjectsByType<Tool>(FindObjectsSortMode.None).First(t => t.Type == ToolType.Chainsaw);
             Vector3 treePos = tree.transform.position;
-            Face(treePos + new Vector3(3, 0.2f, -6.5f), treePos + new Vector3(-1, 0, 0), fov: 28f); // truck + tree together
+            Face(treePos + new Vector3(3, 0.2f, -6.5f), treePos + new Vector3(-1, 0, 0), pitch: 28f); // truck + tree together
             yield return new WaitForSecondsRealtime(1.5f);
             Capture("tree_site");
 

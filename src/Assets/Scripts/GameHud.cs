@@ -10,9 +10,6 @@ namespace PelmeTec
 {
     public partial class GameHud : MonoBehaviour
     {
-        private RectTransform card;
-        private CanvasGroup hintsGroup;
-        private const float HintFade = 0.6f;
         private bool? hintPad = null; // nullable → first pass always counts as a device switch
         private (
             int mode,
@@ -21,8 +18,6 @@ namespace PelmeTec
             bool helper,
             bool pad
         )? hintShowKey;
-        private Compass compass;
-        private RectTransform hudLogo;
         private (
             int mode,
             Grabbable held,
@@ -221,14 +216,14 @@ namespace PelmeTec
         }
 
         private readonly List<(
-            Image swatch,
+            Image box,
             Image panel,
             TextMeshProUGUI lbl
         )> checklist = new List<(Image, Image, TextMeshProUGUI)>();
         private float completeAt = -1f;
-        private readonly List<(Image swatch, TextMeshProUGUI lbl, TextMeshProUGUI pct)> roster =
+        private readonly List<(Image swatch, TextMeshProUGUI name, TextMeshProUGUI ready)> roster =
             new List<(Image, TextMeshProUGUI, TextMeshProUGUI)>();
-        private readonly List<(RectTransform xform, RawImage pic, TextMeshProUGUI lbl)> polaroids =
+        private readonly List<(RectTransform frame, RawImage shot, TextMeshProUGUI cap)> polaroids =
             new List<(RectTransform, RawImage, TextMeshProUGUI)>();
         private float tallyStart = -1f;
         private float tallyDelay = 0.8f;

@@ -9,6 +9,9 @@ namespace PelmeTec
     {
         public SnackEffect[] Likely = { SnackEffect.Zoomies };
 
+        // The HUD's names: no effect, and the first effect that works against the crew (its chip turns red from here on).
+        public const SnackEffect None = SnackEffect.None, EnergyDrink = SnackEffect.Burps;
+
         /// <summary>75% one of the snack's own effects, 25% anything in the pool.</summary>
         public SnackEffect Roll()
         {

@@ -117,15 +117,12 @@ namespace PelmeTec
         (int mode, int players, int sim)? lobbyHintKey;
         int? damageKey, payKey, distKey, totalKey;
         (int gig, bool done, int tick)? gigKey;
-        (int state, Grabbable holding, int ladder, bool pad, bool learned, int sim)? hintKey;
 
         (bool far, CrewRecord record)? recordKey;
 
         public float HintsAlpha => hintsGroup ? hintsGroup.alpha : 0f;
         const float HintShow = 5f, HintFade = 0.6f;
         const int HintLearned = 5;
-        bool? hintPad;
-        (int state, Grabbable holding, int ladder, bool pad, bool learned)? hintShowKey;
 
         void Awake() => Instance = this;
 

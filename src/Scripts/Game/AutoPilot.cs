@@ -292,7 +292,7 @@ namespace PelmeTec
             }
         }
 
-        int BillKindOneTotal()
+        int wp()
         {
             var total = 0;
             foreach (var line in SM.Bill)
@@ -300,7 +300,7 @@ namespace PelmeTec
             return total;
         }
 
-        bool IsObstacle(Collider c)
+        bool xi(Collider c)
         {
             if (c.transform.IsChildOf(Truck.transform)) return false;
             var g = c.GetComponentInParent<Grabbable>();
@@ -310,7 +310,7 @@ namespace PelmeTec
         internal static float Quantile(List<float> v, float q)
             => v[Mathf.Clamp((int)(q * (v.Count - 1)), 0, v.Count - 1)];
 
-        internal static bool CargoSpotClear()
+        internal static bool TruckSpotClear()
             => !Physics.CheckBox(new Vector3(-146f, 1.5f, -24f), new Vector3(6f, 1.4f, 2.5f), Quaternion.identity,
                 1280, QueryTriggerInteraction.Ignore);
 

@@ -130,6 +130,58 @@ namespace PelmeTec
             yield return new WaitForSecondsRealtime(1f);
         }
 
+        // The nearest standing townsperson picked up and thrown: they have to leave our arms and fly.
+        IEnumerator TownsfolkThrowCheck()
+        {
+            var mayhem = TownMayhem.Instance;
+            var civ = mayhem ? mayhem.Civilians.Where(c => c && c.CanCarry && !c.IsWalker)
+                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault() : null;
+            if (!civ) { Log("townsfolk throw: nobody about, skipped"); yield break; }
+            Face(civ.transform.position - Flat(civ.transform.forward).normalized * 1.6f + Vector3.up * 0.2f, civ.transform.position, 18f, 7f);
+            yield return new WaitForSecondsRealtime(0.4f);
+            Me.GrabCivRpc(Array.IndexOf(mayhem.Civilians, civ));
+            yield return Until(() => Me.CarriedCiv == civ, 3f, "pick up a townsperson");
+            if (failed) yield break;
+            yield return new WaitForSecondsRealtime(0.8f);
+            Capture("townsfolk_carried");
+            Vector3 start = civ.transform.position;
+            Me.ThrowRpc(Me.transform.forward + Vector3.up * 0.3f, 1f);
+            float flew = 0f;
+            for (float t = 0f; t < 2.5f; t += Time.unscaledDeltaTime)
+            {
+                flew = Mathf.Max(flew, Vector3.Distance(Flat2(start), Flat2(civ.transform.position)));
+                yield return null;
+            }
+            Log($"townsfolk throw: {civ.DisplayName} flew {flew:0.0} m, still carried {Me.Hoisting}, down {civ.Down}");
+            if (Me.Hoisting || flew < 3f) Fail("townsfolk throw: the townsperson wasn't thrown");
+        }
+
+        // A coworker picked up and thrown across the yard: they have to leave our arms and fly.
+        IEnumerator CoworkerThrowCheck()
+        {
+            var other = NetworkPlayer.ByClient.Values.FirstOrDefault(p => p && p != Me);
+            if (!other) { Fail("coworker throw: no coworker"); yield break; }
+            Face(OpenYard, OpenYard + Vector3.right * 20f, 20f, 9f);
+            other.TeleportRpc(OpenYard + Vector3.right * 1.5f, 270f);
+            yield return new WaitForSecondsRealtime(0.8f);
+            Me.GrabPlayerRpc(other.NetworkObject);
+            yield return Until(() => other.CarriedBy.Value == Me.OwnerClientId, 3f, "pick up the coworker");
+            if (failed) yield break;
+            yield return new WaitForSecondsRealtime(0.8f);
+            Capture("coworker_hoisted");
+            Vector3 start = other.transform.position;
+            Me.ThrowRpc(Vector3.right + Vector3.up * 0.3f, 1f);
+            float flew = 0f;
+            for (float t = 0f; t < 3f; t += Time.unscaledDeltaTime)
+            {
+                flew = Mathf.Max(flew, Vector3.Distance(Flat2(start), Flat2(other.transform.position)));
+                yield return null;
+            }
+            Log($"coworker throw: {other.DisplayName} flew {flew:0.0} m, still carried {other.IsCarried}, knocked out {other.KnockedOut}");
+            other.KoUntil.Value = 0;
+            if (other.IsCarried || flew < 3f) Fail("coworker throw: the coworker wasn't thrown");
+        }
+
         // ------------------------------------------------------------ CLIPBOARD CHECKS
 
         IEnumerator ClipboardCheck(int expect)
@@ -163,7 +215,7 @@ namespace PelmeTec
             int billBefore = SM.Stats.Value.PropertyDamage;
             // A dent a few metres in front of the player
             Vector3 at = Me.transform.position + Me.transform.forward * 4f + Vector3.up * 1.5f;
-            SM.AddDamage(DamageKind.Hit, 900, Me, at);
+            SM.AddDamage(DamageKind.Dents, 900, Me, at);
             yield return new WaitForSecondsRealtime(1.2f);
             string meter = hud.DamageMeterText;
             Log($"damage meter after ${SM.Stats.Value.PropertyDamage - billBefore:N0} of dents: '{meter}'");

@@ -41,6 +41,14 @@ namespace PelmeTec
             if (Instance == this) Instance = null;
         }
 
+        /// <summary>Every machine: a pole the host recorded falls (the hitter's already lies down); a
+        /// cleared list stands them all back up.</summary>
+        private void OnFallenChanged(NetworkListEvent<int> e)
+        {
+            if (e.Type == NetworkListEvent<int>.EventType.Add) Apply(e.Value, true);
+            else if (e.Type == NetworkListEvent<int>.EventType.Clear) foreach (var p in Poles) if (p) p.Restore();
+        }
+
         private void Apply(int packed, bool animate)
         {
             int i = packed >> 8;
@@ -120,7 +128,7 @@ namespace PelmeTec
             if (!shift) return;
             var cur = shift.State.Value;
             if (cur == lastState) return;
-            if (cur == ShiftState.Prep)
+            if (cur == ShiftState.Starting)
             {
                 if (Fallen.Count > 0) Fallen.Clear();
                 foreach (var prop in StreetProp.All)

@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Debug = UnityEngine.Debug;
 
 namespace PelmeTec
 {

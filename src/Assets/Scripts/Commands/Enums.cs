@@ -6,7 +6,8 @@ namespace PelmeTec
     {
         OpenMic,
         PushToTalk,
-        Off
+        Off,
+        Activate = OpenMic   // the voice-activated mic, as the settings checks name it
     }
 
     public enum Act : int
@@ -35,7 +36,7 @@ namespace PelmeTec
 
     public enum GrabKind : int
     {
-        Prop, Trash, Log, Tool, Cone, Heavy
+        Prop, Trash, Log, Tool, Cone, Heavy, Box
     }
 
     public enum ImpactSound : int
@@ -174,12 +175,15 @@ namespace PelmeTec
     /// <summary>The shop's collateral tally, broken out by what got hit.</summary>
     public enum DamageKind : byte
     {
-        Dents, ThrownObjects, SawCuts, FenderBenders, Streetlight, TrafficLight, ParkLight,
+        Dents, ThrownObjects, SawCuts, FenderBenders, Flames, Misc,
+        Props, // kinds past this one are named items
+        Streetlight, TrafficLight, ParkLight,
         StreetSign, Tree, Fence, Hedge, Flagpole, Billboard, Umbrella, Memorial, Hydrant,
         TrashCan, WheelieBin, Dumpster, Bench, Planter, TirePile, Pallet, Boxes, PowerBox,
         PortableToilet, Shed, BeachChair, ParkedCar, ParkedVan, Pickup, Taxi, PoliceCar, Ambulance,
         FireTruck, GarbageTruck, Bus, Playground, Fountain, Mailbox, ParkingMeter, NewspaperBox,
-        PhoneBooth, BusShelter, VendingMachine, FoodCart, RecyclingBin, SandwichBoard
+        PhoneBooth, BusShelter, VendingMachine, FoodCart, RecyclingBin, SandwichBoard,
+        Tacos, Noodles, Cafe, Bistro, Candy, Pizza, Diner, Donuts, Juice, PorchLight
     }
 
     public enum StatKind

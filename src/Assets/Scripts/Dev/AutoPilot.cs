@@ -386,7 +386,7 @@ namespace PelmeTec
 
         private IEnumerator ShotRideProbe()
         {
-            if (SM.State.Value == ShiftState.OffDuty)
+            if (SM.State.Value == ShiftState.Lobby)
             {
                 yield return NextJob();
                 if (failed) yield break;

@@ -21,24 +21,24 @@ namespace PelmeTec
     public partial class AutoPilot : MonoBehaviour
     {
         static readonly int SpeedFId = Animator.StringToHash("Speed_f");
-        static readonly Vector3 CargoTruckSpot;
+        static readonly Vector3 CargoTruckSpot = new Vector3(-146f, 0.3f, -24f);
         const float CargoDriveMin = 12f;
-        static readonly Vector3 OpenYard;
-        static readonly Vector3 HandlingSpot;
+        static readonly Vector3 OpenYard = new Vector3(-128f, 0.2f, -44f);
+        static readonly Vector3 HandlingSpot = new Vector3(-154f, 0.3f, -46f);
         bool penChecked;
         bool lampChecked;
-        static readonly Vector3 DodgeStart;
-        static readonly Vector3 DodgeSpot;
+        static readonly Vector3 DodgeStart = new Vector3(-150f, 0.4f, -40f);
+        static readonly Vector3 DodgeSpot = new Vector3(-135f, 0.2f, -40f);
         bool lidChecked;
         bool buryChecked;
         bool splooshChecked;
         bool hammerChecked;
         bool couchChecked;
         bool binChecked;
-        static readonly Vector3 NetCircle;
+        static readonly Vector3 NetCircle = new Vector3(-112f, 0f, -36f);
         const float NetRadius = 6f;
         const float NetLap = 10f;
-        static readonly Vector3 NetWatchSpot;
+        static readonly Vector3 NetWatchSpot = new Vector3(-112f, 0.2f, -46f);
         const float NetDriveTime = 8.5f;
         const float NudgeAhead = 9f;
         bool handsPromptChecked;
@@ -47,6 +47,7 @@ namespace PelmeTec
         int floatShots;
         static readonly int StraySpeedF;
         static bool? trailerMode;
+        public static bool TrailerMode => trailerMode ??= CS.HasArg("-cs-trailer");
         const string TrailerMsg = "cs-trailer";
         TrailerRecorder rec;
         readonly System.Collections.Generic.HashSet<string> hudKeep = new System.Collections.Generic.HashSet<string>();
@@ -61,7 +62,7 @@ namespace PelmeTec
         int stillsScale;
         Vector3 truckHome;
         float truckHomeYaw;
-        static readonly System.Collections.Generic.HashSet<string> GripSkip;
+        static readonly System.Collections.Generic.HashSet<string> GripSkip = new System.Collections.Generic.HashSet<string>();
         string capDir;
         bool isClient;
         int shot;
@@ -183,6 +184,30 @@ namespace PelmeTec
 
         static int BedCount(WorkTruck truck) => Grabbable.All.Count(g =>
             g && g.IsSpawned && IncidentBase.Inside(truck.BedZone, g.transform.position, 0.3f));
+
+        /// Host side of the cargo check: the truck parked on its spot with six bags in the bed for the
+        /// client to drive off with; the host counts what stays aboard as it sees it.
+        System.Collections.IEnumerator CargoHostCheck()
+        {
+            var truck = WorkTruck.Instance;
+            truck.ServerTeleport(CargoTruckSpot, Quaternion.Euler(0f, 90f, 0f));
+            yield return new WaitForSecondsRealtime(1.5f);
+            for (int i = 0; i < 6; i++)
+                SpawnPrefab("CS_TrashBag", truck.BedPoint(i % 2 == 0 ? -0.4f : 0.4f, (i / 2 - 1) * 0.6f, 0.5f), truck.transform.rotation);
+            yield return new WaitForSecondsRealtime(2f);
+            int loaded = BedCount(truck);
+            Log($"cargo host: {loaded} bags in the bed at {truck.transform.position:F1}");
+            if (loaded < 5) { Fail("cargo host: the load didn't stay in the parked bed"); yield break; }
+            yield return Until(() => truck.HasDriver && !Me.Driving.Value, 60f, "client in the driver's seat");
+            if (failed) yield break;
+            int least = loaded;
+            while (truck.HasDriver) { least = Mathf.Min(least, BedCount(truck)); yield return null; }
+            Log($"cargo host: the client drove {Vector3.Distance(Flat(CargoTruckSpot), Flat(truck.transform.position)):0.0} m, {least}/{loaded} in the bed at the least as seen here");
+            yield return Until(() => NetworkPlayer.ByClient.Count < 2, 120f, "client done");
+            if (failed) yield break;
+            Log("PASS cargo host");
+            Application.Quit();
+        }
 
         System.Collections.IEnumerator CargoClientCheck()
         {

@@ -134,7 +134,7 @@ namespace PelmeTec
                 var rs = p.GetComponentsInChildren<Renderer>();
                 if (rs.Length == 0) continue;
                 var b = rs[0].bounds;
-                foreach (var r in rs) b.Encapsulate(r.bounds);
+                foreach (var rr in rs) b.Encapsulate(rr.bounds);
                 var axis = p.transform.rotation * p.ArmAxis;
                 axis.y = 0;
                 if (axis.sqrMagnitude > 0.01f) axis.Normalize();

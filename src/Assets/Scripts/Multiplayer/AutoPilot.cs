@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -93,6 +94,66 @@ namespace PelmeTec
             {
                 look = Vector3.Lerp(look, target(), 1 - Mathf.Exp(-5 * Time.deltaTime));
                 if (CamT) { CamT.SetPositionAndRotation(pos, Quaternion.LookRotation(look - pos));
+                            PlayerCameraRig.Current.Cam.fieldOfView = fov; }
+                yield return new WaitForEndOfFrame();
+            }
+        }
+        // The rig's camera: the directed shots pose it by hand.
+        Transform CamT => PlayerCameraRig.Current ? PlayerCameraRig.Current.transform : null;
+        // Shots drive the view (on), or the player's rig takes it back (off, which ends the running shot).
+        void Directed(bool on)
+        {
+            PlayerCameraRig.Directed = on;
+            if (!on) camJob++;
+        }
+        // A still camera.
+        void CamAt(Vector3 pos, Vector3 look, float fov, bool clear) => CamPath(u => (pos, look), 0f, fov, clear);
+        // A straight move from one pose to another.
+        void CamDolly(Vector3 from, Vector3 to, Vector3 lookFrom, Vector3 lookTo, float seconds, float fov)
+            => CamPath(u => (Vector3.Lerp(from, to, u), Vector3.Lerp(lookFrom, lookTo, u)), seconds, fov);
+        // The camera along path(0..1) over the seconds. With clear, townspeople are cleared off the path and the
+        // whole of it swings around and up until no pose along it is blocked.
+        void CamPath(System.Func<float, (Vector3 pos, Vector3 look)> path, float seconds, float fov, bool clear = true)
+        {
+            (float yaw, float up) swing = (0f, 0f);
+            if (clear)
+            {
+                var keys = Enumerable.Range(0, 5).Select(i => path(i / 4f)).ToArray();
+                var cams = keys.Select(k => k.pos).ToArray();
+                ClearCivs(cams);
+                swing = FindClear(cams, keys.Select(k => k.look).ToArray());
+            }
+            var mine = ++camJob;
+            Directed(true);
+            StartCoroutine(PathRun(mine, path, seconds, fov, swing.yaw, swing.up));
+        }
+        IEnumerator PathRun(int job, System.Func<float, (Vector3 pos, Vector3 look)> path, float seconds, float fov, float yaw, float up)
+        {
+            for (var t = 0f; t < seconds + 2f && job == camJob; t += Time.deltaTime)
+            {
+                var (pos, look) = path(seconds > 0f ? Mathf.Clamp01(t / seconds) : 1f);
+                pos = Spin(pos, look, yaw, up);
+                if (CamT) { CamT.SetPositionAndRotation(pos, Quaternion.LookRotation(look - pos));
+                            PlayerCameraRig.Current.Cam.fieldOfView = fov; }
+                yield return new WaitForEndOfFrame();
+            }
+        }
+        // Follow a moving focus from an offset (turned by heading when local), easing after it at the given rate.
+        void CamFollow(System.Func<Vector3> focus, Vector3 offset, float seconds, float fov, bool local,
+            System.Func<Quaternion> heading, float ease, Vector3 lookOffset)
+        {
+            var mine = ++camJob;
+            Directed(true);
+            var f = new FollowInfo { focus = focus(), local = local, heading = heading, offset = offset };
+            StartCoroutine(FollowRun(mine, focus, f, seconds, fov, ease, lookOffset));
+        }
+        IEnumerator FollowRun(int job, System.Func<Vector3> target, FollowInfo f, float seconds, float fov, float ease, Vector3 lookOffset)
+        {
+            for (var t = 0f; t < seconds + 2f && job == camJob; t += Time.deltaTime)
+            {
+                f.focus = Vector3.Lerp(f.focus, target(), 1 - Mathf.Exp(-ease * Time.deltaTime));
+                var pos = f.focus + (f.local ? f.heading() : Quaternion.identity) * f.offset;
+                if (CamT) { CamT.SetPositionAndRotation(pos, Quaternion.LookRotation(f.focus + lookOffset - pos));
                             PlayerCameraRig.Current.Cam.fieldOfView = fov; }
                 yield return new WaitForEndOfFrame();
             }
@@ -226,12 +287,29 @@ namespace PelmeTec
             Application.Quit();
         }
 
+        // The trailer's client side: this machine's worker takes the host's cues until the host lets go.
+        IEnumerator TrailerClientRun()
+        {
+            yield return Until(() => NetworkManager.Singleton && NetworkManager.Singleton.IsConnectedClient && Me, 120, "client joined + spawned");
+            if (failed) yield break;
+            var nm = NetworkManager.Singleton;
+            nm.CustomMessagingManager.RegisterNamedMessageHandler(TrailerMsg, (from, reader) =>
+            {
+                reader.ReadValueSafe(out string cmd);
+                Obey(cmd);
+            });
+            Log($"trailer client: in as color {Me.ColorIndex.Value}, taking the host's cues");
+            while (nm && nm.IsConnectedClient) yield return null;
+            Log("trailer client: the host ended the session");
+            Application.Quit();
+        }
+
         // Start the shift or call off the live job, then wait for the next call to go live.
         IEnumerator NextJob()
         {
-            if (SM.State.Value == ShiftState.Idle) SM.StartShiftRpc(default);
+            if (SM.State.Value == ShiftState.Lobby) SM.StartShiftRpc(default);
             else if (SM.State.Value == ShiftState.IncidentActive) SM.ServerCallOff(null);
-            var pos = SM.State.Value == ShiftState.Idle ? -1 : SM.PlanPos.Value;
+            var pos = SM.State.Value == ShiftState.Lobby ? -1 : SM.PlanPos.Value;
             yield return Until(() => SM.State.Value == ShiftState.IncidentActive && SM.PlanPos.Value > pos, 40, "next call live");
             yield return Settle(0.8f);
         }
@@ -391,12 +469,93 @@ namespace PelmeTec
             if (!g) yield break;
             Cmd(p, "drop"); yield return Settle(0.2f);
             g.ServerRespawn(p.transform.position + p.transform.forward * 1f + Vector3.up * 1f,
-                Quaternion.LookRotation(Flat(p.transform.forward)), resetHeld: true);
+                Quaternion.LookRotation(Flat(p.transform.forward)), toEquipmentLayer: true);
             yield return Settle(0.4f);
             Cmd(p, "grab " + g.NetworkObjectId);
             for (var t = 0f; t < 3f && !g.IsHeldBy(p.OwnerClientId); t += 0.2f) yield return Settle(0.2f);
         }
         int TargetIndex(NetworkObject no, ToolTarget t)
             => System.Array.IndexOf(no.GetComponentsInChildren<ToolTarget>(true), t);
+
+        // ---- Crew cues: the host directs every worker; each machine moves its own ---------------
+
+        // The crew, host first.
+        List<NetworkPlayer> Crew => NetworkPlayer.ByClient.Values.Where(p => p).OrderBy(p => p.OwnerClientId).ToList();
+        // Put a worker at a spot facing a point (the server moves the owner's body).
+        void Tp(NetworkPlayer p, Vector3 at, Vector3 lookAt)
+            => p.TeleportRpc(at, Quaternion.LookRotation(Flat(lookAt - at)).eulerAngles.y);
+        void Emote(NetworkPlayer p, int id) => Cmd(p, "emote " + id);
+        void Walk(NetworkPlayer p, Vector3 dir, float seconds, bool sprint)
+            => Cmd(p, $"walk {V(dir)} {seconds.ToString(CultureInfo.InvariantCulture)} {sprint}");
+        void Go(NetworkPlayer p, Vector3 to, bool sprint) => Cmd(p, $"go {V(to)} {sprint}");
+        void Stop(NetworkPlayer p) => Cmd(p, "stop");
+        // A vector as one word of a cue, and back.
+        static string V(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", v.x, v.y, v.z);
+        static Vector3 V(string s)
+        {
+            var f = s.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(f[0], f[1], f[2]);
+        }
+        // A cue for one worker: obeyed here for the host's own, sent to its machine otherwise.
+        void Cmd(NetworkPlayer p, string cmd)
+        {
+            if (p.IsOwner) { Obey(cmd); return; }
+            using var w = new FastBufferWriter(1024, Allocator.Temp);
+            w.WriteValueSafe(cmd);
+            NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(TrailerMsg, p.OwnerClientId, w);
+        }
+        // One cue, on this machine's own worker.
+        void Obey(string cmd)
+        {
+            var a = cmd.Split(' ');
+            NetworkObject O(int i) => NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(ulong.Parse(a[i]), out var o) ? o : null;
+            float F(int i) => float.Parse(a[i], CultureInfo.InvariantCulture);
+            switch (a[0])
+            {
+                case "stop": puppetGoal = puppetDir = null; PlayerInputReader.MoveOverride = null; PlayerInputReader.SprintOverride = false; break;
+                case "walk": puppetGoal = null; puppetDir = V(a[1]); puppetUntil = Time.time + F(2); puppetRun = bool.Parse(a[3]); break;
+                case "go": puppetDir = null; puppetGoal = V(a[1]); puppetRun = bool.Parse(a[2]); puppetArrived = () => Log("trailer: arrived at " + a[1]); break;
+                case "emote": Me.TriggerEmote(int.Parse(a[1])); break;
+                case "drop": Me.DropRpc(); break;
+                case "grab": Me.GrabRpc(O(1)); break;
+                case "grabp": Me.GrabPlayerRpc(O(1)); break;
+                case "throw": Me.ThrowRpc(V(a[1]), 1f); break;
+                case "revive": Me.ReviveRpc(O(1)); break;
+                case "tool": StartCoroutine(UseFor(O(1), int.Parse(a[2]), F(3))); break;
+                case "rideprobe": StartCoroutine(RideLog(F(1), "client")); break;
+                case "gripmeasure": StartCoroutine(GripMeasure(O(1).GetComponent<NetworkPlayer>(), O(2).GetComponent<Grabbable>(), F(3), a[4])); break;
+                case "camshot": StartCoroutine(ShotFrom(V(a[1]), V(a[2]), a[3])); break;
+                case "camshotrel":
+                {
+                    // From right, up and forward of the worker, at their chest-high hold.
+                    var t = O(1).transform;
+                    StartCoroutine(ShotFrom(t.position - t.right * F(2) + Vector3.up * F(3) + t.forward * F(4),
+                        t.position + t.forward * 0.8f + Vector3.up * 1.15f, a[5]));
+                    break;
+                }
+                default: Log("trailer: unknown cue " + cmd); break;
+            }
+        }
+        IEnumerator UseFor(NetworkObject no, int idx, float seconds)
+        {
+            for (float t = 0; t < seconds; t += Time.deltaTime) { Me.UseToolRpc(no, idx, Time.deltaTime); yield return null; }
+        }
+        // Each frame in a trailer: walk this machine's worker along its cue through the stick, in the camera's frame.
+        void PuppetTick()
+        {
+            if (!Me || (puppetGoal == null && puppetDir == null)) return;
+            var dir = puppetDir ?? Flat2(puppetGoal.Value - Me.transform.position);
+            if (puppetGoal.HasValue ? dir.magnitude < 0.5f : Time.time > puppetUntil)
+            {
+                if (puppetGoal.HasValue) puppetArrived?.Invoke();
+                Obey("stop");
+                return;
+            }
+            var fwd = CamT ? Flat(CamT.forward).normalized : Vector3.forward;
+            var right = Vector3.Cross(Vector3.up, fwd);
+            dir = Flat(dir).normalized;
+            PlayerInputReader.MoveOverride = new Vector2(Vector3.Dot(dir, right), Vector3.Dot(dir, fwd));
+            PlayerInputReader.SprintOverride = puppetRun;
+        }
     }
 }

@@ -176,6 +176,40 @@ namespace PelmeTec
             if (SM.StraysRescued.Value) Fail("strays: bonus already paid");
         }
 
+        /// Every stray carried back to the yard one by one: with all six home the
+        /// shelter's bonus has to be paid.
+        IEnumerator StrayCheck()
+        {
+            SM.StartShiftRpc();
+            yield return Until(() => SM.Strays.Count(x => x) >= ShiftManager.StrayCount, 30, "strays out");
+            if (failed) yield break;
+            int score = SM.TotalScore.Value, k = 0;
+            foreach (var s in SM.Strays.Where(x => x).ToList())
+            {
+                Me.Motor.Teleport(s.transform.position - Vector3.forward * 1.4f + Vector3.up * 0.3f, 0);
+                yield return new WaitForSecondsRealtime(0.5f);
+                for (float w = 0; !s.Grab.IsHeldBy(Me.OwnerClientId) && w < 5f; w += 0.5f)
+                {
+                    Me.GrabRpc(s.NetworkObject);
+                    yield return new WaitForSecondsRealtime(0.5f);
+                }
+                if (!s.Grab.IsHeldBy(Me.OwnerClientId)) { Fail("strays: couldn't pick up " + s.name); yield break; }
+                Me.Motor.Teleport(ShiftManager.YardCenter + new Vector3(k++ * 2f - 5f, 0.3f, 0f), 0);
+                yield return new WaitForSecondsRealtime(0.8f);
+                Me.DropRpc();
+                yield return new WaitForSecondsRealtime(1f);
+                Log($"strays: {s.name} carried to the yard, home={s.IsHome}, {SM.StraysHome}/{ShiftManager.StrayCount} home");
+            }
+            yield return Until(() => SM.StraysRescued.Value, 5, "shelter bonus");
+            if (failed) yield break;
+            yield return ShotFrom(ShiftManager.YardCenter + new Vector3(0, 6, -9), ShiftManager.YardCenter, "strays_home");
+            Log($"strays: bonus paid, score {score} -> {SM.TotalScore.Value}");
+            if (SM.TotalScore.Value - score < ShiftManager.StrayBonus) Fail("strays: bonus not on the score");
+            else Log("PASS straycheck");
+            yield return new WaitForSecondsRealtime(1f);
+            Application.Quit();
+        }
+
         // ----------------------------------------------------------- perching
 
         /// Two dogs dropped where a dog sits by the divider on the town loop

@@ -168,8 +168,6 @@ namespace PelmeTec
 
         // Body copy drives the card: grows when the text needs it, shrinks back when it
         // doesn't. Past the cap the text auto-sizes down instead.
-        private string fitText;           // last body string handed to FitObjective
-        private float fitExtra;           // the height that gave it
         private float FitObjective()
         {
             // Measuring is costly, and the height only changes when the text does.

@@ -303,7 +303,7 @@ namespace PelmeTec
             CutFxRpc(chips);
             if (user) user.PushRpc(-user.transform.forward * 2.5f + Vector3.up * 1.2f, false);
             if (ShiftManager.Instance)
-                ShiftManager.Instance.AddDamage(DamageKind.Chainsaw, user, chips);
+                ShiftManager.Instance.AddDamage(DamageKind.SawCuts, user, chips);
         }
     }
 }

@@ -61,8 +61,8 @@ namespace PelmeTec
             int before = SM.Stats.Value.PropertyDamage;
             (DamageKind kind, float speed)[] mix =
             {
-                (DamageKind.LightPole, 8f),
-                (DamageKind.TrafficSignal, 11f),
+                (DamageKind.Streetlight, 8f),
+                (DamageKind.TrafficLight, 11f),
                 (DamageKind.Hydrant, 10f),
                 (DamageKind.Planter, 8f),
                 (DamageKind.PorchLight, 10f),

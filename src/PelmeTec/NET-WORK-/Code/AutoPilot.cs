@@ -15,7 +15,7 @@ namespace PelmeTec
 {
     public partial class AutoPilot : MonoBehaviour
     {
-        private IEnumerator DumpsterBinCheckRoutine(DumpsterJob dj, int id)
+        private IEnumerator BinCheck(DumpsterJob dj, int id)
         {
             binChecked = true;
             var box = dj.Inside;
@@ -53,7 +53,7 @@ namespace PelmeTec
 
         // ------------------------------------------------------ truck/car bump geometry
 
-        public IEnumerator BumpGeoCheck()
+        public IEnumerator BumpGeometryCheck()
         {
             yield return Until(() => WorkTruck.Instance && FindObjectsByType<TrafficCar>(FindObjectsSortMode.None).Length != 0, 30, "truck + traffic");
             if (failed) yield break;
@@ -121,7 +121,7 @@ namespace PelmeTec
 
         // ------------------------------------------------------ strays run from the cart
 
-        public IEnumerator Strays()
+        public IEnumerator CanalCheck()
         {
             SM.StartShiftRpc();
             yield return Until(() => SM.Strays.Where(s => s).Count() >= 8, 30, "strays out");
@@ -152,6 +152,16 @@ namespace PelmeTec
             }
             var cAt = cDogs.ToDictionary(x => x, x => x.WalkBlocks);
             var wet = new HashSet<Stray>();
+            // Wait out a phase, noting every stray that gets into the canal.
+            IEnumerator Watch(float secs, string phase)
+            {
+                for (float t = 0; t < secs; t += Time.unscaledDeltaTime)
+                {
+                    foreach (var s in cDogs)
+                        if (s && canal.Contains(s.transform.position) && wet.Add(s)) Log($"canal: {s.name} in the water ({phase})");
+                    yield return null;
+                }
+            }
             Me.Motor.Teleport(cRow + cAcross * 3.2f, Quaternion.LookRotation(-cAcross).eulerAngles.y);
             yield return Watch(1, "spook");
             yield return ShotFrom(cRow + cAcross * 6 + Vector3.up * 3 - cAlong * 4, cRow + cAcross * 0.5f, "canal_spook");

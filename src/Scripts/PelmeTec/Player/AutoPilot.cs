@@ -37,7 +37,7 @@ namespace PelmeTec
 
         IEnumerator ShotDrive()
         {
-            if (SM.State.Value == ShiftState.Pre)
+            if (SM.State.Value == ShiftState.Lobby)
             {
                 yield return NextJob();
                 if (failed) yield break;

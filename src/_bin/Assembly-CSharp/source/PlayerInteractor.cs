@@ -202,7 +202,7 @@ namespace PelmeTec
             FocusCiv = (held || adjacent) ? null : FindTownsperson(score);
             if (FocusCiv) FocusPlayer = null;
             if (FocusPlayer || FocusCiv) Focus = null;
-            SawTarget = tool && tool.Type == ToolType.Saw && !UseTarget ? FindSawTarget(held) : null;
+            SawTarget = tool && tool.Type == ToolType.Chainsaw && !UseTarget ? FindSawTarget(held) : null;
 
             // Highlight whatever interact would grab (or Use would saw).
             highlight.Set(Focus ? Focus.gameObject

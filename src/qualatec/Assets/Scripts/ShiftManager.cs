@@ -43,7 +43,7 @@ namespace PelmeTec
         public const int StreetFoodCap = 24;
         static readonly System.Collections.Generic.HashSet<DamageKind> FoodSpots = new System.Collections.Generic.HashSet<DamageKind>
         {
-            DamageKind.Cart, DamageKind.Tacos, DamageKind.Noodles, DamageKind.Vending, DamageKind.Cafe, DamageKind.Bistro,
+            DamageKind.FoodCart, DamageKind.Tacos, DamageKind.Noodles, DamageKind.VendingMachine, DamageKind.Cafe, DamageKind.Bistro,
             DamageKind.Candy, DamageKind.Pizza, DamageKind.Diner, DamageKind.Donuts, DamageKind.Juice,
         };
 
@@ -1331,7 +1331,7 @@ namespace PelmeTec
             yield return new WaitForSecondsRealtime(1.8f);
             Sfx.Voice(WrittenUp.Value != WriteUpReason.None ? "vo_writeup" : "vo_shift_end");
             yield return new WaitForSecondsRealtime(5.5f);
-            if (Gary.Value != GaryFate.Unclaimed) Sfx.Voice(Gary.Value == GaryFate.Home ? "vo_gary_home" : Gary.Value == GaryFate.Sawn ? "vo_gary_sawn" : "vo_gary_lost");
+            if (Gary.Value != GaryFate.WithCrew) Sfx.Voice(Gary.Value == GaryFate.Home ? "vo_gary_home" : Gary.Value == GaryFate.Sawn ? "vo_gary_sawn" : "vo_gary_lost");
         }
 
         IEnumerator CompleteAudio()
@@ -1466,6 +1466,20 @@ namespace PelmeTec
                 return n;
             }
         }
+
+        /// <summary>Is this point inside the crew yard (the lobby fence's rectangle)?</summary>
+        public static bool InYard(Vector3 p) => LobbyFence.YardRect.Contains(new Vector2(p.x, p.z));
+
+        /// <summary>The middle of the crew yard, at ground level: where the crew drives home to.</summary>
+        public static Vector3 YardCenter => new Vector3(LobbyFence.YardRect.center.x, 0f, LobbyFence.YardRect.center.y);
+
+        /// Dispatch relays the supervisor's heads-up at 70% of a write-up limit.
+        [Rpc(SendTo.ClientsAndHost)]
+        void WarningRpc(WriteUpReason reason, int cap) =>
+            Radio(reason == WriteUpReason.Damage ? "vo_warn_damage" : "vo_warn_folk",
+                reason == WriteUpReason.Damage
+                    ? $"Crew Twelve, the supervisor is reading your damage report. At {Money(cap)} it's a write-up. Ease off."
+                    : $"Crew Twelve, the supervisor is taking calls from the public. {TownsfolkCap} knocked over and it's a write-up. Stop bowling people.");
 
         static float YardDistance(Vector3 p)
         {

@@ -14,7 +14,7 @@ namespace PelmeTec
     public partial class AutoPilot : MonoBehaviour
     {
         // Client side of the LAN run: watch the host carry, ride and get nudged by the truck, then drive it.
-        IEnumerator NetClientFlow()
+        IEnumerator NetCheckClient()
         {
             yield return Until(() => NetworkManager.Singleton != null && NetworkManager.Singleton.IsConnectedClient && Me != null, 60f, "client joined + spawned");
             if (failed) yield break;

@@ -1,0 +1,326 @@
+using Unity.Netcode;
+using UnityEngine;
+
+namespace PelmeTec.Host
+{
+    public static partial class Scenes
+    {
+        /// <summary>The worker ShiftManager gives every client, built once.</summary>
+        internal static GameObject PlayerPrefab => TownWorld.Player;
+        /// <summary>The strays ShiftManager scatters at shift start: three cats, three dogs.</summary>
+        internal static GameObject[] CatPrefabs => TownWorld.Strays(false);
+        internal static GameObject[] DogPrefabs => TownWorld.Strays(true);
+
+        // CS_Town's world: ground and canal, the yard's spawn points, the truck, pickups, poles,
+        // props, traffic, townsfolk and the truck's reset spots.
+        static partial void BuildTownWorld() => TownWorld.Build();
+    }
+
+    /// <summary>What CS_Town's world and its prefabs hold, in code with blank art (primitive
+    /// shapes), at the places the game's code names: the yard (LobbyFence.YardRect), the truck's
+    /// home spot (-146, 0.3, -24) facing east, the demo line at z = 64.</summary>
+    internal static class TownWorld
+    {
+        static GameObject shelf, player;
+        static GameObject[] cats, dogs;
+
+        /// <summary>An inactive holder kept across loads: prefabs sit under it, so only their clones wake.</summary>
+        static Transform Shelf
+        {
+            get
+            {
+                if (shelf) return shelf.transform;
+                shelf = new GameObject("Prefabs");
+                shelf.SetActive(false);
+                Object.DontDestroyOnLoad(shelf);
+                return shelf.transform;
+            }
+        }
+
+        internal static void Build()
+        {
+            // The town's ground, split by a canal running north-south (3 m down to its bed, a bridge
+            // over it), with its water surface.
+            Slab("Ground", new Vector3(-70f, -0.5f, 25f), new Vector3(260f, 1f, 170f));
+            Slab("CanalBed", new Vector3(64f, -3.5f, 25f), new Vector3(8f, 1f, 170f));
+            Slab("EastBank", new Vector3(89f, -0.5f, 25f), new Vector3(42f, 1f, 170f));
+            Slab("Bridge", new Vector3(64f, -0.5f, 25f), new Vector3(8f, 1f, 10f));
+            var canal = new GameObject("Canal").AddComponent<WaterVolume>();
+            canal.Area = Rect.MinMaxRect(60f, -60f, 68f, 110f);
+            var surface = Shape("CanalWater", PrimitiveType.Cube, null, new Vector3(64f, -1.4f, 25f), new Vector3(8f, 0.05f, 170f));
+            surface.AddComponent<WaterDrift>();
+
+            // Colour spawn points in the yard, facing the truck (SpawnPoints.Get(0) is also the break room).
+            var spawns = Inactive("SpawnPoints", Vector3.zero, 0f);
+            var sp = spawns.AddComponent<SpawnPoints>();
+            sp.Points = new Transform[4];
+            for (int i = 0; i < 4; i++) sp.Points[i] = Point(spawns.transform, "Spawn" + i, new Vector3(-134f + 3f * i, 0.05f, -40f), 0f);
+            spawns.SetActive(true);
+
+            Truck();
+
+            // Loose things by the truck and the gate.
+            for (int i = 0; i < 3; i++)
+                Pickup("CS_TrashBag", GrabKind.Trash, "trash", "Trash Bag", new Vector3(-152f + 1.5f * i, 0.4f, -28.5f - (i % 2)), new Vector3(0.55f, 0.7f, 0.55f), 4f, null);
+            Pickup("CS_Cone", GrabKind.Cone, "cone", "Traffic Cone", new Vector3(-116f, 0.4f, -12f), new Vector3(0.4f, 0.7f, 0.4f), 2f, null);
+            Pickup("CS_Cone", GrabKind.Cone, "cone", "Traffic Cone", new Vector3(-108f, 0.4f, -12f), new Vector3(0.4f, 0.7f, 0.4f), 2f, null);
+            Pickup("CS_Box", GrabKind.Box, "junk", "Box", new Vector3(-138f, 0.4f, -30f), new Vector3(0.6f, 0.5f, 0.6f), 3f, null);
+
+            // Poles (the first stands on the truck's way east out of the yard) and townsfolk.
+            var mayhem = Inactive("TownMayhem", Vector3.zero, 0f);
+            mayhem.AddComponent<NetworkObject>();
+            var town = mayhem.AddComponent<TownMayhem>();
+            town.Poles = new[]
+            {
+                Pole(0, DamageKind.Streetlight, new Vector3(-86f, 0f, -24f), 8f),
+                Pole(1, DamageKind.TrafficLight, new Vector3(-70f, 0f, -14f), 5f),
+                Pole(2, DamageKind.StreetSign, new Vector3(-20f, 0f, 12f), 3f),
+                Pole(3, DamageKind.ParkLight, new Vector3(30f, 0f, 30f), 5f),
+            };
+            town.Civilians = new[]
+            {
+                Civ("Townsperson Pat", "PAT", new Vector3(-66f, 0f, -28f), 270f, false),
+                Civ("Townsperson Lou", "LOU", new Vector3(-22f, 0f, 4f), 180f, false),
+                Civ("Walker Sam", "SAM", new Vector3(-82f, 0f, 0f), 0f, true),
+            };
+            mayhem.SetActive(true);
+
+            // Street props (the strays are left by them, away from the yard).
+            Prop("Bench", DamageKind.Bench, new Vector3(-55f, 0f, -35f), new Vector3(2f, 0.9f, 0.6f), 80f, 1f);
+            Prop("TrashCan", DamageKind.TrashCan, new Vector3(-40f, 0f, 8f), new Vector3(0.6f, 1f, 0.6f), 20f, 0.4f);
+            Prop("VendingMachine", DamageKind.VendingMachine, new Vector3(-5f, 0f, -5f), new Vector3(1f, 2f, 0.9f), 300f, 0.7f);
+            Prop("FoodCart", DamageKind.FoodCart, new Vector3(40f, 0f, 20f), new Vector3(2f, 1.6f, 1.2f), 200f, 1.1f);
+            Prop("Mailbox", DamageKind.Mailbox, new Vector3(-70f, 0f, 35f), new Vector3(0.5f, 1.2f, 0.5f), 40f, 0.35f);
+            Prop("Planter", DamageKind.Planter, new Vector3(20f, 0f, -20f), new Vector3(1.2f, 0.8f, 1.2f), 150f, 0.7f);
+
+            // Traffic: a downtown loop, and one round the Mega Mall on the north side (closed in the demo).
+            Loop("Loop_Downtown", 11f, new[] { new Vector3(-76f, 0f, -50f), new Vector3(-76f, 0f, 50f), new Vector3(10f, 0f, 50f), new Vector3(10f, 0f, -50f) }, 0f, 120f);
+            Loop("Loop_MegaMall", 9f, new[] { new Vector3(10f, 0f, 58f), new Vector3(10f, 0f, 100f), new Vector3(45f, 0f, 100f), new Vector3(45f, 0f, 58f) }, 20f);
+
+            // Where a stuck truck is put back: the yard, the streets, the Mega Mall (north).
+            var resets = new GameObject("ResetPoints");
+            resets.AddComponent<ResetPoints>();
+            Point(resets.transform, "Yard", new Vector3(-146f, 0.3f, -24f), 90f);
+            Point(resets.transform, "Downtown", new Vector3(-80f, 0.3f, -5f), 0f);
+            Point(resets.transform, "Square", new Vector3(-10f, 0.3f, 20f), 90f);
+            Point(resets.transform, "MegaMall", new Vector3(25f, 0.3f, 80f), 0f);
+        }
+
+        /// <summary>The work truck, facing east in the yard: body and cab on the vehicle layer, the bed
+        /// (a trigger the bed funnel sits on), driver's seat and door, wheel probes, a roof beacon.</summary>
+        static void Truck()
+        {
+            var go = Inactive("WorkTruck", new Vector3(-146f, 0.3f, -24f), 90f);
+            go.layer = CS.LayerVehicle;
+            var body = go.AddComponent<Rigidbody>();
+            body.mass = 1500f;
+            go.AddComponent<NetworkObject>();
+            var truck = go.AddComponent<WorkTruck>();
+            truck.Body = body;
+            Box(go.transform, "Chassis", new Vector3(0f, 0.65f, 0f), new Vector3(2.5f, 1.3f, 7f), CS.LayerVehicle);
+            Box(go.transform, "Cab", new Vector3(0f, 2.1f, 2.2f), new Vector3(2.4f, 1.6f, 2.6f), CS.LayerVehicle);
+            truck.BedZone = Box(go.transform, "BedZone", new Vector3(0f, 1.9f, -1.35f), new Vector3(2.3f, 1.2f, 4.3f), CS.LayerTrigger);
+            truck.BedZone.isTrigger = true;
+            truck.SeatPoint = Point(go.transform, "Seat", new Vector3(-0.5f, 1.6f, 2.2f), 0f);
+            truck.ExitPoint = Point(go.transform, "DriverDoor", new Vector3(-2.6f, 0.05f, 2f), 0f);
+            truck.WheelProbes = new Transform[4];
+            for (int i = 0; i < 4; i++)
+                truck.WheelProbes[i] = Point(go.transform, "Wheel" + i, new Vector3(i % 2 == 0 ? -1.1f : 1.1f, 0.1f, i < 2 ? 2.5f : -2.5f), 0f);
+            var beacon = Shape("Beacon", PrimitiveType.Cube, go.transform, new Vector3(0f, 3f, 2.2f), new Vector3(0.8f, 0.2f, 0.3f));
+            truck.BeaconRenderers = new[] { beacon.GetComponent<Renderer>() };
+            go.SetActive(true);
+        }
+
+        /// <summary>The worker: a capsule controller with the motor, the networked brains, the
+        /// interactor and animation, hands at HoldPoint, a blank body as the model.</summary>
+        internal static GameObject Player
+        {
+            get
+            {
+                if (player) return player;
+                player = new GameObject("CS_Player") { layer = CS.LayerPlayer };
+                player.transform.SetParent(Shelf, false);
+                var cc = player.AddComponent<CharacterController>();
+                cc.height = 2f;
+                cc.radius = 0.35f;
+                cc.center = new Vector3(0f, 1f, 0f);
+                player.AddComponent<NetworkObject>();
+                var np = player.AddComponent<NetworkPlayer>();
+                player.AddComponent<PlayerMotor>();
+                player.AddComponent<PlayerInteractor>();
+                player.AddComponent<PlayerAnimation>();
+                player.AddComponent<ReachIK>();
+                np.HoldPoint = Point(player.transform, "HoldPoint", new Vector3(0f, 1.1f, 0.45f), 0f);
+                np.ModelRoot = Shape("Model", PrimitiveType.Capsule, player.transform, new Vector3(0f, 1f, 0f), new Vector3(0.7f, 1f, 0.7f)).transform;
+                return player;
+            }
+        }
+
+        /// <summary>Three cats or three dogs: pickups that walk (Stray), with a blank body under "Model".</summary>
+        internal static GameObject[] Strays(bool dog)
+        {
+            var have = dog ? dogs : cats;
+            if (have != null && have[0]) return have;
+            string[] names = dog ? new[] { "Mutt", "Pug", "Hound" } : new[] { "Tabby", "Ginger", "Tux" };
+            have = new GameObject[3];
+            for (int i = 0; i < 3; i++)
+            {
+                Vector3 size = dog ? new Vector3(0.4f, 0.6f, 0.9f) : new Vector3(0.3f, 0.35f, 0.6f);
+                var go = new GameObject((dog ? "CS_Dog_" : "CS_Cat_") + names[i]) { layer = CS.LayerInteractable };
+                go.transform.SetParent(Shelf, false);
+                go.AddComponent<Rigidbody>().mass = dog ? 12f : 4f;
+                var box = go.AddComponent<BoxCollider>();
+                box.center = new Vector3(0f, size.y * 0.5f, 0f);
+                box.size = size;
+                go.AddComponent<NetworkObject>();
+                var g = go.AddComponent<Grabbable>();
+                g.Kind = GrabKind.Prop;
+                g.Tag = "stray";
+                g.DisplayName = dog ? "Dog" : "Cat";
+                g.Sound = ImpactSound.Soft;
+                go.AddComponent<Stray>().IsDog = dog;
+                go.AddComponent<CritterAnim>();
+                Shape("Model", PrimitiveType.Cube, go.transform, box.center, size);
+                have[i] = go;
+            }
+            return dog ? dogs = have : cats = have;
+        }
+
+        /// <summary>A loose pickup (a primitive box, so the chainsaw has a mesh to cut), placed in the
+        /// scene, or under parent when given.</summary>
+        internal static GameObject Pickup(string name, GrabKind kind, string tag, string display, Vector3 at, Vector3 size, float mass, Transform parent)
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.SetActive(false);
+            go.name = name;
+            go.layer = CS.LayerInteractable;
+            if (parent) go.transform.SetParent(parent, false);
+            go.transform.position = at;
+            go.transform.localScale = size;
+            go.AddComponent<Rigidbody>().mass = mass;
+            go.AddComponent<NetworkObject>();
+            var g = go.AddComponent<Grabbable>();
+            g.Kind = kind;
+            g.Tag = tag;
+            g.DisplayName = display;
+            g.Sound = kind == GrabKind.Trash ? ImpactSound.Soft : ImpactSound.Plastic;
+            go.SetActive(true);
+            return go;
+        }
+
+        static StreetPole Pole(int id, DamageKind kind, Vector3 at, float height)
+        {
+            var go = Inactive("Pole_" + kind + "_" + id, at, 0f);
+            var c = go.AddComponent<CapsuleCollider>();
+            c.radius = 0.15f;
+            c.height = height;
+            c.center = new Vector3(0f, height * 0.5f, 0f);
+            var pole = go.AddComponent<StreetPole>();
+            pole.Id = id;
+            pole.Kind = kind;
+            pole.Height = height;
+            go.SetActive(true);
+            return pole;
+        }
+
+        static Civilian Civ(string name, string display, Vector3 at, float yaw, bool walker)
+        {
+            var go = Inactive(name, at, yaw);
+            Shape("Body", PrimitiveType.Capsule, go.transform, Vector3.up, new Vector3(0.6f, 1f, 0.6f));
+            var c = go.AddComponent<Civilian>();
+            c.DisplayName = display;
+            c.IsWalker = walker;
+            go.SetActive(true);
+            return c;
+        }
+
+        static void Prop(string name, DamageKind kind, Vector3 at, Vector3 size, float mass, float radius)
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.SetActive(false);
+            go.name = name;
+            go.transform.position = at + Vector3.up * (size.y * 0.5f);
+            go.transform.localScale = size;
+            go.AddComponent<Rigidbody>().mass = mass;
+            go.AddComponent<NetworkObject>();
+            var p = go.AddComponent<StreetProp>();
+            p.Kind = kind;
+            p.Radius = radius;
+            go.SetActive(true);
+        }
+
+        /// <summary>A traffic loop through pts, with a car starting at each distance in cars.</summary>
+        static void Loop(string name, float limit, Vector3[] pts, params float[] cars)
+        {
+            var loop = new GameObject(name).AddComponent<TrafficLoop>();
+            loop.Points = pts;
+            loop.SpeedLimit = limit;
+            for (int i = 0; i < cars.Length; i++)
+            {
+                loop.Sample(cars[i], out Vector3 pos, out Vector3 fwd);
+                var go = Inactive("CS_traffic_sedan_" + name.Substring(5) + "_" + i, pos, 0f);
+                go.transform.rotation = Quaternion.LookRotation(fwd);
+                go.layer = CS.LayerVehicle;
+                go.AddComponent<Rigidbody>().isKinematic = true;
+                var box = go.AddComponent<BoxCollider>();
+                box.center = new Vector3(0f, 0.8f, 0f);
+                box.size = new Vector3(1.9f, 1.6f, 4.4f);
+                go.AddComponent<NetworkObject>();
+                var car = go.AddComponent<TrafficCar>();
+                car.Loop = loop;
+                car.StartAt = cars[i];
+                go.SetActive(true);
+            }
+        }
+
+        // ---- Small builders ----
+
+        static void Slab(string name, Vector3 center, Vector3 size)
+        {
+            var box = new GameObject(name).AddComponent<BoxCollider>();
+            box.transform.position = center;
+            box.size = size;
+        }
+
+        /// <summary>A GameObject filled in before it wakes (Awake/OnEnable read what is set).</summary>
+        static GameObject Inactive(string name, Vector3 at, float yaw)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, yaw, 0f));
+            return go;
+        }
+
+        /// <summary>An empty marker at a spot (and heading) in parent's frame.</summary>
+        static Transform Point(Transform parent, string name, Vector3 local, float yaw)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(parent, false);
+            t.localPosition = local;
+            t.localRotation = Quaternion.Euler(0f, yaw, 0f);
+            return t;
+        }
+
+        static BoxCollider Box(Transform parent, string name, Vector3 center, Vector3 size, int layer)
+        {
+            var go = new GameObject(name) { layer = layer };
+            go.transform.SetParent(parent, false);
+            var box = go.AddComponent<BoxCollider>();
+            box.center = center;
+            box.size = size;
+            return box;
+        }
+
+        /// <summary>A blank primitive without its collider (art only).</summary>
+        static GameObject Shape(string name, PrimitiveType type, Transform parent, Vector3 at, Vector3 size)
+        {
+            var go = GameObject.CreatePrimitive(type);
+            Object.DestroyImmediate(go.GetComponent<Collider>());
+            go.name = name;
+            if (parent) { go.transform.SetParent(parent, false); go.layer = parent.gameObject.layer; }
+            go.transform.localPosition = at;
+            go.transform.localScale = size;
+            return go;
+        }
+    }
+}

@@ -1,0 +1,83 @@
+// Stand-in for Unity's Animator, HumanBodyBones and RuntimeAnimatorController, written here from the game's callers; not the maker's code.
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace UnityEngine
+{
+    /// <summary>Humanoid bones (Unity's numbering; the finger bones 24..53 are left out).</summary>
+    public enum HumanBodyBones
+    {
+        Hips = 0, LeftUpperLeg = 1, RightUpperLeg = 2, LeftLowerLeg = 3, RightLowerLeg = 4, LeftFoot = 5, RightFoot = 6,
+        Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftShoulder = 11, RightShoulder = 12, LeftUpperArm = 13, RightUpperArm = 14,
+        LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18, LeftToes = 19, RightToes = 20, LeftEye = 21,
+        RightEye = 22, Jaw = 23, UpperChest = 54, LastBone = 55
+    }
+
+    /// <summary>When an Animator stops updating off screen (held only).</summary>
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
+
+    /// <summary>An animator controller asset (the state graphs are absent here).</summary>
+    public class RuntimeAnimatorController : Object { }
+
+    /// <summary>The state a layer is in.</summary>
+    public struct AnimatorStateInfo
+    {
+        internal int shortNameHash;
+
+        public bool IsName(string name) => shortNameHash != 0 && Animator.StringToHash(name) == shortNameHash;
+    }
+
+    /// <summary>An animator: keeps its parameters and settings, and finds humanoid bones among its children by name.
+    /// No state graph runs here, so a layer's state has no name.</summary>
+    public class Animator : Behaviour
+    {
+        public float speed = 1f;
+        public RuntimeAnimatorController runtimeAnimatorController;
+        public AnimatorCullingMode cullingMode;
+        public bool keepAnimatorStateOnDisable;
+
+        [NonSerialized] private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        [NonSerialized] private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
+        [NonSerialized] private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+        [NonSerialized] private readonly Dictionary<HumanBodyBones, Transform> bones = new Dictionary<HumanBodyBones, Transform>();
+
+        /// <summary>Unity hashes names with CRC-32.</summary>
+        public static int StringToHash(string name)
+        {
+            var bytes = Encoding.UTF8.GetBytes(name);
+            return (int)ImageCodec.Crc32(bytes, 0, bytes.Length);
+        }
+
+        public float GetFloat(string name) => GetFloat(StringToHash(name));
+        public float GetFloat(int id) => floats.TryGetValue(id, out float v) ? v : 0f;
+        public void SetFloat(int id, float value) => floats[id] = value;
+
+        /// <summary>Moves toward value, reaching most of the way over dampTime.</summary>
+        public void SetFloat(int id, float value, float dampTime, float deltaTime)
+            => floats[id] = dampTime > 0f ? Mathf.Lerp(GetFloat(id), value, deltaTime / (dampTime + deltaTime)) : value;
+
+        public bool GetBool(string name) => bools.TryGetValue(StringToHash(name), out bool v) && v;
+        public void SetBool(int id, bool value) => bools[id] = value;
+        public void SetInteger(int id, int value) => ints[id] = value;
+
+        /// <summary>A trigger stays set until a transition consumes it; no graph runs here to do so.</summary>
+        public void SetTrigger(int id) => bools[id] = true;
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
+
+        /// <summary>Whether the rig has a Hips bone.</summary>
+        public bool isHuman => GetBoneTransform(HumanBodyBones.Hips);
+
+        /// <summary>The child named after the bone (also "prefix:Name", as rigs export them), or null.</summary>
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+        {
+            if (bones.TryGetValue(humanBoneId, out Transform t) && t) return t;
+            string name = humanBoneId.ToString();
+            foreach (var c in GetComponentsInChildren<Transform>(true))
+                if (c != transform && (c.name == name || c.name.EndsWith(":" + name)))
+                    return bones[humanBoneId] = c;
+            return null;
+        }
+    }
+}
