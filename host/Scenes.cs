@@ -126,11 +126,17 @@ namespace PelmeTec.Host
             return root;
         }
 
-        // CS_Town: the town's world (props, truck, players), then the shift and its jobs.
+        // CS_Town: the town's world (props, truck, players), the shift and its jobs, and the HUD.
         static void BuildTown()
         {
             BuildTownWorld();
             BuildTownShift();
+
+            // The HUD builds its own canvases; its buttons need the scene's EventSystem.
+            var events = new GameObject("EventSystem");
+            events.AddComponent<EventSystem>();
+            events.AddComponent<InputSystemUIInputModule>();
+            new GameObject("GameHud").AddComponent<GameHud>();
         }
 
         static partial void BuildTownWorld();

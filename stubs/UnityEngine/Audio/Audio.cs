@@ -21,7 +21,8 @@ namespace UnityEngine
 
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
-        internal AudioClip() { }
+        // Resources.Load makes its blank placeholder (no samples) through a public parameterless constructor.
+        public AudioClip() { }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };

@@ -29,7 +29,8 @@ namespace UnityEngine
             [Shader.PropertyToID("_BaseMap")] = null,
         };
 
-        internal Material() { }
+        // Resources.Load makes its blank placeholder through a public parameterless constructor.
+        public Material() { }
 
         public Material(Material source)
         {
