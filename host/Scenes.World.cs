@@ -92,6 +92,10 @@ namespace PelmeTec.Host
             Prop("FoodCart", DamageKind.FoodCart, new Vector3(40f, 0f, 20f), new Vector3(2f, 1.6f, 1.2f), 200f, 1.1f);
             Prop("Mailbox", DamageKind.Mailbox, new Vector3(-70f, 0f, 35f), new Vector3(0.5f, 1.2f, 0.5f), 40f, 0.35f);
             Prop("Planter", DamageKind.Planter, new Vector3(20f, 0f, -20f), new Vector3(1.2f, 0.8f, 1.2f), 150f, 0.7f);
+            // Six strays need six props 30 m from the yard and 18 m from every job site: three more.
+            Prop("ParkBench", DamageKind.Bench, new Vector3(-120f, 0f, 25f), new Vector3(2f, 0.9f, 0.6f), 80f, 1f);
+            Prop("CornerCan", DamageKind.TrashCan, new Vector3(-5f, 0f, 20f), new Vector3(0.6f, 1f, 0.6f), 20f, 0.4f);
+            Prop("BankPlanter", DamageKind.Planter, new Vector3(80f, 0f, -20f), new Vector3(1.2f, 0.8f, 1.2f), 150f, 0.7f);
 
             // Traffic: a downtown loop, and one round the Mega Mall on the north side (closed in the demo).
             Loop("Loop_Downtown", 11f, new[] { new Vector3(-76f, 0f, -50f), new Vector3(-76f, 0f, 50f), new Vector3(10f, 0f, 50f), new Vector3(10f, 0f, -50f) }, 0f, 120f);
@@ -236,11 +240,12 @@ namespace PelmeTec.Host
 
         static void Prop(string name, DamageKind kind, Vector3 at, Vector3 size, float mass, float radius)
         {
-            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            go.SetActive(false);
-            go.name = name;
-            go.transform.position = at + Vector3.up * (size.y * 0.5f);
-            go.transform.localScale = size;
+            // Standing on its foot: StreetProp.Home is where strays are left beside it, at ground level.
+            var go = Inactive(name, at, 0f);
+            var box = go.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, size.y * 0.5f, 0f);
+            box.size = size;
+            Shape("Model", PrimitiveType.Cube, go.transform, box.center, size);
             go.AddComponent<Rigidbody>().mass = mass;
             go.AddComponent<NetworkObject>();
             var p = go.AddComponent<StreetProp>();

@@ -7,7 +7,11 @@ namespace UnityEngine
     /// <summary>The running player: version, data folder, quitting.</summary>
     public static class Application
     {
-        public static string version => "1.0.0";
+        // The build's version, as its data holds it: a version.txt beside the program (an installed
+        // update brings one), else 1.0.0.
+        static string builtVersion;
+        public static string version => builtVersion ??= File.Exists(Path.Combine(AppContext.BaseDirectory, "version.txt"))
+            ? File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "version.txt")).Trim() : "1.0.0";
         public static bool isPlaying => true;
         /// <summary>Empty: no Unity Cloud project is linked here.</summary>
         public static string cloudProjectId => "";

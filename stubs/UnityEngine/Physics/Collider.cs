@@ -1,5 +1,4 @@
 // Stand-in for Unity's PhysicsModule (colliders), written here from the game's callers; not the maker's code.
-using System;
 
 namespace UnityEngine
 {

@@ -1,5 +1,4 @@
 // Stand-in for Unity's Camera (projection math), written here from the game's callers; not the maker's code.
-using System;
 using UnityEngine.Rendering;
 
 namespace UnityEngine

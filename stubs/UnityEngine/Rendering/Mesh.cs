@@ -1,5 +1,4 @@
 // Stand-in for Unity's Mesh, written here from the game's callers; not the maker's code.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering

@@ -1,6 +1,5 @@
 // Stand-in for Unity's renderers and MeshFilter, written here from the game's callers; not the maker's code.
 using System;
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering

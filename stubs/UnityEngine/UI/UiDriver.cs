@@ -24,29 +24,46 @@ namespace UnityEngine.UI
             public bool usable;
         }
 
-        /// <summary>One line per visible element: texts as they read, buttons as [LABEL] ("(off)" when not interactable), fields as {text}.</summary>
+        /// <summary>
+        /// One line per visible element: texts as they read, buttons as [LABEL] ("(off)" when not interactable),
+        /// fields as {text}; a blank button or field (a colour chip, an empty field) as #n, its place among the blank ones.
+        /// </summary>
         public static string Describe()
         {
             var b = new StringBuilder();
+            int blank = 0;
             foreach (var item in Visible())
             {
-                if (item.button) b.Append('[').Append(item.text).Append(']').Append(item.usable ? "" : " (off)");
-                else if (item.field) b.Append('{').Append(item.text).Append('}');
+                string name = (item.button || item.field) && item.text.Length == 0 ? "#" + ++blank : item.text;
+                if (item.button) b.Append('[').Append(name).Append(']').Append(item.usable ? "" : " (off)");
+                else if (item.field) b.Append('{').Append(name).Append('}');
                 else b.Append(item.text);
                 b.Append('\n');
             }
             return b.ToString();
         }
 
-        /// <summary>Clicks the visible, interactable button whose text is label (case-insensitive); false if there is none.</summary>
+        /// <summary>
+        /// Clicks the visible, interactable button or input field whose text is label (case-insensitive); "label#n" is the
+        /// n-th of that text on screen, "#n" the n-th blank one. A button fires; a field is selected for typing. False if none.
+        /// </summary>
         public static bool Click(string label)
         {
+            label = label.Trim();
+            int n = 1, hash = label.LastIndexOf('#');
+            if (hash >= 0 && int.TryParse(label.Substring(hash + 1), out int nth))
+            {
+                n = nth;
+                label = label.Substring(0, hash).Trim();
+            }
             foreach (var item in Visible())
-                if (item.button && item.usable && string.Equals(item.text, label.Trim(), StringComparison.OrdinalIgnoreCase))
+                if ((item.button || item.field) && string.Equals(item.text, label, StringComparison.OrdinalIgnoreCase) && --n == 0)
                 {
-                    // As a pointer press: the button becomes the selected object, then it fires.
-                    if (EventSystem.current) EventSystem.current.SetSelectedGameObject(item.button.gameObject);
-                    item.button.Press();
+                    if (!item.usable) return false;
+                    // As a pointer press: the button or field becomes the selected object, then a button fires.
+                    var go = item.button ? item.button.gameObject : item.field.gameObject;
+                    if (EventSystem.current) EventSystem.current.SetSelectedGameObject(go);
+                    if (item.button) item.button.Press();
                     return true;
                 }
             return false;

@@ -193,7 +193,7 @@ namespace PelmeTec
         }
 
         /// <summary>Loose in the truck bed or a carried container: it moves and turns with it (the
-        /// stand-in physics has no friction to carry it).</summary>
+        /// stand-in physics has no walls to hold it in, and its friction only matches velocities).</summary>
         void Ride()
         {
             var truck = WorkTruck.Instance;
@@ -210,6 +210,8 @@ namespace PelmeTec
                 Quaternion turn = carrier.rotation * Quaternion.Inverse(rideRot);
                 Body.position = carrier.position + turn * (Body.position - ridePos);
                 Body.rotation = turn * Body.rotation;
+                // Carried here, not also slid along by the bed's friction (that carried it twice, onto the cab).
+                Body.linearVelocity = Vector3.up * Body.linearVelocity.y;
             }
             // Off the back of a moving truck.
             if (truck && rideOn == truck.transform && carrier != rideOn && truck.Speed > 2f && ShiftManager.Instance)

@@ -1,0 +1,124 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace PelmeTec.Tests
+{
+    /// <summary>The town's jobs in a hosted crew, played with the worker's own keys and stick:
+    /// walking, loading the truck bed, driving into a pole, getting out, walking a stray home.</summary>
+    public class WorldTests
+    {
+        // Hosts a LAN crew as -cs-autohost does (the title's HostLan: NetSession.Host on the game's port)
+        // and waits for the town with our worker in the yard.
+        static NetworkPlayer Town(bool clockIn)
+        {
+            PlayerInputReader.MoveOverride = null;
+            Game.Boot();
+            Assert.True(NetSession.Instance.Host(CS.HostPort));
+            Game.Until(() => NetworkPlayer.Local && WorkTruck.Instance && PlayerCameraRig.Current, 10f, "our worker in the town");
+            if (clockIn) Game.Play("key Enter tap");      // the host starts the shift from the lobby board
+            Assert.Equal(clockIn, ShiftManager.Instance.OnShift);
+            return NetworkPlayer.Local;
+        }
+
+        // Steers the stick (camera-relative, as the motor reads it) until the worker stands at `at`.
+        static void WalkTo(Vector3 at, float seconds = 20f)
+        {
+            var me = NetworkPlayer.Local.transform;
+            try
+            {
+                Game.Until(() =>
+                {
+                    Vector3 d = at - me.position;
+                    d.y = 0f;
+                    Transform cam = PlayerCameraRig.Current.transform;
+                    Vector3 f = Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized, r = Vector3.Cross(Vector3.up, f);
+                    PlayerInputReader.MoveOverride = new Vector2(Vector3.Dot(d.normalized, r), Vector3.Dot(d.normalized, f));
+                    return d.magnitude < 0.4f;
+                }, seconds, "the worker at " + at);
+            }
+            finally { PlayerInputReader.MoveOverride = null; }
+        }
+
+        static void EnterTruck(NetworkPlayer me)
+        {
+            WalkTo(WorkTruck.Instance.ExitPoint.position);
+            Game.Play("key F tap");
+            Assert.True(me.Driving.Value);
+        }
+
+        [Fact]
+        public void WKeyWalksTheWorkerTheWayTheCameraLooks()
+        {
+            var me = Town(false);
+            Vector3 from = me.transform.position, look = PlayerCameraRig.Current.transform.forward;
+            Game.Play("key W down");
+            Game.Run(1f);
+            Game.Play("key W up");
+            Vector3 moved = me.transform.position - from;
+            Assert.True(Vector3.Dot(moved, new Vector3(look.x, 0f, look.z).normalized) > 3f, "moved " + moved);
+        }
+
+        [Fact]
+        public void TrashBagThrownAtTheTruckLandsInTheBedAndCountsAsLoaded()
+        {
+            var me = Town(true);
+            var bag = Grabbable.All.Where(g => g.Kind == GrabKind.Trash).OrderBy(g => (g.transform.position - me.transform.position).sqrMagnitude).First();
+            WalkTo(bag.transform.position - Vector3.forward * 1.2f);
+            Game.Play("key E tap");
+            Assert.Equal(bag, me.Held);
+            // From 7 m behind the bed's side, looking at it (the camera faces north, the truck east).
+            BoxCollider bed = WorkTruck.Instance.BedZone;
+            WalkTo(bed.transform.TransformPoint(bed.center) - Vector3.forward * 7f);
+            Game.Play("button left down", "button left up");
+            Game.Until(() => bag.InBed.Value, 3f, "the bag in the truck bed");
+            Assert.Equal(1f, me.Stats.Value[PStat.Loaded]);
+            Assert.Equal(1, ShiftManager.Instance.Stats.Value.ObjectsThrown);
+        }
+
+        [Fact]
+        public void TruckDrivenIntoAStreetPoleFellsItAndBillsItWithTheLoadStillInTheBed()
+        {
+            var me = Town(true);
+            var load = Grabbable.All.First(g => g.Kind == GrabKind.Trash);
+            WorkTruck.Instance.BedZone.GetComponent<DeliverFunnel>().DropIn(load);
+            EnterTruck(me);
+            var pole = StreetPole.All.First(p => p.Id == 0);          // east of the yard, in the truck's way
+            Game.Play("key W down");
+            Game.Until(() => pole.Fallen, 10f, "the pole down");
+            Game.Play("key W up");
+            var line = ShiftManager.Instance.Bill[0];
+            Assert.Equal((DamageKind)line.Kind, pole.Kind);
+            Assert.Equal(1, line.Count);
+            Assert.True(TownMayhem.Instance.IsFallen(pole.Id));
+            Assert.True(load.InBed.Value, "the load fell out of the bed at " + load.transform.position);
+        }
+
+        [Fact]
+        public void FKeyInTheCabPutsTheDriverOutBesideTheTruck()
+        {
+            var me = Town(false);
+            EnterTruck(me);
+            Game.Play("key F tap");
+            Assert.False(me.Driving.Value);
+            Assert.False(WorkTruck.Instance.HasDriver);
+            Assert.True(Vector3.Distance(me.transform.position, WorkTruck.Instance.ExitPoint.position) < 1f);
+        }
+
+        [Fact]
+        public void StrayFollowsAWorkerIntoTheYardAndStaysHome()
+        {
+            var me = Town(true);
+            Vector3 yard = ShiftManager.YardCenter;
+            var stray = ShiftManager.Instance.Strays.OrderBy(s => (s.transform.position - yard).sqrMagnitude).First();
+            WalkTo(stray.transform.position + Vector3.back * 2f);
+            Game.Until(() => stray.Owner.Following == me, 2f, "the stray taking to the worker");
+            WalkTo(new Vector3(me.transform.position.x, 0f, LobbyFence.YardRect.yMax - 6f));
+            Game.Until(() => stray.IsHome, 5f, "the stray in the yard");
+            Game.Run(1f);
+            Assert.True(stray.IsHome);
+            Assert.False(stray.Owner);
+            Assert.Equal(1, ShiftManager.Instance.StraysHome);
+        }
+    }
+}
