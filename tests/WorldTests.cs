@@ -22,20 +22,22 @@ namespace PelmeTec.Tests
         }
 
         // Steers the stick (camera-relative, as the motor reads it) until the worker stands at `at`.
-        static void WalkTo(Vector3 at, float seconds = 20f)
+        static void WalkTo(Vector3 at) => WalkTo(() => at, 0.4f);
+
+        static void WalkTo(System.Func<Vector3> at, float near)
         {
             var me = NetworkPlayer.Local.transform;
             try
             {
                 Game.Until(() =>
                 {
-                    Vector3 d = at - me.position;
+                    Vector3 d = at() - me.position;
                     d.y = 0f;
                     Transform cam = PlayerCameraRig.Current.transform;
                     Vector3 f = Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized, r = Vector3.Cross(Vector3.up, f);
                     PlayerInputReader.MoveOverride = new Vector2(Vector3.Dot(d.normalized, r), Vector3.Dot(d.normalized, f));
-                    return d.magnitude < 0.4f;
-                }, seconds, "the worker at " + at);
+                    return d.magnitude < near;
+                }, 20f, "the worker at " + at());
             }
             finally { PlayerInputReader.MoveOverride = null; }
         }
@@ -70,7 +72,9 @@ namespace PelmeTec.Tests
             // From 7 m behind the bed's side, looking at it (the camera faces north, the truck east).
             BoxCollider bed = WorkTruck.Instance.BedZone;
             WalkTo(bed.transform.TransformPoint(bed.center) - Vector3.forward * 7f);
-            Game.Play("button left down", "button left up");
+            Game.Play("button left down");
+            Game.Run(0.15f);                                    // held a moment: a lob, not a flick
+            Game.Play("button left up");
             Game.Until(() => bag.InBed.Value, 3f, "the bag in the truck bed");
             Assert.Equal(1f, me.Stats.Value[PStat.Loaded]);
             Assert.Equal(1, ShiftManager.Instance.Stats.Value.ObjectsThrown);
@@ -111,7 +115,7 @@ namespace PelmeTec.Tests
             var me = Town(true);
             Vector3 yard = ShiftManager.YardCenter;
             var stray = ShiftManager.Instance.Strays.OrderBy(s => (s.transform.position - yard).sqrMagnitude).First();
-            WalkTo(stray.transform.position + Vector3.back * 2f);
+            WalkTo(() => stray.transform.position, 2f);
             Game.Until(() => stray.Owner.Following == me, 2f, "the stray taking to the worker");
             WalkTo(new Vector3(me.transform.position.x, 0f, LobbyFence.YardRect.yMax - 6f));
             Game.Until(() => stray.IsHome, 5f, "the stray in the yard");

@@ -56,17 +56,17 @@ namespace UnityEngine
     [Serializable]
     public struct RectInt
     {
-        public int x;
-        public int y;
-        public int width;
-        public int height;
+        int m_XMin;
+        int m_YMin;
+        int m_Width;
+        int m_Height;
 
         public RectInt(int x, int y, int width, int height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
+            m_XMin = x;
+            m_YMin = y;
+            m_Width = width;
+            m_Height = height;
         }
     }
 }
