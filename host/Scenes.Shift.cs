@@ -110,7 +110,7 @@ namespace PelmeTec.Host
             var inc = Incident<TrashIncident>(index, "Incident_TrashSpill", at, 0f, JobCategory.Quick, "Trash Spill", "Mill Street", "trash",
                 "Garbage truck hit a pothole on Mill Street and lost half its load. There's a skip on site. Fill it.",
                 "Get every bag in the skip");
-            inc.BagPrefabs = new[] { Item("CS_SpillBag", GrabKind.Trash, "trash", "Trash Bag", new Vector3(0.55f, 0.7f, 0.55f), 4f) };
+            inc.BagPrefabs = new[] { Item("CS_TrashBag", GrabKind.Trash, "trash", "Trash Bag", new Vector3(0.55f, 0.7f, 0.55f), 4f) };
             var skip = Child(inc, "Skip", new Vector3(5f, 0f, 6f), 0f);
             Shape(skip, PrimitiveType.Cube, new Vector3(0f, 0.5f, 0f), new Vector3(3f, 1f, 2f));
             var zone = Zone(skip, "SkipZone", new Vector3(0f, 1.25f, 0f), new Vector3(3.2f, 2.5f, 2.2f));
@@ -455,6 +455,11 @@ namespace PelmeTec.Host
                     new Vector3(-143f + 1.2f * i, 0.4f, -44f), tools[i].size, 5f, null);
                 go.AddComponent<Tool>().Type = tools[i].type;
             }
+            // The power washer and its motor: prefabs only (no call here needs them; the autotest spawns them).
+            bool built = prefabs.TryGetValue("CS_PowerWasher", out var have) && have;
+            var washer = Item("CS_PowerWasher", GrabKind.Tool, "washer", "Power Washer", new Vector3(0.15f, 0.25f, 0.9f), 4f);
+            if (!built) washer.AddComponent<Tool>().Type = ToolType.Washer;
+            Item(WasherHose.MotorName, GrabKind.Prop, "washermotor", "Washer Motor", new Vector3(0.6f, 0.5f, 0.5f), 25f);
         }
 
         // ---- Small builders ----
@@ -511,7 +516,7 @@ namespace PelmeTec.Host
                 g.HalfLength = Mathf.Max(size.x, size.z) * 0.5f;
                 g.LongAxis = size.z >= size.x ? Vector3.forward : Vector3.right;
             }
-            return prefabs[name] = go;
+            return prefabs[name] = Scenes.Net(go);
         }
 
         static GameObject Snack(string name, string display, params SnackEffect[] likely)

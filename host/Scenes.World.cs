@@ -11,6 +11,16 @@ namespace PelmeTec.Host
         internal static GameObject[] CatPrefabs => TownWorld.Strays(false);
         internal static GameObject[] DogPrefabs => TownWorld.Strays(true);
 
+        /// <summary>The NetworkManager's prefab list (NGO's prefab-list asset), shared by every menu's NetworkManager.</summary>
+        internal static readonly NetworkPrefabs NetPrefabs = new NetworkPrefabs();
+
+        /// <summary>Puts a shelf prefab on the NetworkManager's list, so the session may spawn it by name.</summary>
+        internal static GameObject Net(GameObject prefab)
+        {
+            NetPrefabs.Add(new NetworkPrefab { Prefab = prefab });
+            return prefab;
+        }
+
         // CS_Town's world: ground and canal, the yard's spawn points, the truck, pickups, poles,
         // props, traffic, townsfolk and the truck's reset spots.
         static partial void BuildTownWorld() => TownWorld.Build();
@@ -156,7 +166,7 @@ namespace PelmeTec.Host
                 player.AddComponent<ReachIK>();
                 np.HoldPoint = Point(player.transform, "HoldPoint", new Vector3(0f, 1.1f, 0.45f), 0f);
                 np.ModelRoot = Shape("Model", PrimitiveType.Capsule, player.transform, new Vector3(0f, 1f, 0f), new Vector3(0.7f, 1f, 0.7f)).transform;
-                return player;
+                return Scenes.Net(player);
             }
         }
 
@@ -185,7 +195,7 @@ namespace PelmeTec.Host
                 go.AddComponent<Stray>().IsDog = dog;
                 go.AddComponent<CritterAnim>();
                 Shape("Model", PrimitiveType.Cube, go.transform, box.center, size);
-                have[i] = go;
+                have[i] = Scenes.Net(go);
             }
             return dog ? dogs = have : cats = have;
         }

@@ -28,6 +28,7 @@ namespace PelmeTec.Host
             var net = new GameObject("NetworkManager");
             var nm = net.AddComponent<NetworkManager>();
             nm.NetworkConfig.NetworkTransport = net.AddComponent<UnityTransport>();
+            nm.NetworkConfig.Prefabs = NetPrefabs;   // the town's shelf prefabs join it as they are built
             net.AddComponent<NetSession>();
 
             var events = new GameObject("EventSystem");

@@ -117,7 +117,8 @@ namespace PelmeTec.Tests
             var stray = ShiftManager.Instance.Strays.OrderBy(s => (s.transform.position - yard).sqrMagnitude).First();
             WalkTo(() => stray.transform.position, 2f);
             Game.Until(() => stray.Owner.Following == me, 2f, "the stray taking to the worker");
-            WalkTo(new Vector3(me.transform.position.x, 0f, LobbyFence.YardRect.yMax - 6f));
+            WalkTo(new Vector3(-122f, 0f, -20f));              // into the yard past the gate's cones
+            Assert.True(ShiftManager.InYard(me.transform.position));
             Game.Until(() => stray.IsHome, 5f, "the stray in the yard");
             Game.Run(1f);
             Assert.True(stray.IsHome);

@@ -55,7 +55,10 @@ namespace TMPro
 
         string Limit(string s) => m_CharacterLimit > 0 && s.Length > m_CharacterLimit ? s.Substring(0, m_CharacterLimit) : s;
 
-        public void OnSelect(BaseEventData eventData) => editing = true;
+        // Selecting the field selects all its text, as Unity's focus does: the first keystroke replaces it.
+        [NonSerialized] bool allSelected;
+
+        public void OnSelect(BaseEventData eventData) => editing = allSelected = true;
 
         public void OnDeselect(BaseEventData eventData)
         {
@@ -75,7 +78,12 @@ namespace TMPro
                     onSubmit.Invoke(m_Text);
                     onEndEdit.Invoke(m_Text);
                 }
-                else if (m_CharacterLimit <= 0 || m_Text.Length < m_CharacterLimit) text = m_Text + c;
+                else
+                {
+                    if (allSelected) m_Text = "";
+                    allSelected = false;
+                    if (m_CharacterLimit <= 0 || m_Text.Length < m_CharacterLimit) text = m_Text + c;
+                }
             }
         }
     }

@@ -62,8 +62,9 @@ namespace UnityEngine
         static float Wrap360(double radians)
         {
             double d = radians * (180.0 / Math.PI) % 360.0;
-            if (d < 0.0)
+            if (d <= 0.0)
             {
+                // Also turns -0 into 0 (via 360)
                 d += 360.0;
             }
             float f = (float)d;

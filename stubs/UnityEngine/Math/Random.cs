@@ -3,11 +3,11 @@ using System;
 
 namespace UnityEngine
 {
-    /// <summary>Unity's global random source; seeded the same each run (and on EngineLoop.Reset) so runs repeat.</summary>
+    /// <summary>Unity's global random source; seeded from the clock at start as Unity does, and the same on each EngineLoop.Reset so tests repeat.</summary>
     public static class Random
     {
         const int Seed = 12345;
-        static System.Random rng = new System.Random(Seed);
+        static System.Random rng = new System.Random(Environment.TickCount);
 
         static Random()
         {

@@ -23,6 +23,7 @@ namespace UnityEngine
         public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
 
         public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
+
         // As in Unity: w is dropped
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
 
