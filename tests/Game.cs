@@ -16,6 +16,7 @@ namespace PelmeTec.Tests
 
         public static void Boot(bool keepData = false)
         {
+            _ = UnityEngine.Random.value;   // Random reseeds on Reset once it is in use: every test starts from the same seed
             EngineLoop.Reset();
             UnityEngine.InputSystem.InputDriver.Reset();
             if (!keepData || DataDir == null)
