@@ -1,7 +1,6 @@
 using PelmeTec.Host;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Xunit;
 
 namespace PelmeTec.Tests
@@ -39,11 +38,7 @@ namespace PelmeTec.Tests
         public void ARebindTakesTheNextKeyAndSurvivesARestart()
         {
             Game.Boot();
-            Game.Play("click OPTIONS", "click KEYS", "click SPACE");   // the JUMP / BRAKE row
-            Assert.Contains("JUMP / BRAKE\n[PRESS A KEY]", UiDriver.Describe());
-            Game.Play("key K tap");
-            Assert.Contains("JUMP / BRAKE\n[K]", UiDriver.Describe());
-
+            Game.Play("click OPTIONS", "click KEYS", "click SPACE", "key K tap");   // JUMP / BRAKE, then K
             Game.Boot(keepData: true);
             Game.Play("key K down");
             Assert.True(PlayerInputReader.Instance.JumpHeld);

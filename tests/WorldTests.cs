@@ -113,6 +113,7 @@ namespace PelmeTec.Tests
         public void StrayFollowsAWorkerIntoTheYardAndStaysHome()
         {
             var me = Town(true);
+            Assert.Equal(ShiftManager.StrayCount, ShiftManager.Instance.Strays.Count);   // three cats, three dogs about town
             Vector3 yard = ShiftManager.YardCenter;
             var stray = ShiftManager.Instance.Strays.OrderBy(s => (s.transform.position - yard).sqrMagnitude).First();
             WalkTo(() => stray.transform.position, 2f);
