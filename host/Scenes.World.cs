@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -107,6 +108,8 @@ namespace PelmeTec.Host
             Prop("CornerCan", DamageKind.TrashCan, new Vector3(-5f, 0f, 20f), new Vector3(0.6f, 1f, 0.6f), 20f, 0.4f);
             Prop("BankPlanter", DamageKind.Planter, new Vector3(80f, 0f, -20f), new Vector3(1.2f, 0.8f, 1.2f), 150f, 0.7f);
 
+            Cinema(new Vector3(-50f, 0f, 20f));
+
             // Traffic: a downtown loop, and one round the Mega Mall on the north side (closed in the demo).
             Loop("Loop_Downtown", 11f, new[] { new Vector3(-76f, 0f, -50f), new Vector3(-76f, 0f, 50f), new Vector3(10f, 0f, 50f), new Vector3(10f, 0f, -50f) }, 0f, 120f);
             Loop("Loop_MegaMall", 9f, new[] { new Vector3(10f, 0f, 58f), new Vector3(10f, 0f, 100f), new Vector3(45f, 0f, 100f), new Vector3(45f, 0f, 58f) }, 20f);
@@ -165,9 +168,68 @@ namespace PelmeTec.Host
                 player.AddComponent<PlayerAnimation>();
                 player.AddComponent<ReachIK>();
                 np.HoldPoint = Point(player.transform, "HoldPoint", new Vector3(0f, 1.1f, 0.45f), 0f);
-                np.ModelRoot = Shape("Model", PrimitiveType.Capsule, player.transform, new Vector3(0f, 1f, 0f), new Vector3(0.7f, 1f, 0.7f)).transform;
+                // One body per model variant (0 man, 1 woman, then a body per costume that has one, in Costumes order).
+                var bodies = new List<Transform> { Body("Worker_Man", true), Body("Worker_Woman", true) };
+                foreach (var c in Costumes.All)
+                    if (c.Body != null) bodies.Add(Body(c.Body, false));
+                np.ModelVariants = bodies.ToArray();
+                np.ModelRoot = bodies[0];
                 return Scenes.Net(player);
             }
+        }
+
+        // A humanoid rig, as Unity names its bones: bone, parent, offset from the parent (hips 1 m up).
+        static readonly (HumanBodyBones bone, HumanBodyBones parent, Vector3 at)[] Rig =
+        {
+            (HumanBodyBones.Hips, HumanBodyBones.LastBone, new Vector3(0f, 1f, 0f)),
+            (HumanBodyBones.Spine, HumanBodyBones.Hips, new Vector3(0f, 0.12f, 0f)),
+            (HumanBodyBones.Chest, HumanBodyBones.Spine, new Vector3(0f, 0.15f, 0f)),
+            (HumanBodyBones.UpperChest, HumanBodyBones.Chest, new Vector3(0f, 0.15f, 0f)),
+            (HumanBodyBones.Neck, HumanBodyBones.UpperChest, new Vector3(0f, 0.13f, 0f)),
+            (HumanBodyBones.Head, HumanBodyBones.Neck, new Vector3(0f, 0.1f, 0f)),
+            (HumanBodyBones.LeftUpperArm, HumanBodyBones.UpperChest, new Vector3(-0.2f, 0.05f, 0f)),
+            (HumanBodyBones.LeftLowerArm, HumanBodyBones.LeftUpperArm, new Vector3(0f, -0.28f, 0f)),
+            (HumanBodyBones.LeftHand, HumanBodyBones.LeftLowerArm, new Vector3(0f, -0.26f, 0f)),
+            (HumanBodyBones.RightUpperArm, HumanBodyBones.UpperChest, new Vector3(0.2f, 0.05f, 0f)),
+            (HumanBodyBones.RightLowerArm, HumanBodyBones.RightUpperArm, new Vector3(0f, -0.28f, 0f)),
+            (HumanBodyBones.RightHand, HumanBodyBones.RightLowerArm, new Vector3(0f, -0.26f, 0f)),
+            (HumanBodyBones.LeftUpperLeg, HumanBodyBones.Hips, new Vector3(-0.1f, -0.05f, 0f)),
+            (HumanBodyBones.LeftLowerLeg, HumanBodyBones.LeftUpperLeg, new Vector3(0f, -0.45f, 0f)),
+            (HumanBodyBones.LeftFoot, HumanBodyBones.LeftLowerLeg, new Vector3(0f, -0.43f, 0f)),
+            (HumanBodyBones.RightUpperLeg, HumanBodyBones.Hips, new Vector3(0.1f, -0.05f, 0f)),
+            (HumanBodyBones.RightLowerLeg, HumanBodyBones.RightUpperLeg, new Vector3(0f, -0.45f, 0f)),
+            (HumanBodyBones.RightFoot, HumanBodyBones.RightLowerLeg, new Vector3(0f, -0.43f, 0f)),
+        };
+
+        /// <summary>A blank worker body on the player: an Animator over the rig (the ragdoll, mouth and
+        /// dizzy stars hang on its bones) and a skinned mesh with the worker material. Base bodies carry
+        /// the costume rack: one hidden prop per costume id that has a prop.</summary>
+        static Transform Body(string name, bool rack)
+        {
+            var root = new GameObject(name) { layer = CS.LayerPlayer }.transform;
+            root.SetParent(player.transform, false);
+            root.gameObject.AddComponent<Animator>();
+            var bones = new Dictionary<HumanBodyBones, Transform>();
+            foreach (var (bone, parent, at) in Rig)
+                bones[bone] = Point(parent == HumanBodyBones.LastBone ? root : bones[parent], bone.ToString(), at, 0f);
+            var mesh = new GameObject("Body") { layer = CS.LayerPlayer };
+            mesh.transform.SetParent(root, false);
+            mesh.AddComponent<SkinnedMeshRenderer>().sharedMaterial = Resources.Load<Material>("SC_Worker");
+            if (rack)
+            {
+                var props = new GameObject[Costumes.All.Length];
+                for (int i = 0; i < props.Length; i++)
+                {
+                    var c = Costumes.All[i];
+                    if (c.Prop == null) continue;
+                    props[i] = new GameObject(c.Prop);
+                    props[i].transform.SetParent(bones[c.Bone], false);
+                    props[i].SetActive(false);
+                    if (c.HideHead) props[i].AddComponent<HeadProp>();
+                }
+                root.gameObject.AddComponent<CostumeRack>().Props = props;
+            }
+            return root;
         }
 
         /// <summary>Three cats or three dogs: pickups that walk (Stray), with a blank body under "Model".</summary>
@@ -262,6 +324,36 @@ namespace PelmeTec.Host
             p.Kind = kind;
             p.Radius = radius;
             go.SetActive(true);
+        }
+
+        /// <summary>The cinema's marquee, read from its south: the name board, the feature and the tag line,
+        /// each two lines of letters, and a rim of bulbs.</summary>
+        static void Cinema(Vector3 at)
+        {
+            var go = Inactive("Marquee", at, 0f);
+            var marquee = go.AddComponent<Marquee>();
+            marquee.Boards = new Marquee.Board[3];
+            for (int i = 0; i < 3; i++)
+            {
+                var board = new Marquee.Board { Feed = i == 0 ? Marquee.Feed.Fixed : i == 1 ? Marquee.Feed.Titles : Marquee.Feed.Tags, Offset = i };
+                board.Top = Letters(go.transform, "Board" + i + "Top", new Vector3(-3.2f + 3.2f * i, 6.6f, 0f));
+                board.Bottom = Letters(go.transform, "Board" + i + "Bottom", new Vector3(-3.2f + 3.2f * i, 5.9f, 0f));
+                marquee.Boards[i] = board;
+            }
+            marquee.Boards[0].Top.text = "PELMETEC";
+            marquee.Boards[0].Bottom.text = "PICTURES";
+            marquee.Bulbs = new Renderer[12];
+            for (int i = 0; i < 12; i++)
+                marquee.Bulbs[i] = Shape("Bulb" + i, PrimitiveType.Sphere, go.transform, new Vector3(-4.8f + 0.87f * i, 7.2f, -0.1f), Vector3.one * 0.2f).GetComponent<Renderer>();
+            go.SetActive(true);
+        }
+
+        static TMPro.TextMeshPro Letters(Transform parent, string name, Vector3 local)
+        {
+            var t = new GameObject(name).AddComponent<TMPro.TextMeshPro>();
+            t.transform.SetParent(parent, false);
+            t.transform.localPosition = local;
+            return t;
         }
 
         /// <summary>A traffic loop through pts, with a car starting at each distance in cars.</summary>
