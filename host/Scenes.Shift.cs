@@ -75,7 +75,7 @@ namespace PelmeTec.Host
             sm.PlayerPrefab = Scenes.PlayerPrefab;
             sm.CatPrefabs = Scenes.CatPrefabs;
             sm.DogPrefabs = Scenes.DogPrefabs;
-            sm.GaryPrefab = Item("CS_Gary", GrabKind.Cone, "gary", "Gary", new Vector3(0.45f, 0.75f, 0.45f), 2f);
+            sm.GaryPrefab = Gary();
             sm.SnackPrefabs = new[]
             {
                 Snack("CS_Snack_Donut", "Donut", SnackEffect.Zoomies, SnackEffect.Hiccups),
@@ -110,7 +110,7 @@ namespace PelmeTec.Host
             var inc = Incident<TrashIncident>(index, "Incident_TrashSpill", at, 0f, JobCategory.Quick, "Trash Spill", "Mill Street", "trash",
                 "Garbage truck hit a pothole on Mill Street and lost half its load. There's a skip on site. Fill it.",
                 "Get every bag in the skip");
-            inc.BagPrefabs = new[] { Item("CS_TrashBag", GrabKind.Trash, "trash", "Trash Bag", new Vector3(0.55f, 0.7f, 0.55f), 4f) };
+            inc.BagPrefabs = new[] { TownWorld.TrashBag };
             var skip = Child(inc, "Skip", new Vector3(5f, 0f, 6f), 0f);
             Shape(skip, PrimitiveType.Cube, new Vector3(0f, 0.5f, 0f), new Vector3(3f, 1f, 2f));
             var zone = Zone(skip, "SkipZone", new Vector3(0f, 1.25f, 0f), new Vector3(3.2f, 2.5f, 2.2f));
@@ -517,6 +517,22 @@ namespace PelmeTec.Host
                 g.LongAxis = size.z >= size.x ? Vector3.forward : Vector3.right;
             }
             return prefabs[name] = Scenes.Net(go);
+        }
+
+        /// <summary>Gary, the yard's cone with googly eyes on his front: a pupil rolls in each eye.</summary>
+        static GameObject Gary()
+        {
+            bool built = prefabs.TryGetValue("CS_Gary", out var have) && have;
+            var go = Item("CS_Gary", GrabKind.Cone, "gary", "Gary", new Vector3(0.45f, 0.75f, 0.45f), 2f);
+            if (built) return go;
+            var pupils = new Transform[2];
+            for (int i = 0; i < 2; i++)
+            {
+                var eye = Shape(go.transform, PrimitiveType.Sphere, new Vector3(i == 0 ? -0.22f : 0.22f, 0.25f, 0.52f), new Vector3(0.4f, 0.24f, 0.05f));
+                pupils[i] = Shape(eye.transform, PrimitiveType.Sphere, new Vector3(0f, 0f, 0.5f), new Vector3(0.45f, 0.45f, 0.5f)).transform;
+            }
+            go.AddComponent<GooglyEyes>().Pupils = pupils;
+            return go;
         }
 
         static GameObject Snack(string name, string display, params SnackEffect[] likely)

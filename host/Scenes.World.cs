@@ -32,7 +32,7 @@ namespace PelmeTec.Host
     /// home spot (-146, 0.3, -24) facing east, the demo line at z = 64.</summary>
     internal static class TownWorld
     {
-        static GameObject shelf, player;
+        static GameObject shelf, player, bag;
         static GameObject[] cats, dogs;
 
         /// <summary>An inactive holder kept across loads: prefabs sit under it, so only their clones wake.</summary>
@@ -55,7 +55,7 @@ namespace PelmeTec.Host
             Slab("Ground", new Vector3(-70f, -0.5f, 25f), new Vector3(260f, 1f, 170f));
             Slab("CanalBed", new Vector3(64f, -3.5f, 25f), new Vector3(8f, 1f, 170f));
             Slab("EastBank", new Vector3(89f, -0.5f, 25f), new Vector3(42f, 1f, 170f));
-            Slab("Bridge", new Vector3(64f, -0.5f, 25f), new Vector3(8f, 1f, 10f));
+            Slab("Bridge", new Vector3(64f, -0.5f, -30f), new Vector3(8f, 1f, 10f));   // off the canal's middle: open water there
             var canal = new GameObject("Canal").AddComponent<WaterVolume>();
             canal.Area = Rect.MinMaxRect(60f, -60f, 68f, 110f);
             var surface = Shape("CanalWater", PrimitiveType.Cube, null, new Vector3(64f, -1.4f, 25f), new Vector3(8f, 0.05f, 170f));
@@ -72,7 +72,7 @@ namespace PelmeTec.Host
 
             // Loose things by the truck and the gate.
             for (int i = 0; i < 3; i++)
-                Pickup("CS_TrashBag", GrabKind.Trash, "trash", "Trash Bag", new Vector3(-152f + 1.5f * i, 0.4f, -28.5f - (i % 2)), new Vector3(0.55f, 0.7f, 0.55f), 4f, null);
+                Object.Instantiate(TrashBag, new Vector3(-152f + 1.5f * i, 0.05f, -28.5f - (i % 2)), Quaternion.identity).name = TrashBag.name;
             Pickup("CS_Cone", GrabKind.Cone, "cone", "Traffic Cone", new Vector3(-116f, 0.4f, -12f), new Vector3(0.4f, 0.7f, 0.4f), 2f, null);
             Pickup("CS_Cone", GrabKind.Cone, "cone", "Traffic Cone", new Vector3(-108f, 0.4f, -12f), new Vector3(0.4f, 0.7f, 0.4f), 2f, null);
             Pickup("CS_Box", GrabKind.Box, "junk", "Box", new Vector3(-138f, 0.4f, -30f), new Vector3(0.6f, 0.5f, 0.6f), 3f, null);
@@ -107,8 +107,26 @@ namespace PelmeTec.Host
             Prop("ParkBench", DamageKind.Bench, new Vector3(-120f, 0f, 25f), new Vector3(2f, 0.9f, 0.6f), 80f, 1f);
             Prop("CornerCan", DamageKind.TrashCan, new Vector3(-5f, 0f, 20f), new Vector3(0.6f, 1f, 0.6f), 20f, 0.4f);
             Prop("BankPlanter", DamageKind.Planter, new Vector3(80f, 0f, -20f), new Vector3(1.2f, 0.8f, 1.2f), 150f, 0.7f);
+            // Street food is scattered by food stands south of the demo's closed north side: six or more.
+            Prop("TacoStand", DamageKind.Tacos, new Vector3(-65f, 0f, 5f), new Vector3(2f, 2.2f, 1.5f), 250f, 1.2f);
+            Prop("NoodleBar", DamageKind.Noodles, new Vector3(-25f, 0f, 15f), new Vector3(2f, 2.2f, 1.5f), 250f, 1.2f);
+            Prop("Cafe", DamageKind.Cafe, new Vector3(0f, 0f, 35f), new Vector3(1.2f, 1f, 1.2f), 60f, 0.8f);
+            Prop("PizzaCart", DamageKind.Pizza, new Vector3(35f, 0f, -15f), new Vector3(2f, 1.6f, 1.2f), 200f, 1.1f);
+            Prop("DonutCart", DamageKind.Donuts, new Vector3(-55f, 0f, -25f), new Vector3(2f, 1.6f, 1.2f), 200f, 1.1f);
 
             Cinema(new Vector3(-50f, 0f, 20f));
+
+            // The yard's seasonal decor: a set per holiday (blank), the current one shown.
+            var decor = Inactive("HolidayDecor", new Vector3(-128f, 0f, -20f), 0f);
+            var sets = new HolidayDecor.Entry[Holidays.Names.Length - 1];
+            for (int i = 0; i < sets.Length; i++)
+            {
+                sets[i].Holiday = (Holiday)(i + 1);
+                sets[i].Root = new GameObject("Decor_" + sets[i].Holiday);
+                sets[i].Root.transform.SetParent(decor.transform, false);
+            }
+            decor.AddComponent<HolidayDecor>().Entries = sets;
+            decor.SetActive(true);
 
             // Traffic: a downtown loop, and one round the Mega Mall on the north side (closed in the demo).
             Loop("Loop_Downtown", 11f, new[] { new Vector3(-76f, 0f, -50f), new Vector3(-76f, 0f, 50f), new Vector3(10f, 0f, 50f), new Vector3(10f, 0f, -50f) }, 0f, 120f);
@@ -232,6 +250,30 @@ namespace PelmeTec.Host
             return root;
         }
 
+        /// <summary>The trash bag, its pivot at its base as a modelled prop's is (one let go at a
+        /// worker's feet sits on the ground, not in it).</summary>
+        internal static GameObject TrashBag
+        {
+            get
+            {
+                if (bag) return bag;
+                bag = new GameObject("CS_TrashBag") { layer = CS.LayerInteractable };
+                bag.transform.SetParent(Shelf, false);
+                var box = bag.AddComponent<BoxCollider>();
+                box.center = new Vector3(0f, 0.35f, 0f);
+                box.size = new Vector3(0.55f, 0.7f, 0.55f);
+                bag.AddComponent<Rigidbody>().mass = 4f;
+                bag.AddComponent<NetworkObject>();
+                var g = bag.AddComponent<Grabbable>();
+                g.Kind = GrabKind.Trash;
+                g.Tag = "trash";
+                g.DisplayName = "Trash Bag";
+                g.Sound = ImpactSound.Soft;
+                Shape("Model", PrimitiveType.Cube, bag.transform, box.center, box.size);
+                return Scenes.Net(bag);
+            }
+        }
+
         /// <summary>Three cats or three dogs: pickups that walk (Stray), with a blank body under "Model".</summary>
         internal static GameObject[] Strays(bool dog)
         {
@@ -256,7 +298,8 @@ namespace PelmeTec.Host
                 g.Sound = ImpactSound.Soft;
                 go.AddComponent<Stray>().IsDog = dog;
                 go.AddComponent<CritterAnim>();
-                Shape("Model", PrimitiveType.Cube, go.transform, box.center, size);
+                var model = Shape("Model", PrimitiveType.Cube, go.transform, box.center, size);
+                model.AddComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>(dog ? "AC_Dog" : "AC_Cat");
                 have[i] = Scenes.Net(go);
             }
             return dog ? dogs = have : cats = have;
@@ -344,7 +387,10 @@ namespace PelmeTec.Host
             marquee.Boards[0].Bottom.text = "PICTURES";
             marquee.Bulbs = new Renderer[12];
             for (int i = 0; i < 12; i++)
+            {
                 marquee.Bulbs[i] = Shape("Bulb" + i, PrimitiveType.Sphere, go.transform, new Vector3(-4.8f + 0.87f * i, 7.2f, -0.1f), Vector3.one * 0.2f).GetComponent<Renderer>();
+                marquee.Bulbs[i].sharedMaterial = Resources.Load<Material>("CS_Bulb");
+            }
             go.SetActive(true);
         }
 

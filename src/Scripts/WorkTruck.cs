@@ -323,6 +323,15 @@ namespace PelmeTec
             Vector3 pos = transform.position + Vector3.up;
             Quaternion rot = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
             if (!IsFlipped && FindFirstObjectByType<ResetPoints>()) pos = ResetPoints.Nearest(transform.position, out rot);
+            // Riders and the load in the bed go along, where they were on the truck.
+            Quaternion turn = rot * Quaternion.Inverse(transform.rotation);
+            Vector3 Moved(Vector3 at) => pos + rot * transform.InverseTransformPoint(at) + Vector3.up * 0.05f;
+            foreach (NetworkPlayer p in NetworkPlayer.ByClient.Values)
+                if (p && !p.Driving.Value && OverBed(p.transform.position))
+                    p.TeleportRpc(Moved(p.transform.position), (turn * p.transform.rotation).eulerAngles.y);
+            foreach (var g in Grabbable.All.ToArray())
+                if (g && g.IsSpawned && !g.IsHeld && IncidentBase.Inside(BedZone, g.transform.position, 0.3f))
+                    g.ServerRespawn(Moved(g.transform.position), turn * g.transform.rotation);
             ServerTeleport(pos, rot);
             if (ShiftManager.Instance) ShiftManager.Instance.AddStat(StatKind.TruckResets, 1);
         }
