@@ -109,7 +109,7 @@ namespace PelmeTec.Host
             Prop("BankPlanter", DamageKind.Planter, new Vector3(80f, 0f, -20f), new Vector3(1.2f, 0.8f, 1.2f), 150f, 0.7f);
             // Street food is scattered by food stands south of the demo's closed north side: six or more.
             Prop("TacoStand", DamageKind.Tacos, new Vector3(-65f, 0f, 5f), new Vector3(2f, 2.2f, 1.5f), 250f, 1.2f);
-            Prop("NoodleBar", DamageKind.Noodles, new Vector3(-25f, 0f, 15f), new Vector3(2f, 2.2f, 1.5f), 250f, 1.2f);
+            Prop("NoodleBar", DamageKind.Noodles, new Vector3(0f, 0f, -30f), new Vector3(2f, 2.2f, 1.5f), 250f, 1.2f);
             Prop("Cafe", DamageKind.Cafe, new Vector3(0f, 0f, 35f), new Vector3(1.2f, 1f, 1.2f), 60f, 0.8f);
             Prop("PizzaCart", DamageKind.Pizza, new Vector3(35f, 0f, -15f), new Vector3(2f, 1.6f, 1.2f), 200f, 1.1f);
             Prop("DonutCart", DamageKind.Donuts, new Vector3(-55f, 0f, -25f), new Vector3(2f, 1.6f, 1.2f), 200f, 1.1f);

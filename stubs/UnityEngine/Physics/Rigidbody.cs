@@ -117,7 +117,9 @@ namespace UnityEngine
             Vector3 hitVelocity = velocity - carrier;
             if (velocity.y < 0f) velocity.y = 0f;
             float mu = own[0].sharedMaterial ? own[0].sharedMaterial.dynamicFriction : 0.6f;
-            float slow = mu * -Physics.gravity.y * dt;
+            // Friction takes mu times the normal impulse: the fall stopped this step (the weight's share at rest,
+            // the whole blow on landing).
+            float slow = mu * Mathf.Max(-Physics.gravity.y * dt, -hitVelocity.y);
             var slide = new Vector3(hitVelocity.x, 0f, hitVelocity.z);
             slide = slide.magnitude > slow ? slide - slide.normalized * slow : Vector3.zero;
             velocity = new Vector3(carrier.x + slide.x, velocity.y, carrier.z + slide.z);
