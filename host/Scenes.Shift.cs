@@ -18,23 +18,9 @@ namespace PelmeTec.Host
     /// holding the sun.</summary>
     internal static class TownShift
     {
-        static GameObject shelf;
         static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
         static readonly List<GameObject> sites = new List<GameObject>();
         static IncidentBase[] incidents;
-
-        /// <summary>An inactive holder kept across loads: prefabs sit under it, so only their clones wake.</summary>
-        static Transform Shelf
-        {
-            get
-            {
-                if (shelf) return shelf.transform;
-                shelf = new GameObject("ShiftPrefabs");
-                shelf.SetActive(false);
-                Object.DontDestroyOnLoad(shelf);
-                return shelf.transform;
-            }
-        }
 
         internal static void Build()
         {
@@ -508,7 +494,7 @@ namespace PelmeTec.Host
         static GameObject Item(string name, GrabKind kind, string tag, string display, Vector3 size, float mass, bool heavy = false)
         {
             if (prefabs.TryGetValue(name, out var have) && have) return have;
-            var go = TownWorld.Pickup(name, kind, tag, display, Vector3.zero, size, mass, Shelf);
+            var go = TownWorld.Pickup(name, kind, tag, display, Vector3.zero, size, mass, TownWorld.Shelf);
             if (heavy)
             {
                 var g = go.GetComponent<Grabbable>();

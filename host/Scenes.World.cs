@@ -36,7 +36,7 @@ namespace PelmeTec.Host
         static GameObject[] cats, dogs;
 
         /// <summary>An inactive holder kept across loads: prefabs sit under it, so only their clones wake.</summary>
-        static Transform Shelf
+        internal static Transform Shelf
         {
             get
             {
@@ -75,7 +75,7 @@ namespace PelmeTec.Host
                 Object.Instantiate(TrashBag, new Vector3(-152f + 1.5f * i, 0.05f, -28.5f - (i % 2)), Quaternion.identity).name = TrashBag.name;
             Pickup("CS_Cone", GrabKind.Cone, "cone", "Traffic Cone", new Vector3(-116f, 0.4f, -12f), new Vector3(0.4f, 0.7f, 0.4f), 2f, null);
             Pickup("CS_Cone", GrabKind.Cone, "cone", "Traffic Cone", new Vector3(-108f, 0.4f, -12f), new Vector3(0.4f, 0.7f, 0.4f), 2f, null);
-            Pickup("CS_Box", GrabKind.Box, "junk", "Box", new Vector3(-138f, 0.4f, -30f), new Vector3(0.6f, 0.5f, 0.6f), 3f, null);
+            Pickup("CS_Box", GrabKind.Box, "box", "Box", new Vector3(-138f, 0.4f, -30f), new Vector3(0.6f, 0.5f, 0.6f), 3f, null);
 
             // Poles (the first stands on the truck's way east out of the yard) and townsfolk.
             var mayhem = Inactive("TownMayhem", Vector3.zero, 0f);

@@ -110,6 +110,17 @@ namespace PelmeTec.Tests
         }
 
         [Fact]
+        public void ADriverStillAtTheWheelWhenTheShiftRestartsCanWalkInTheNewTown()
+        {
+            var me = Town(false);
+            EnterTruck(me);
+            var old = WorkTruck.Instance;
+            NetSession.Instance.RestartShift();                 // PLAY AGAIN reloads the town under the seated driver
+            Game.Until(() => WorkTruck.Instance && WorkTruck.Instance != old, 10f, "the new town's truck");
+            Assert.False(me.Driving.Value);
+        }
+
+        [Fact]
         public void StrayFollowsAWorkerIntoTheYardAndStaysHome()
         {
             var me = Town(true);

@@ -73,6 +73,8 @@ namespace PelmeTec
         public override void OnDestroy()
         {
             if (Instance == this) Instance = null;
+            // The town unloads under its driver (PLAY AGAIN): the player goes on, out of the seat.
+            if (IsServer && Driver) Driver.Driving.Value = false;
             base.OnDestroy();
         }
 

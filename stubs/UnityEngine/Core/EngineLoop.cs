@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -38,6 +39,7 @@ namespace UnityEngine
         /// <summary>Runs the game assembly's [RuntimeInitializeOnLoadMethod] hooks around loading the first scene.</summary>
         public static void Boot(Assembly game, string firstScene)
         {
+            SynchronizationContext.SetSynchronizationContext(context);
             var hooks = game.GetTypes()
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
@@ -57,6 +59,8 @@ namespace UnityEngine
         }
 
         /// <summary>One frame on simulated time: Time advances by dt*timeScale (unscaled by dt).</summary>
+        static readonly MainThreadContext context = new MainThreadContext();
+
         public static void Frame(float dt)
         {
             SceneManager.LoadPending();
@@ -76,6 +80,7 @@ namespace UnityEngine
             RunStarts();
             foreach (var b in behaviours.ToArray()) if (b.Ticks) Send(b, "Update");
             Resume(Coroutine.Wait.Frame);
+            context.Drain();
             foreach (var b in behaviours.ToArray()) if (b.Ticks) Send(b, "LateUpdate");
             RunDestroys();
             Resume(Coroutine.Wait.EndOfFrame);
@@ -102,6 +107,7 @@ namespace UnityEngine
             Screen.ResetState();
             Resources.ResetState();
             QuitRequested = false;
+            context.Clear();
             Resetting?.Invoke();
         }
 
