@@ -345,7 +345,7 @@ namespace PelmeTec
             }
             if (Heavy) { ServerReleaseBy(by, flat * 4f + Vector3.up * 2f, false); return; }
             Vector3 from = transform.position;
-            float speed = Mathf.Lerp(2.5f, 16f, power);
+            float speed = Mathf.Lerp(1.5f, 16f, power);   // a light toss lands within 7 m, a full wind-up within 40 (the handling check)
             ServerReleaseBy(by, dir * speed + Vector3.up * (2f + 3f * power), false);
             if (DeliverFunnel.AimTarget(this, from, dir, out Vector3 at, by) && DeliverFunnel.Lob(from, at, speed * 1.15f, out Vector3 lob))
                 Body.linearVelocity = lob;
