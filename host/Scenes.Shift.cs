@@ -55,7 +55,7 @@ namespace PelmeTec.Host
             Sinkhole(20, new Vector3(-20f, 0f, 95f));
             Livestock(21, new Vector3(30f, 0f, 85f));
 
-            var go = Inactive("ShiftManager", Vector3.zero, 0f);
+            var go = TownWorld.Inactive("ShiftManager", Vector3.zero, 0f);
             go.AddComponent<NetworkObject>();
             var sm = go.AddComponent<ShiftManager>();
             sm.PlayerPrefab = Scenes.PlayerPrefab;
@@ -77,7 +77,7 @@ namespace PelmeTec.Host
             sites.Add(go);
 
             // Chaos, with the sun it lights the day by.
-            var chaos = Inactive("Chaos", Vector3.zero, 0f);
+            var chaos = TownWorld.Inactive("Chaos", Vector3.zero, 0f);
             chaos.AddComponent<NetworkObject>();
             var sun = new GameObject("Sun").AddComponent<Light>();
             sun.transform.SetParent(chaos.transform, false);
@@ -453,7 +453,7 @@ namespace PelmeTec.Host
         static T Incident<T>(int index, string name, Vector3 at, float yaw, JobCategory category, string title, string street, string icon, string radio, params string[] checklist)
             where T : IncidentBase
         {
-            var go = Inactive(name, at, yaw);
+            var go = TownWorld.Inactive(name, at, yaw);
             go.AddComponent<NetworkObject>();
             var inc = go.AddComponent<T>();
             var def = ScriptableObject.CreateInstance<IncidentDefinition>();
@@ -571,14 +571,6 @@ namespace PelmeTec.Host
             t.localPosition = local;
             t.localRotation = Quaternion.Euler(0f, yaw, 0f);
             return t;
-        }
-
-        static GameObject Inactive(string name, Vector3 at, float yaw)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, yaw, 0f));
-            return go;
         }
 
         /// <summary>A blank primitive without its collider (art only).</summary>

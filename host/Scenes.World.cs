@@ -436,7 +436,7 @@ namespace PelmeTec.Host
         }
 
         /// <summary>A GameObject filled in before it wakes (Awake/OnEnable read what is set).</summary>
-        static GameObject Inactive(string name, Vector3 at, float yaw)
+        internal static GameObject Inactive(string name, Vector3 at, float yaw)
         {
             var go = new GameObject(name);
             go.SetActive(false);
