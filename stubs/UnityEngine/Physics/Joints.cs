@@ -13,11 +13,35 @@ namespace UnityEngine
         public float limit;
     }
 
-    /// <summary>A joint: holds its settings (no solver here).</summary>
+    /// <summary>A joint: holds its body at its anchor on the connected body (limits are kept as settings only).</summary>
     public class Joint : Component
     {
-        public Rigidbody connectedBody;
         public bool enablePreprocessing = true;
+
+        private Rigidbody connected;
+        // The body's origin (its anchor) in the connected body's frame, taken when connected, as Unity's auto-configured connected anchor.
+        private Vector3 connectedAnchor;
+
+        public Rigidbody connectedBody
+        {
+            get => connected;
+            set
+            {
+                connected = value;
+                if (value) connectedAnchor = value.transform.InverseTransformPoint(transform.position);
+            }
+        }
+
+        internal override void OnEngineAdded() => PhysicsWorld.Add(this);
+        internal override void OnEngineDestroyed() => PhysicsWorld.Remove(this);
+
+        /// <summary>Stand-in for the joint's pull, no solver: after the bodies move, the body is put back at its anchor on the connected body.</summary>
+        internal void Hold(float dt)
+        {
+            var body = GetComponent<Rigidbody>();
+            if (!connected || !body || body.isKinematic || !gameObject.activeInHierarchy) return;
+            body.Hold(connected.transform.TransformPoint(connectedAnchor), dt);
+        }
     }
 
     /// <summary>A configurable joint's settings.</summary>

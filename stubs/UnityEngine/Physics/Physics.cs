@@ -174,6 +174,8 @@ namespace UnityEngine
     {
         static readonly List<Collider> colliders = new List<Collider>();
         static readonly List<Rigidbody> bodies = new List<Rigidbody>();
+        static readonly List<Joint> joints = new List<Joint>();
+        static readonly HashSet<Joint> held = new HashSet<Joint>();
         internal static readonly HashSet<(Collider, Collider)> ignoredPairs = new HashSet<(Collider, Collider)>();
         static readonly int[] layerIgnore = new int[32];
         internal static readonly List<RaycastHit> hits = new List<RaycastHit>();
@@ -192,6 +194,7 @@ namespace UnityEngine
         {
             colliders.Clear();
             bodies.Clear();
+            joints.Clear();
             ignoredPairs.Clear();
             Array.Clear(layerIgnore, 0, 32);
             touching.Clear();
@@ -203,6 +206,8 @@ namespace UnityEngine
         internal static void Remove(Collider c) => colliders.Remove(c);
         internal static void Add(Rigidbody b) { Hook(); bodies.Add(b); }
         internal static void Remove(Rigidbody b) => bodies.Remove(b);
+        internal static void Add(Joint j) { Hook(); joints.Add(j); }
+        internal static void Remove(Joint j) => joints.Remove(j);
 
         internal static void SetLayerIgnore(int a, int b, bool ignore)
         {
@@ -418,8 +423,19 @@ namespace UnityEngine
             Snapshot();
             foreach (var b in bodies.ToArray())
                 if (b && b.gameObject.activeInHierarchy) b.Step(dt);
+            held.Clear();
+            foreach (var j in joints.ToArray()) Hold(j, dt);
             Snapshot();
             Triggers();
+        }
+
+        /// <summary>Joints hold their bodies after the bodies moved; a connected body hanging on a joint is held first.</summary>
+        static void Hold(Joint j, float dt)
+        {
+            if (!j || !held.Add(j)) return;
+            if (j.connectedBody)
+                foreach (var up in joints) if (up && up.gameObject == j.connectedBody.gameObject) Hold(up, dt);
+            j.Hold(dt);
         }
 
         /// <summary>Trigger pairs whose bounds overlap, where a body or controller takes part: enter, stay, exit.</summary>

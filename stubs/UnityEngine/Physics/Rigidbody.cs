@@ -21,13 +21,14 @@ namespace UnityEngine
         [NonSerialized] private bool turnPending;
         [NonSerialized] private Quaternion turnTo;
         [NonSerialized] private Collider support;
+        [NonSerialized] private Vector3 stepStart;
         [NonSerialized] private readonly List<Collider> own = new List<Collider>();
 
         public Vector3 linearVelocity { get => velocity; set { velocity = value; sleeping = false; } }
         public Vector3 angularVelocity { get => spin; set { spin = value; sleeping = false; } }
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 position { get => transform.position; set => Place(value, transform.rotation); }
+        public Quaternion rotation { get => transform.rotation; set => Place(transform.position, value); }
 
         /// <summary>The middle of the body's colliders (its position when it has none).</summary>
         public Vector3 worldCenterOfMass => OwnBounds(out Bounds b) ? b.center : transform.position;
@@ -69,6 +70,25 @@ namespace UnityEngine
         internal override void OnEngineAdded() => PhysicsWorld.Add(this);
         internal override void OnEngineDestroyed() => PhysicsWorld.Remove(this);
 
+        // Stand-in: Unity simulates a non-kinematic body in world space, so moving a body leaves the
+        // non-kinematic bodies under it (e.g. ragdoll bones) where they are; kinematic ones follow their parent.
+        void Place(Vector3 pos, Quaternion rot)
+        {
+            var nested = transform.childCount > 0 ? GetComponentsInChildren<Rigidbody>() : Array.Empty<Rigidbody>();
+            var poses = new (Vector3, Quaternion)[nested.Length];
+            for (int i = 0; i < nested.Length; i++) poses[i] = (nested[i].transform.position, nested[i].transform.rotation);
+            transform.SetPositionAndRotation(pos, rot);
+            for (int i = 0; i < nested.Length; i++)
+                if (nested[i] != this && !nested[i].isKinematic) nested[i].transform.SetPositionAndRotation(poses[i].Item1, poses[i].Item2);
+        }
+
+        /// <summary>Stand-in for a joint's pull: puts the body at a point, with the velocity that took it there this step.</summary>
+        internal void Hold(Vector3 at, float dt)
+        {
+            Place(at, transform.rotation);
+            velocity = (at - stepStart) / dt;
+        }
+
         // The bounds of the colliders that move with this body (on it or its children, not under another body).
         bool OwnBounds(out Bounds b)
         {
@@ -86,7 +106,8 @@ namespace UnityEngine
         /// <summary>One fixed step.</summary>
         internal void Step(float dt)
         {
-            if (turnPending) { transform.rotation = turnTo; turnPending = false; }
+            stepStart = transform.position;
+            if (turnPending) { rotation = turnTo; turnPending = false; }
             if (isKinematic || sleeping)
             {
                 accel = kick = angAccel = angKick = Vector3.zero;
@@ -100,19 +121,19 @@ namespace UnityEngine
             spin *= Mathf.Max(0f, 1f - angularDamping * dt);
 
             float turn = spin.magnitude * dt * Mathf.Rad2Deg;
-            if (turn > 0f) transform.rotation = Quaternion.AngleAxis(turn, spin.normalized) * transform.rotation;
+            Quaternion rot = turn > 0f ? Quaternion.AngleAxis(turn, spin.normalized) * transform.rotation : transform.rotation;
             bool solid = PhysicsWorld.OwnAtStepStart(this, own, out Bounds before);
             Vector3 delta = velocity * dt;
-            transform.position += delta;
             if (!solid || delta.y > 0f || !PhysicsWorld.Support(this, own, before, delta.y, out Collider under, out float top))
             {
+                Place(transform.position + delta, rot);
                 support = null;
                 return;
             }
 
             // Rest on the top: lift the bottom onto it, stop falling, and let friction bring the slide to the
             // speed of what it rests on (a body under it carries it along).
-            transform.position += Vector3.up * (top - (before.min.y + delta.y));
+            Place(transform.position + delta + Vector3.up * (top - (before.min.y + delta.y)), rot);
             var carrier = under.attachedRigidbody ? under.attachedRigidbody.velocity : Vector3.zero;
             Vector3 hitVelocity = velocity - carrier;
             if (velocity.y < 0f) velocity.y = 0f;

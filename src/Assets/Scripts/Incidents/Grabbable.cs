@@ -349,6 +349,7 @@ namespace PelmeTec
             ServerReleaseBy(by, dir * speed + Vector3.up * (2f + 3f * power), false);
             if (DeliverFunnel.AimTarget(this, from, dir, out Vector3 at, by) && DeliverFunnel.Lob(from, at, speed * 1.15f, out Vector3 lob))
                 Body.linearVelocity = lob;
+            Body.angularVelocity = Vector3.Cross(Vector3.up, flat) * (2f + 4f * power);   // a throw tumbles end over end
             SetThrown(true);
             thrower = by;
             if (shift)

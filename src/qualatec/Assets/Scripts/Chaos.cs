@@ -32,7 +32,7 @@ namespace PelmeTec
         readonly HashSet<Grabbable> tiny = new HashSet<Grabbable>();
         Tool cursed;
         Curse curse;
-        float nextCurseTick, nextGust;
+        float nextCurseTick, nextGust, hauntYaw;
         float sunBase = -1f, sunYaw;
         Color sunTint;
 
@@ -89,6 +89,7 @@ namespace PelmeTec
             cursed = tool;
             curse = c;
             nextCurseTick = Time.time + 1f;
+            hauntYaw = Random.Range(0f, 360f);
         }
 
         public void ServerLiftCurse()
@@ -168,7 +169,8 @@ namespace PelmeTec
             {
                 case Curse.Haunted:
                     nextCurseTick = Time.time + 0.8f;
-                    if (!tg.IsHeld) tg.Body.linearVelocity = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * 2.5f + Vector3.up * 2f;
+                    hauntYaw += Random.Range(-45f, 45f);   // it wanders off: a heading that drifts, not a fresh one each hop
+                    if (!tg.IsHeld) tg.Body.linearVelocity = Quaternion.Euler(0f, hauntYaw, 0f) * Vector3.forward * 2.5f + Vector3.up * 2f;
                     break;
                 case Curse.Slippery:
                     nextCurseTick = Time.time + Random.Range(1.5f, 3f);
