@@ -29,7 +29,8 @@ namespace UnityEngine
     }
 
     /// <summary>An animator: keeps its parameters and settings, and finds humanoid bones among its children by name.
-    /// No state graph runs here, so a layer's state has no name.</summary>
+    /// No state graph runs here, so a layer's state has no name; while enabled it writes its bones' rest pose each
+    /// frame (before Update), as an animator rewrites the pose it plays (the clips are absent).</summary>
     public class Animator : Behaviour
     {
         public float speed = 1f;
@@ -41,6 +42,41 @@ namespace UnityEngine
         [NonSerialized] private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
         [NonSerialized] private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
         [NonSerialized] private readonly Dictionary<HumanBodyBones, Transform> bones = new Dictionary<HumanBodyBones, Transform>();
+
+        static readonly List<Animator> all = new List<Animator>();
+        static bool hooked;
+        // Each humanoid bone's local pose when the animator first played.
+        [NonSerialized] private List<(Transform bone, Vector3 pos, Quaternion rot)> rest;
+
+        internal override void OnEngineAdded()
+        {
+            if (!hooked)
+            {
+                hooked = true;
+                EngineLoop.FrameStarted += Tick;
+                EngineLoop.Resetting += all.Clear;
+            }
+            all.Add(this);
+        }
+
+        internal override void OnEngineDestroyed() => all.Remove(this);
+
+        static void Tick()
+        {
+            foreach (var a in all)
+            {
+                if (!a.isActiveAndEnabled) continue;
+                if (a.rest == null)
+                {
+                    a.rest = new List<(Transform, Vector3, Quaternion)>();
+                    foreach (HumanBodyBones b in Enum.GetValues(typeof(HumanBodyBones)))
+                        if (b != HumanBodyBones.LastBone && a.GetBoneTransform(b) is Transform t && t)
+                            a.rest.Add((t, t.localPosition, t.localRotation));
+                }
+                foreach (var (bone, pos, rot) in a.rest)
+                    if (bone) bone.SetLocalPositionAndRotation(pos, rot);
+            }
+        }
 
         /// <summary>Unity hashes names with CRC-32.</summary>
         public static int StringToHash(string name)
