@@ -226,7 +226,7 @@ namespace PelmeTec.Host
         {
             var root = new GameObject(name) { layer = CS.LayerPlayer }.transform;
             root.SetParent(player.transform, false);
-            root.gameObject.AddComponent<Animator>();
+            root.gameObject.AddComponent<Animator>().runtimeAnimatorController = WorkerController();
             var bones = new Dictionary<HumanBodyBones, Transform>();
             foreach (var (bone, parent, at) in Rig)
                 bones[bone] = Point(parent == HumanBodyBones.LastBone ? root : bones[parent], bone.ToString(), at, 0f);
@@ -249,6 +249,24 @@ namespace PelmeTec.Host
             }
             return root;
         }
+
+        /// <summary>The worker's animator controller in its plainest form (the asset is absent): a default
+        /// state, and the five emote states entered on EmoteTrigger with Emote = 0..4 (PlayerAnimation sets
+        /// both), each back to the default state when its clip's time is up.</summary>
+        static RuntimeAnimatorController WorkerController()
+        {
+            var controller = new RuntimeAnimatorController { name = "AC_Worker" };
+            controller.states.Add(new RuntimeAnimatorController.State { name = "Locomotion" });
+            for (int i = 0; i < Emotes.Clips.Length; i++)
+                controller.states.Add(new RuntimeAnimatorController.State
+                {
+                    name = "Emote_" + Emotes.Clips[i], trigger = "EmoteTrigger", parameter = "Emote", value = i, length = EmoteClipLength
+                });
+            return controller;
+        }
+
+        // Each emote clip's length in seconds (the clips are absent): as long as a procedural pose holds.
+        const float EmoteClipLength = 2.6f;
 
         /// <summary>The trash bag, its pivot at its base as a modelled prop's is (one let go at a
         /// worker's feet sits on the ground, not in it).</summary>

@@ -137,5 +137,17 @@ namespace PelmeTec.Tests
             Assert.False(stray.Owner);
             Assert.Equal(1, ShiftManager.Instance.StraysHome);
         }
+
+        [Fact]
+        public void EmoteFromTheWheelPlaysItsStateOnTheWorkersAnimatorAndEnds()
+        {
+            var me = Town(false);
+            me.TriggerEmote(0);
+            Game.Run(0.5f);
+            Animator anim = me.GetComponent<PlayerAnimation>().Animator;
+            Assert.True(anim.GetCurrentAnimatorStateInfo(0).IsName("Emote_Wave"));
+            Game.Run(3f);
+            Assert.False(anim.GetCurrentAnimatorStateInfo(0).IsName("Emote_Wave"));
+        }
     }
 }

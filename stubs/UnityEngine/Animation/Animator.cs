@@ -17,20 +17,35 @@ namespace UnityEngine
     /// <summary>When an Animator stops updating off screen (held only).</summary>
     public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 
-    /// <summary>An animator controller asset (the state graphs are absent here).</summary>
-    public class RuntimeAnimatorController : Object { }
+    /// <summary>An animator controller asset in its plainest form, which the scenes fill in (Unity authors the graph
+    /// in its editor): one layer of states, the first the default one. A placeholder loaded for absent art has none.</summary>
+    public class RuntimeAnimatorController : Object
+    {
+        /// <summary>A state, entered from any state when its trigger is set and its integer parameter has its value
+        /// (the default state has no trigger); with a length, it goes back to the default state when that time is up.</summary>
+        public class State
+        {
+            public string name, trigger, parameter;
+            public int value;
+            public float length;
+        }
+
+        public readonly List<State> states = new List<State>();
+    }
 
     /// <summary>The state a layer is in.</summary>
     public struct AnimatorStateInfo
     {
-        internal int shortNameHash;
+        public int shortNameHash { get; internal set; }
+        /// <summary>Time in the state over its clip's length (0 where the state has no length).</summary>
+        public float normalizedTime { get; internal set; }
 
         public bool IsName(string name) => shortNameHash != 0 && Animator.StringToHash(name) == shortNameHash;
     }
 
-    /// <summary>An animator: keeps its parameters and settings, and finds humanoid bones among its children by name.
-    /// No state graph runs here, so a layer's state has no name; while enabled it writes its bones' rest pose each
-    /// frame (before Update), as an animator rewrites the pose it plays (the clips are absent).</summary>
+    /// <summary>An animator: keeps its parameters and settings, runs its controller's states, and finds humanoid bones
+    /// among its children by name. While enabled it writes its bones' rest pose each frame (before Update), as an
+    /// animator rewrites the pose it plays (the clips are absent).</summary>
     public class Animator : Behaviour
     {
         public float speed = 1f;
@@ -47,6 +62,9 @@ namespace UnityEngine
         static bool hooked;
         // Each humanoid bone's local pose when the animator first played.
         [NonSerialized] private List<(Transform bone, Vector3 pos, Quaternion rot)> rest;
+        // The controller's current state and the time spent in it.
+        [NonSerialized] private int state;
+        [NonSerialized] private float stateTime;
 
         internal override void OnEngineAdded()
         {
@@ -75,6 +93,30 @@ namespace UnityEngine
                 }
                 foreach (var (bone, pos, rot) in a.rest)
                     if (bone) bone.SetLocalPositionAndRotation(pos, rot);
+                if (a.runtimeAnimatorController && a.runtimeAnimatorController.states.Count > 0)
+                    a.Step(a.runtimeAnimatorController.states, Time.deltaTime * a.speed);
+            }
+        }
+
+        // A set trigger whose condition holds fires its state's transition and is consumed; else a state whose
+        // time is up goes back to the default one.
+        void Step(List<RuntimeAnimatorController.State> states, float dt)
+        {
+            stateTime += dt;
+            for (int i = 0; i < states.Count; i++)
+            {
+                var s = states[i];
+                if (s.trigger == null || !bools.TryGetValue(StringToHash(s.trigger), out bool set) || !set) continue;
+                if (s.parameter != null && GetInteger(s.parameter) != s.value) continue;
+                bools[StringToHash(s.trigger)] = false;
+                state = i;
+                stateTime = 0f;
+                return;
+            }
+            if (state >= states.Count || state != 0 && states[state].length > 0f && stateTime >= states[state].length)
+            {
+                state = 0;
+                stateTime = 0f;
             }
         }
 
@@ -96,11 +138,23 @@ namespace UnityEngine
         public bool GetBool(string name) => bools.TryGetValue(StringToHash(name), out bool v) && v;
         public void SetBool(int id, bool value) => bools[id] = value;
         public void SetInteger(int id, int value) => ints[id] = value;
+        int GetInteger(string name) => ints.TryGetValue(StringToHash(name), out int v) ? v : 0;
 
-        /// <summary>A trigger stays set until a transition consumes it; no graph runs here to do so.</summary>
+        /// <summary>A trigger stays set until a transition consumes it.</summary>
         public void SetTrigger(int id) => bools[id] = true;
 
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
+        /// <summary>The controller's current state (one layer); default without a controller or states.</summary>
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            var states = runtimeAnimatorController ? runtimeAnimatorController.states : null;
+            if (states == null || states.Count == 0) return default;
+            var s = states[Math.Min(state, states.Count - 1)];
+            return new AnimatorStateInfo
+            {
+                shortNameHash = StringToHash(s.name),
+                normalizedTime = s.length > 0f ? stateTime / s.length : 0f
+            };
+        }
 
         /// <summary>Whether the rig has a Hips bone.</summary>
         public bool isHuman => GetBoneTransform(HumanBodyBones.Hips);
