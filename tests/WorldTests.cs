@@ -149,5 +149,20 @@ namespace PelmeTec.Tests
             Game.Run(3f);
             Assert.False(anim.GetCurrentAnimatorStateInfo(0).IsName("Emote_Wave"));
         }
+
+        [Fact]
+        public void TruckLyingAcrossACarTouchesItAndOneParkedClearOfItDoesNot()
+        {
+            Town(false);
+            var truck = WorkTruck.Instance;
+            var car = TrafficCar.All[0];
+            truck.Body.isKinematic = true;
+            // Across the car's middle, no corner of either inside the other (a side-swipe at a crossing).
+            truck.transform.SetPositionAndRotation(car.transform.position + car.transform.right * 1.5f, car.transform.rotation * Quaternion.Euler(0f, 90f, 0f));
+            Assert.True(car.TruckTouches(truck));
+            // Alongside with half a metre between them.
+            truck.transform.SetPositionAndRotation(car.transform.position + car.transform.right * (car.HalfWidth + truck.HalfFootprint.x + 0.5f), car.transform.rotation);
+            Assert.False(car.TruckTouches(truck));
+        }
     }
 }

@@ -169,17 +169,20 @@ namespace PelmeTec
             p.ServerFling(launch);
         }
 
-        /// <summary>The two footprints overlap, or come within 0.3 m (a fender bender).</summary>
+        /// <summary>The two footprints overlap, or come within a quarter metre (a fender bender): no axis of
+        /// either footprint parts them by more.</summary>
         public bool TruckTouches(WorkTruck t)
         {
-            for (int i = 0; i < 4; i++)
-            {
-                float sx = (i & 1) == 0 ? -1f : 1f, sz = (i & 2) == 0 ? -1f : 1f;
-                Vector3 l = t.transform.InverseTransformPoint(transform.TransformPoint(new Vector3(sx * HalfWidth, 0f, sz * HalfLength)));
-                if (Mathf.Abs(l.x) <= t.HalfFootprint.x + 0.3f && Mathf.Abs(l.z) <= t.HalfFootprint.y + 0.3f) return true;
-                if (InFootprint(t.transform.TransformPoint(new Vector3(sx * t.HalfFootprint.x, 0f, sz * t.HalfFootprint.y)), 0.3f)) return true;
-            }
-            return false;
+            Vector3 l = transform.InverseTransformPoint(t.transform.position), d = Vector3.ProjectOnPlane(t.transform.position - transform.position, Vector3.up);
+            if (l.y <= -1f || l.y >= 2f) return false;
+            foreach (Vector3 n in new[] { transform.right, transform.forward, t.transform.right, t.transform.forward })
+                if (Mathf.Abs(Vector3.Dot(d, n)) > Reach(transform, n, HalfWidth, HalfLength) + Reach(t.transform, n, t.HalfFootprint.x, t.HalfFootprint.y) + 0.25f)
+                    return false;
+            return true;
         }
+
+        // Half the footprint's extent along axis n.
+        static float Reach(Transform b, Vector3 n, float halfWidth, float halfLength) =>
+            Mathf.Abs(Vector3.Dot(b.right, n)) * halfWidth + Mathf.Abs(Vector3.Dot(b.forward, n)) * halfLength;
     }
 }
