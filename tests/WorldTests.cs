@@ -164,5 +164,15 @@ namespace PelmeTec.Tests
             truck.transform.SetPositionAndRotation(car.transform.position + car.transform.right * (car.HalfWidth + truck.HalfFootprint.x + 0.5f), car.transform.rotation);
             Assert.False(car.TruckTouches(truck));
         }
+
+        [Fact]
+        public void TruckBodyLeansIntoAHardTurn()
+        {
+            var me = Town(false);
+            EnterTruck(me);
+            Game.Play("key W down", "key D down");
+            Game.Until(() => Mathf.Abs(WorkTruck.Instance.Lean.y) > 1.5f, 5f, "the truck body rolling in the turn");
+            Game.Play("key W up", "key D up");
+        }
     }
 }

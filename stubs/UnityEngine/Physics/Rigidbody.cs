@@ -28,7 +28,8 @@ namespace UnityEngine
         public Vector3 angularVelocity { get => spin; set { spin = value; sleeping = false; } }
 
         public Vector3 position { get => transform.position; set => Place(value, transform.rotation); }
-        public Quaternion rotation { get => transform.rotation; set => Place(transform.position, value); }
+        /// <summary>Counts a MoveRotation still to be applied, as Unity's body reports the turn it was given.</summary>
+        public Quaternion rotation { get => turnPending ? turnTo : transform.rotation; set => Place(transform.position, value); }
 
         /// <summary>The middle of the body's colliders (its position when it has none).</summary>
         public Vector3 worldCenterOfMass => OwnBounds(out Bounds b) ? b.center : transform.position;
