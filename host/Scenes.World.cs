@@ -114,6 +114,12 @@ namespace PelmeTec.Host
             Prop("PizzaCart", DamageKind.Pizza, new Vector3(35f, 0f, -15f), new Vector3(2f, 1.6f, 1.2f), 200f, 1.1f);
             Prop("DonutCart", DamageKind.Donuts, new Vector3(-55f, 0f, -25f), new Vector3(2f, 1.6f, 1.2f), 200f, 1.1f);
 
+            // Road wear at the yard end of the street (blank art, flat on the road).
+            var wear = new GameObject("RoadWear").transform;
+            Shape("Manhole", PrimitiveType.Cylinder, wear, new Vector3(-112f, 0.01f, -26f), new Vector3(0.8f, 0.01f, 0.8f));
+            Shape("Patch", PrimitiveType.Cube, wear, new Vector3(-116f, 0.01f, -28f), new Vector3(2f, 0.02f, 1.4f));
+            Shape("Crack", PrimitiveType.Cube, wear, new Vector3(-109f, 0.01f, -29f), new Vector3(0.15f, 0.02f, 2.5f));
+
             Cinema(new Vector3(-50f, 0f, 20f));
 
             // The yard's seasonal decor: a set per holiday (blank), the current one shown.
@@ -352,6 +358,7 @@ namespace PelmeTec.Host
             c.radius = 0.15f;
             c.height = height;
             c.center = new Vector3(0f, height * 0.5f, 0f);
+            Shape("Post", PrimitiveType.Cylinder, go.transform, c.center, new Vector3(0.3f, height * 0.5f, 0.3f));
             var pole = go.AddComponent<StreetPole>();
             pole.Id = id;
             pole.Kind = kind;
