@@ -106,6 +106,7 @@ namespace UnityEngine
             PlayerPrefs.ResetState();
             Screen.ResetState();
             Resources.ResetState();
+            Object.ResetState();
             QuitRequested = false;
             context.Clear();
             Resetting?.Invoke();

@@ -20,6 +20,9 @@ namespace UnityEngine
     {
         static int nextId;
         [NonSerialized] int id = ++nextId;
+
+        /// <summary>Tests: ids count again from the start (the game seeds from them), so a test repeats whatever ran before it.</summary>
+        internal static void ResetState() => nextId = 0;
         [NonSerialized] internal bool destroyed;
         string m_Name = "";
 
