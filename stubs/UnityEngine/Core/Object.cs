@@ -20,11 +20,11 @@ namespace UnityEngine
     {
         static int nextId;
         [NonSerialized] int id = ++nextId;
+        [NonSerialized] internal bool destroyed;
+        string m_Name = "";
 
         /// <summary>Tests: ids count again from the start (the game seeds from them), so a test repeats whatever ran before it.</summary>
         internal static void ResetState() => nextId = 0;
-        [NonSerialized] internal bool destroyed;
-        string m_Name = "";
 
         public string name { get => GetName(); set => SetName(value); }
 
