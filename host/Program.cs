@@ -69,8 +69,8 @@ namespace PelmeTec.Host
                     else if (a[1] == "up") InputDriver.Release(key);
                     else InputDriver.Tap(key);
                     break;
-                case "mouse" when a.Length == 2:
-                    InputDriver.MoveMouse(new Vector2(Num(a[0]), Num(a[1])));
+                case "mouse" when a.Length == 2 && Num(a[0], out float x) && Num(a[1], out float y):
+                    InputDriver.MoveMouse(new Vector2(x, y));
                     break;
                 case "button" when a.Length == 2:
                     InputDriver.MouseButton(a[0], a[1] == "down");
@@ -81,8 +81,8 @@ namespace PelmeTec.Host
                 case "type":
                     if (!UiDriver.Type(rest)) Console.WriteLine("[host] no input field is selected");
                     break;
-                case "wait":
-                    waitUntil = Time.unscaledTime + Num(rest);
+                case "wait" when Num(rest, out float seconds):
+                    waitUntil = Time.unscaledTime + seconds;
                     break;
                 case "screen":
                     Console.WriteLine("[screen]\n" + UiDriver.Describe() + "[/screen]");
@@ -96,6 +96,6 @@ namespace PelmeTec.Host
             }
         }
 
-        static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        static bool Num(string s, out float value) => float.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
     }
 }

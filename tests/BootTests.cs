@@ -14,6 +14,7 @@ namespace PelmeTec.Tests
             Assert.Equal(CS.MenuScene, SceneManager.GetActiveScene().name);
             Assert.Contains("[HOST GAME]", UiDriver.Describe());
             Assert.False(EngineLoop.QuitRequested);
+            Game.Play("wait soon", "mouse 5 up");   // mistyped lines are reported and skipped
             Game.Play("click QUIT");
             Assert.True(EngineLoop.QuitRequested);
         }
