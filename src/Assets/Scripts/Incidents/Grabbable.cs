@@ -271,6 +271,7 @@ namespace PelmeTec
                 DeliverFunnel.ServerPickedUp(this);
                 Flying.Remove(this);
                 Pinned = loadedIn = InBed.Value = false;
+                rideOn = null;
                 grabbedFrom = transform.position;
                 Body.isKinematic = true;
                 HolderClientId.Value = id;
