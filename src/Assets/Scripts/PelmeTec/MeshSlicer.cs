@@ -91,7 +91,19 @@ namespace PelmeTec
                     dist[i] = Vector3.Dot(n, v[i].P) + d;
                     if (dist[i] > 1e-5f) pos++; else if (dist[i] < -1e-5f) neg++;
                 }
-                if (neg == 0) { if (pos > 0) keep.Tris.Add(t); continue; }
+                if (neg == 0)
+                {
+                    if (pos > 0) keep.Tris.Add(t);
+                    if (pos == 1)
+                    {
+                        // An edge lying ON the plane is part of the cut outline
+                        int k = dist[0] > 1e-5f ? 0 : dist[1] > 1e-5f ? 1 : 2;
+                        V e0 = v[(k + 1) % 3], e1 = v[(k + 2) % 3];
+                        if ((e0.P - e1.P).sqrMagnitude > 1e-10f)
+                            segs.Add(new Seg { A = e0.P, B = e1.P, Mat = t.Mat, Part = t.Part, UV = e0.UV });
+                    }
+                    continue;
+                }
                 if (pos == 0) continue;
 
                 int pn = 0;
