@@ -147,7 +147,7 @@ namespace PelmeTec
             foreach (var line in SM.Bill) { billed += line.Total; Log($"bill: {DamageCatalog.Label((DamageKind)line.Kind)} x{line.Count} ${line.Total:N0}"); }
             int got = SM.Stats.Value.PropertyDamage;
             Log($"breakables: property damage ${before:N0} -> ${got:N0}, invoice ${billed:N0}");
-            foreach (var k in new[] { DamageKind.Fence, DamageKind.Tree, DamageKind.Streetlight, DamageKind.ParkingMeter, DamageKind.PhoneBooth })
+            foreach (var k in mix.Select(x => x.kind))
             {
                 bool seen = false;
                 foreach (var l in SM.Bill) seen |= l.Kind == (byte)k && l.Total >= DamageCatalog.Cost(k);
