@@ -166,6 +166,20 @@ namespace PelmeTec.Tests
         }
 
         [Fact]
+        public void ACarEdgingRoundABlockedLaneStillStopsForWhatLiesRightAheadOfIt()
+        {
+            Town(false);
+            var car = TrafficCar.All[0];
+            var bags = Grabbable.All.Where(g => g.Kind == GrabKind.Trash).Take(2).ToArray();
+            Transform c = car.transform;
+            bags[0].ServerRespawn(c.position + c.forward * 8f, Quaternion.identity);
+            Game.Until(() => Mathf.Abs(c.InverseTransformPoint(bags[0].transform.position).x) > 2f, 10f, "the car edged out round the bag");
+            bags[1].ServerRespawn(c.position + c.forward * (car.HalfLength + 4f), Quaternion.identity);
+            Game.Run(3f);
+            Assert.True(c.InverseTransformPoint(bags[1].transform.position).z > car.HalfLength);
+        }
+
+        [Fact]
         public void TruckBodyLeansIntoAHardTurn()
         {
             var me = Town(false);

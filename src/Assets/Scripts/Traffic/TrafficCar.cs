@@ -131,7 +131,7 @@ namespace PelmeTec
             void See(Transform t, float halfLength, bool walker, bool car = false)
             {
                 Vector3 l = transform.InverseTransformPoint(t.position);
-                if (l.z <= 0f || l.z > range || Mathf.Abs(l.x - side) > HalfWidth + 0.8f) return;
+                if (l.z <= 0f || l.z > range || Mathf.Abs(l.x) > HalfWidth + 0.8f) return;
                 float g = l.z - HalfLength - halfLength;
                 if (g >= gap) return;
                 gap = g;
