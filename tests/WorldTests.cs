@@ -148,6 +148,10 @@ namespace PelmeTec.Tests
             Assert.True(anim.GetCurrentAnimatorStateInfo(0).IsName("Emote_Wave"));
             Game.Run(3f);
             Assert.False(anim.GetCurrentAnimatorStateInfo(0).IsName("Emote_Wave"));
+            // Aimed at WAVE and back to the middle before letting go: the wheel cancels.
+            Game.Play("mouse 500 500", "key G down", "mouse 500 900", "mouse 500 500", "key G up");
+            Game.Run(0.5f);
+            Assert.False(anim.GetCurrentAnimatorStateInfo(0).IsName("Emote_Wave"));
         }
 
         [Fact]

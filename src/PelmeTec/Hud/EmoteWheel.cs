@@ -72,6 +72,7 @@ namespace PelmeTec
                 float a = 90f - Mathf.Atan2(aim.y, aim.x) * Mathf.Rad2Deg;
                 Pick(Mathf.RoundToInt(Mathf.Repeat(a, 360f) / (360f / Emotes.Count)) % Emotes.Count);
             }
+            else Pick(-1);
         }
 
         /// <summary>Opens the wheel with an emote picked, as if held and aimed (test desk).</summary>
