@@ -837,6 +837,7 @@ namespace PelmeTec
                 ByClient.Remove(OwnerClientId);
             if (Local == this) Local = null;
             Holidays.Changed -= ApplyColor;
+            { var civ = CarriedCiv; if (civ) civ.LetGo(this); }   // a townsperson in our arms is let go on every machine
             if (IsServer)
             {
                 Grabbable held = Held;
