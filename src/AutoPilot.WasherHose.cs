@@ -112,17 +112,17 @@ namespace PelmeTec
         IEnumerator WasherHoseCheck()
         {
             var nm = NetworkManager.Singleton;
-            GameObject WasherP(string name) { return nm.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab).FirstOrDefault(p => p && p.name == name); }
-            var tWand = WasherP("CS_PowerWasher");
-            var tMotor = WasherP("CS_WasherMotor");
-            if (!tWand || !tMotor) { Fail("washer: prefabs not registered"); yield break; }
+            GameObject PrefabNamed(string name) { return nm.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab).FirstOrDefault(p => p && p.name == name); }
+            var wandPrefab = PrefabNamed("CS_PowerWasher");
+            var motorPrefab = PrefabNamed("CS_WasherMotor");
+            if (!wandPrefab || !motorPrefab) { Fail("washer: prefabs not registered"); yield break; }
             if (Me.Held) { Me.DropRpc(); yield return new WaitForSecondsRealtime(0.3f); }
 
             var site = new Vector3(-138f, 0.6f, -25f);
             var dir = Vector3.right;
-            var motor = Instantiate(tMotor, site, Quaternion.Euler(0f, 90f, 0f)).GetComponent<Grabbable>();
+            var motor = Instantiate(motorPrefab, site, Quaternion.Euler(0f, 90f, 0f)).GetComponent<Grabbable>();
             motor.NetworkObject.Spawn(true);
-            var wand = Instantiate(tWand, site + dir * 1.2f, Quaternion.identity).GetComponent<Grabbable>();
+            var wand = Instantiate(wandPrefab, site + dir * 1.2f, Quaternion.identity).GetComponent<Grabbable>();
             wand.NetworkObject.Spawn(true);
             var tool = wand.GetComponent<Tool>();
             yield return Until(() => tool.Hose.IsLinked(motor), 3f, "washer hose links to its motor");

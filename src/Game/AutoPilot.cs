@@ -14,8 +14,8 @@ public partial class AutoPilot : MonoBehaviour
 		yield return GrabTool(t.RequiredTool);
 		if (failed) yield break;
 		var stand = StandFor(t, job);
-		if (job is StreetlightJob veh && t.transform.position.y - job.transform.position.y > 3f)
-			stand = veh.ClimbTop.position + Vector3.up * 0.15f;
+		if (job is StreetlightJob streetlight && t.transform.position.y - job.transform.position.y > 3f)
+			stand = streetlight.ClimbTop.position + Vector3.up * 0.15f;
 		Face(stand, t.transform.position, 20f, 7f);
 		if (Me.Held && Me.Held.TryGetComponent(out Tool heldTool))
 			BringWasherMotor(heldTool);

@@ -499,12 +499,12 @@ namespace PelmeTec
                         break;
                     case TaskKind.Deliver:
                     {
-                        int resting = 0, wantPoold = 0;
+                        int resting = 0, uncollected = 0;
                         poolBuf.Clear();
                         foreach (var g in Pool(t.Tag, poolBuf))
                         {
                             if (g.Collected) continue;
-                            wantPoold++;
+                            uncollected++;
                             if (g.IsHeld) { lastSeen.Remove(g); continue; }   // held: does not count
                             if (ItemInZone(t, g) || (t.Consume && CrossedZone(t, g)))   // set down, thrown in, or passed through the zone
                             {
@@ -520,7 +520,7 @@ namespace PelmeTec
                                 }
                             }
                         }
-                        if (required <= 0) required = wantPoold + t.Consumed;
+                        if (required <= 0) required = uncollected + t.Consumed;
                         progress = resting + t.Consumed;
                         // Sticky: once delivered it keeps counting even after it leaves the zone.
                         if (t.Sticky && t.Delivered != null)

@@ -304,7 +304,7 @@ namespace PelmeTec
                     .Where(x => x && x.IsSpawned && !x.IsHeld && (tag == "cone" ? x.Kind == GrabKind.Cone : (x.GetComponent<Tool>()?.Type == ToolType.Chainsaw)))
                     .OrderBy(x => Vector3.Distance(x.transform.position, Me.transform.position)).FirstOrDefault();
                 if (!g) { Log($"thrown bill: no {tag} around, skipped"); continue; }
-                int before = wp();
+                int before = ThrownObjectsBilled();
                 Me.Motor.Teleport(g.transform.position + Vector3.up * 0.2f, Me.transform.eulerAngles.y);
                 yield return new WaitForSecondsRealtime(0.3f);
                 Me.GrabRpc(g.NetworkObject);
@@ -320,7 +320,7 @@ namespace PelmeTec
                     yield return null;
                 }
                 Log($"thrown bill: {g.DisplayName} peak speed {peak:0.0} m/s");
-                int got = wp() - before;
+                int got = ThrownObjectsBilled() - before;
                 Log($"thrown bill: {g.DisplayName} (mass {g.Body.mass:0.0}) slammed into the street, billed ${got:N0}");
                 if (!expectBill && got > 0) { Fail("thrown bill: " + g.DisplayName + " was billed"); yield break; }
             }

@@ -50,9 +50,9 @@ namespace PelmeTec
             stray.Grab.ServerRespawn(mid, Quaternion.identity, true);
             float t = 0f;
             while (t < 25f && WaterVolume.At(stray.transform.position)) { yield return new WaitForSecondsRealtime(0.5f); t += 0.5f; }
-            bool out_ = !WaterVolume.At(stray.transform.position);
-            Log($"stray strand: {stray.name} dropped in the canal: " + (out_ ? $"out after {t:0} s, at {stray.transform.position:F1}" : "still in it after 25 s"));
-            if (!out_) Fail("a stray in the canal never got out");
+            bool outOfWater = !WaterVolume.At(stray.transform.position);
+            Log($"stray strand: {stray.name} dropped in the canal: " + (outOfWater ? $"out after {t:0} s, at {stray.transform.position:F1}" : "still in it after 25 s"));
+            if (!outOfWater) Fail("a stray in the canal never got out");
         }
 
         // holding a tool and walking up to a bare-handed job spot: the prompt should say to put it down

@@ -292,15 +292,15 @@ namespace PelmeTec
             }
         }
 
-        int wp()
+        int ThrownObjectsBilled()
         {
             var total = 0;
             foreach (var line in SM.Bill)
-                if (line.Kind == 1) total += line.Total;
+                if (line.Kind == (byte)DamageKind.ThrownObjects) total += line.Total;
             return total;
         }
 
-        bool xi(Collider c)
+        bool BlocksLane(Collider c)
         {
             if (c.transform.IsChildOf(Truck.transform)) return false;
             var g = c.GetComponentInParent<Grabbable>();

@@ -154,34 +154,34 @@ namespace PelmeTec
                                 {
                                     yield return HandsPromptCheck(m); if (failed) yield break;
                                 }
-                                if (job is HydrantJob jf && m == jf.FlushMeter) { yield return Flush(jf, id); continue; }
+                                if (job is HydrantJob hydrant && m == hydrant.FlushMeter) { yield return Flush(hydrant, id); continue; }
                                 if (m.UseRange <= 0f) { float w = 0; while (!m.Done && w < 40f) { w += 0.25f; yield return new WaitForSecondsRealtime(0.25f); } if (!m.Done) { Fail($"meter {m.name} stuck at {m.Progress.Value:0.00}"); yield break; } continue; }
-                                if (HazardRun && !couchChecked && job is CouchJob ccc && m == ccc.Strap) { yield return LooseCouchCheck(ccc, id); if (failed) yield break; }
-                                if (HazardRun && !lidChecked && job is DumpsterJob ldd && m == ldd.Lid)
+                                if (HazardRun && !couchChecked && job is CouchJob couch && m == couch.Strap) { yield return LooseCouchCheck(couch, id); if (failed) yield break; }
+                                if (HazardRun && !lidChecked && job is DumpsterJob dumpster && m == dumpster.Lid)
                                 {
-                                    yield return ShutInCheck(ldd, id); if (failed) yield break;
+                                    yield return ShutInCheck(dumpster, id); if (failed) yield break;
                                     if (m.Done) continue;   // the check may have finished it
                                 }
-                                if (HazardRun && !splooshChecked && job is SinkholeJob sss && m == sss.Pump)
+                                if (HazardRun && !splooshChecked && job is SinkholeJob sinkhole && m == sinkhole.Pump)
                                 {
-                                    yield return SplooshCheck(sss, id); if (failed) yield break;
+                                    yield return SplooshCheck(sinkhole, id); if (failed) yield break;
                                 }
                                 int hammersBefore = Stat(StatKind.WaterHammers);
                                 yield return UseTarget(job, m, id, !workShot);
                                 workShot = true;
                                 if (failed) yield break;
-                                if (HazardRun && !hammerChecked && job is HydrantJob th && m == th.CloseValve)
+                                if (HazardRun && !hammerChecked && job is HydrantJob closingHydrant && m == closingHydrant.CloseValve)
                                 {
-                                    yield return HammerCheck(th, id, hammersBefore); if (failed) yield break;
+                                    yield return HammerCheck(closingHydrant, id, hammersBefore); if (failed) yield break;
                                 }
                             }
                             break;
                         }
                         case TaskKind.Deliver:
                         {
-                            if (HazardRun && !buryChecked && job is SinkholeJob bg0 && t.Tag == "gravel") { yield return BuryCheck(bg0, id); if (failed) yield break; }
+                            if (HazardRun && !buryChecked && job is SinkholeJob sinkhole && t.Tag == "gravel") { yield return BuryCheck(sinkhole, id); if (failed) yield break; }
                             if (!binChecked && job is DumpsterJob bb && t.Tag == "rubbish") { yield return BinCheck(bb, id); if (failed) yield break; }
-                            if (!penChecked && job is LivestockJob plp && t.Tag == "animal") { yield return PenCheck(plp); if (failed) yield break; }
+                            if (!penChecked && job is LivestockJob livestock && t.Tag == "animal") { yield return PenCheck(livestock); if (failed) yield break; }
                             if (!lampChecked && job is StreetlightJob sl && t.Tag == "bulb") { yield return LampCheck(sl); if (failed) yield break; }
                             var zones = t.Zones != null && t.Zones.Length > 0 ? t.Zones : null;
                             foreach (var g in Tagged(t.Tag).ToList())

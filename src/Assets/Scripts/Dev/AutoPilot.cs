@@ -213,10 +213,10 @@ namespace PelmeTec
                 var d = Quaternion.Euler(0f, deg, 0f) * Vector3.right;
                 Vector3 lane = target - d * 16f + Vector3.up * 1.3f;
                 var rot = Quaternion.LookRotation(d);
-                if (Physics.OverlapBox(lane, hull, rot, mask, QueryTriggerInteraction.Ignore).Any(xi))
+                if (Physics.OverlapBox(lane, hull, rot, mask, QueryTriggerInteraction.Ignore).Any(BlocksLane))
                     continue;
                 if (Physics.BoxCastAll(lane, hull * 0.9f, d, rot, 20f, mask,
-                        QueryTriggerInteraction.Ignore).Any(h => xi(h.collider)))
+                        QueryTriggerInteraction.Ignore).Any(h => BlocksLane(h.collider)))
                     continue;
                 return d;
             }

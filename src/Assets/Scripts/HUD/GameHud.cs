@@ -43,10 +43,10 @@ namespace PelmeTec
             resultsBoard.localScale = Vector3.one * s;
 
             // The damage bill sits beside the board and shrinks when there is little room to its left.
-            float is_ = Mathf.Min(Mathf.Clamp((SW * 0.5f - 590 * s - 12) / 350, 0.55f, 1f), SH * 0.92f / 820);
-            invoice.localScale = Vector3.one * is_;
+            float invoiceScale = Mathf.Min(Mathf.Clamp((SW * 0.5f - 590 * s - 12) / 350, 0.55f, 1f), SH * 0.92f / 820);
+            invoice.localScale = Vector3.one * invoiceScale;
             UpdatePhotos(s);
-            invoice.anchoredPosition = new Vector2(-18, 410 * is_);
+            invoice.anchoredPosition = new Vector2(-18, 410 * invoiceScale);
 
             List<DamageLine> tally = new();
             foreach (var l in sm.Bill) tally.Add(l);          // biggest line first
@@ -213,13 +213,13 @@ namespace PelmeTec
         {
             if (leaveLabel)
             {
-                string short_ = Time.unscaledTime < leaveArmedUntil ? "SURE? ENDS IT FOR EVERYONE" : "LEAVE SESSION";
-                if (leaveLabel.text != short_) leaveLabel.text = short_;
+                string leaveText = Time.unscaledTime < leaveArmedUntil ? "SURE? ENDS IT FOR EVERYONE" : "LEAVE SESSION";
+                if (leaveLabel.text != leaveText) leaveLabel.text = leaveText;
             }
             if (quitLabel)
             {
-                string short_ = Time.unscaledTime < quitArmedUntil ? "SURE? ENDS IT FOR EVERYONE" : "QUIT TO DESKTOP";
-                if (quitLabel.text != short_) quitLabel.text = short_;
+                string quitText = Time.unscaledTime < quitArmedUntil ? "SURE? ENDS IT FOR EVERYONE" : "QUIT TO DESKTOP";
+                if (quitLabel.text != quitText) quitLabel.text = quitText;
             }
             var sm = ShiftManager.Instance;
             bool running = sm && sm.State.Value == ShiftState.IncidentActive

@@ -17,7 +17,7 @@ namespace PelmeTec
         public const int Idle = 0, Walk = 1, CheckWatch = 2, Wave = 3, HandsOnHips = 4, CrossedArms = 5,
                          WipeMouth = 6, Salute = 7, Crouch = 8, Sit = 9, Dance = 10;
         // Chance that a picked Dance is replaced by the list's first pose.
-        public const float MinGap = 0.6f;
+        public const float DanceSwapChance = 0.6f;
         // Poses for a member that doesn't walk; a walker takes them from its spot.
         public int[] StayPoses = { Idle, CrossedArms, CheckWatch, HandsOnHips };
         public float WalkSpeed = 1f;
@@ -89,7 +89,7 @@ namespace PelmeTec
             if (poses == null || poses.Length == 0) return Idle;
             var p = poses[Random.Range(0, poses.Length)];
             if (p == pose && poses.Length > 1) p = poses[(System.Array.IndexOf(poses, p) + 1) % poses.Length];
-            if (p == Dance && Random.value < MinGap) p = poses[0];
+            if (p == Dance && Random.value < DanceSwapChance) p = poses[0];
             return p;
         }
 
