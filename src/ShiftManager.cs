@@ -467,7 +467,7 @@ namespace PelmeTec
                     surpriseRolledFor = PlanPos.Value;
                     bool auto = CS.HasArg("-cs-supersurprise");
                     surpriseAt = auto ? 3f
-                        : (int)CurrentMods == 0 && Random.value < SurpriseChance ? Random.Range(25f, 70f) : -1;
+                        : CurrentMods == ChaosMod.None && Random.value < SurpriseChance ? Random.Range(25f, 70f) : -1;
                 }
                 if (surpriseAt > 0 && IncidentElapsed > surpriseAt)
                 {

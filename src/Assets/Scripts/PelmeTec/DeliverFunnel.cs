@@ -38,7 +38,7 @@ public class DeliverFunnel : MonoBehaviour
 
     Vector3 Half => Box.size * 0.5f;
     /// <summary>A world point in this box's own axes, with the origin at the box centre.</summary>
-    Vector3 Local(Vector3 world) { var tf = Box.transform; return tf.InverseTransformPoint(world) - Box.center; }
+    Vector3 Local(Vector3 world) => Box.transform.InverseTransformPoint(world) - Box.center;
     public bool Over(Vector3 world, float pad, float fromY, float toY)
     {
         var p = Local(world); var h = Half;

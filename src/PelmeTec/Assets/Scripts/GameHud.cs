@@ -232,7 +232,7 @@ namespace PelmeTec
             }
 
             resultsCrew.text = cb.ToString();
-            bool fired = (byte)sm.WrittenUp.Value != 0;
+            bool fired = sm.WrittenUp.Value != WriteUpReason.None;
             resultsHead.text = fired ? "SHIFT TERMINATED" : "SHIFT COMPLETE";
             resultsRating.text = "CITY RATING:\n“" + (fired ? "Please Don't Come Back" : sm.RatingText) + "”";
             letter.gameObject.SetActive(fired);
@@ -332,7 +332,7 @@ namespace PelmeTec
             {
                 stampShown = true;
                 Sfx.Play(SfxId.Stamp, 1f, 1f);
-                bool fired = (byte)sm.WrittenUp.Value != 0;
+                bool fired = sm.WrittenUp.Value != WriteUpReason.None;
                 // Drop under the job lines, not into a fixed slot.
                 float stampY = -298f - Mathf.Min(resultsBody.textBounds.size.y, 480f);
                 resultsStamp.anchoredPosition = new Vector2(300f, Mathf.Clamp(stampY - 70f, -790f, -560f));
