@@ -114,7 +114,7 @@ namespace PelmeTec
             var nm = NetworkManager.Singleton;
             GameObject PrefabNamed(string name) { return nm.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab).FirstOrDefault(p => p && p.name == name); }
             var wandPrefab = PrefabNamed("CS_PowerWasher");
-            var motorPrefab = PrefabNamed("CS_WasherMotor");
+            var motorPrefab = PrefabNamed(WasherHose.MotorName);
             if (!wandPrefab || !motorPrefab) { Fail("washer: prefabs not registered"); yield break; }
             if (Me.Held) { Me.DropRpc(); yield return new WaitForSecondsRealtime(0.3f); }
 
@@ -205,7 +205,7 @@ namespace PelmeTec
             // Try a fan of lanes toward the coworker until one has a clear start and a clear run-up.
             var side = Vector3.Cross(Vector3.up, Flat(target - truck.transform.position).normalized);
             var half = new Vector3(1.4f, 1.1f, 3.6f);
-            var clear = CS.WorldMask & ~(1 << 8);
+            var clear = CS.WorldMask & ~(1 << CS.LayerPlayer);
             var approach = Vector3.zero;
             foreach (var ang in new[] { 0f, 180f, 25f, -25f, 155f, -155f, 50f, -50f, 130f, -130f })
             {

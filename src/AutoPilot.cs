@@ -264,7 +264,7 @@ namespace PelmeTec
                 yield return MoveTruckWithLoad(truck, park, Quaternion.LookRotation(Vector3.Cross(doorDir, Vector3.up)));
                 Vector3 spot = truck.SafeSpotBeside();
                 bool overWater = spot.x > area.xMin && spot.x < area.xMax && spot.z > area.yMin && spot.z < area.yMax;
-                bool ground = Physics.Raycast(spot + Vector3.up * 0.3f, Vector3.down, 1.5f, CS.WorldMask & ~(1 << 10),
+                bool ground = Physics.Raycast(spot + Vector3.up * 0.3f, Vector3.down, 1.5f, CS.WorldMask & ~(1 << CS.LayerInteractable),
                     QueryTriggerInteraction.Ignore);
                 Log($"handling: truck on the canal edge at {truck.transform.position:F1} (exit door {truck.ExitPoint.position:F1}): spot beside it {spot:F1}, over the water {overWater}, ground under it {ground}");
                 if (overWater || !ground)

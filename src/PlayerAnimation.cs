@@ -222,9 +222,9 @@ namespace PelmeTec
             else if (Physics.Raycast(p + Vector3.up * 0.3f, Vector3.down, out stepHit, 0.8f, CS.WorldMask,
                 QueryTriggerInteraction.Ignore))
             {
-                // Layer 9 floors clang like metal; a GrassSurface sounds like grass.
+                // Vehicle-layer floors clang like metal; a GrassSurface sounds like grass.
                 Collider col = stepHit.collider;
-                if (col.gameObject.layer == 9) id = SfxId.StepMetal;
+                if (col.gameObject.layer == CS.LayerVehicle) id = SfxId.StepMetal;
                 else if (col.TryGetComponent<GrassSurface>(out _)) id = SfxId.StepGrass;
             }
             // The owner hears their own steps a little quieter than other peers do.

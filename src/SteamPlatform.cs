@@ -100,7 +100,7 @@ namespace PelmeTec
 
 		System.Collections.IEnumerator InviteShots(string dir)
 		{
-			while (!InLobby || !GameHud.Instance || SceneManager.GetActiveScene().name != "CS_Town")
+			while (!InLobby || !GameHud.Instance || SceneManager.GetActiveScene().name != CS.TownScene)
 				yield return null;
 			yield return new WaitForSecondsRealtime(6);   // let avatars and presence land
 			GameHud.Instance.OpenInvites();

@@ -17,7 +17,7 @@ namespace PelmeTec
             yield return new WaitForSecondsRealtime(3f);
             Capture("menu");
             Log("music on the title screen: " + Music.Playing);
-            if (Music.Playing != "mus_menu") { Fail("no title-screen music"); yield break; }
+            if (Music.Playing != Music.Menu) { Fail("no title-screen music"); yield break; }
             yield return new WaitForSecondsRealtime(0.3f);
             if (CS.HasArg("-cs-qolcheck"))
             {
@@ -131,7 +131,7 @@ namespace PelmeTec
             Face(new Vector3(-104, 0.2f, -21), WorkTruck.Instance.transform.position, 18f, 9f);
             yield return new WaitForSecondsRealtime(1.5f);
             Capture("lobby");
-            yield return Until(() => Music.Playing == "mus_yard", 5f, "yard music in the lobby");
+            yield return Until(() => Music.Playing == Music.Yard, 5f, "yard music in the lobby");
             if (failed) yield break;
             Log("music in the yard: " + Music.Playing);
             yield return HandlingCheck();
@@ -223,7 +223,7 @@ namespace PelmeTec
             yield return new WaitForSecondsRealtime(1.2f);
 
             // clear loose props off the truck's spot before it is put there
-            foreach (var col in Physics.OverlapBox(new Vector3(-146, 1.5f, -24), new Vector3(6, 1.4f, 2.5f), Quaternion.identity, 1024, QueryTriggerInteraction.Ignore))
+            foreach (var col in Physics.OverlapBox(new Vector3(-146, 1.5f, -24), new Vector3(6, 1.4f, 2.5f), Quaternion.identity, 1 << CS.LayerInteractable, QueryTriggerInteraction.Ignore))
             {
                 if (col.attachedRigidbody && col.attachedRigidbody.TryGetComponent<Grabbable>(out var loose) && !loose.IsHeld && loose.IsSpawned)
                     loose.ServerRespawn(new Vector3(-146, 1f, -31) + Random.insideUnitSphere * 1.5f, loose.transform.rotation, true);
@@ -232,7 +232,7 @@ namespace PelmeTec
             yield return Until(TruckSpotClear, 8f, "truck spot clear of crew");
             if (failed)
             {
-                var inWay = Physics.OverlapBox(new Vector3(-146, 1.5f, -24), new Vector3(6, 1.4f, 2.5f), Quaternion.identity, 1280, QueryTriggerInteraction.Ignore);
+                var inWay = Physics.OverlapBox(new Vector3(-146, 1.5f, -24), new Vector3(6, 1.4f, 2.5f), Quaternion.identity, (1 << CS.LayerPlayer) | (1 << CS.LayerInteractable), QueryTriggerInteraction.Ignore);
                 Log(string.Format("truck spot: in the way {0}; truck at {1:F1}",
                     string.Join(", ", inWay.Select(c => string.Format("{0} at {1:F1}", c.attachedRigidbody ? c.attachedRigidbody.name : c.name, c.transform.position))),
                     WorkTruck.Instance.transform.position));

@@ -50,7 +50,7 @@ public partial class AutoPilot : MonoBehaviour
 				var boxCenter = tr.TransformPoint(box.center + Vector3.up * (box.size.y * 0.5f + 0.3f));
 				var halfExtents = new Vector3(box.size.x * 0.5f + 0.3f, 0.6f, box.size.z * 0.5f + 0.3f);
 				int k = 0;
-				foreach (var col in Physics.OverlapBox(boxCenter, halfExtents, tr.rotation, 1 << 10))
+				foreach (var col in Physics.OverlapBox(boxCenter, halfExtents, tr.rotation, 1 << CS.LayerInteractable))
 				{
 					if (col.attachedRigidbody && col.attachedRigidbody.TryGetComponent(out Grabbable g) && !g.IsHeld)
 					{

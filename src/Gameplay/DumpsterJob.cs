@@ -69,7 +69,7 @@ namespace PelmeTec
             Vector3 rim = t.TransformPoint(Inside.center + Vector3.up * (Inside.size.y * 0.5f + 0.4f));
             Vector3 half = new Vector3(Inside.size.x * 0.5f + 0.3f, 0.4f, Inside.size.z * 0.5f + 0.3f);
             bool sticking = false;
-            foreach (var c in Physics.OverlapBox(rim, half, t.rotation, 1 << 10, QueryTriggerInteraction.Ignore))
+            foreach (var c in Physics.OverlapBox(rim, half, t.rotation, 1 << CS.LayerInteractable, QueryTriggerInteraction.Ignore))
                 if (c.attachedRigidbody && c.attachedRigidbody.TryGetComponent<Grabbable>(out var g) && !g.IsHeld) { sticking = true; break; }
             Lid.BlockText.Value = sticking ? "LID'S STICKING: CLEAR THE RIM" : "";
         }

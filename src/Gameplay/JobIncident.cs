@@ -704,7 +704,7 @@ namespace PelmeTec
 
         static bool SpotBusy(PlacementSlot sl)
         {
-            int n = Physics.OverlapSphereNonAlloc(sl.transform.position, sl.Radius, slotHits, 1 << 10, QueryTriggerInteraction.Ignore);   // GC-free
+            int n = Physics.OverlapSphereNonAlloc(sl.transform.position, sl.Radius, slotHits, 1 << CS.LayerInteractable, QueryTriggerInteraction.Ignore);   // GC-free
             for (int k = 0; k < n; k++)
             {
                 var c = slotHits[k];
@@ -715,7 +715,7 @@ namespace PelmeTec
 
         internal static bool SlotFilledClient(PlacementSlot sl)
         {
-            int n = Physics.OverlapSphereNonAlloc(sl.transform.position, sl.Radius, slotHits, 1 << 10, QueryTriggerInteraction.Ignore);
+            int n = Physics.OverlapSphereNonAlloc(sl.transform.position, sl.Radius, slotHits, 1 << CS.LayerInteractable, QueryTriggerInteraction.Ignore);
             for (int k = 0; k < n; k++)
             {
                 var c = slotHits[k];

@@ -191,7 +191,7 @@ namespace PelmeTec
         /// <summary>First compass direction with a few feet of clear space around it.</summary>
         private static Vector3 ClearFacing(Vector3 at)
         {
-            int mask = (1 << 0) | (1 << 9) | (1 << 10);
+            int mask = (1 << 0) | (1 << CS.LayerVehicle) | (1 << CS.LayerInteractable);
             for (int i = 0; i < 12; i++)
             {
                 Vector3 d = Quaternion.Euler(0f, i * 30f, 0f) * Vector3.forward;
@@ -230,7 +230,7 @@ namespace PelmeTec
         {
             // The shift's music is playing.
             Log("music on the call: " + Music.Playing);
-            if (Music.Playing != "mus_shift") { Fail("no music on the call"); yield break; }
+            if (Music.Playing != Music.Shift) { Fail("no music on the call"); yield break; }
 
             // Town is already scattered with snacks.
             int live = SM.StreetFoodLive;

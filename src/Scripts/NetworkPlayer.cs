@@ -292,7 +292,7 @@ namespace PelmeTec
                 Vector3 o = transform.TransformPoint(cc.center);
                 Vector3 off = Vector3.up * Mathf.Max(0f, cc.height * 0.5f - cc.radius);
                 int n = Physics.OverlapCapsuleNonAlloc(o - off, o + off, cc.radius * 0.9f, wakeHits,
-                                                       512, QueryTriggerInteraction.Ignore);
+                                                       1 << CS.LayerVehicle, QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < n; i++)
                     if (wakeHits[i].attachedRigidbody == wakeCab.Body)
                     { Motor.Teleport(wakeCab.SafeSpotBeside(), transform.eulerAngles.y); break; }

@@ -243,10 +243,10 @@ namespace PelmeTec
                 float a = i * 22.5f;
                 var dir = Quaternion.Euler(0, a, 0) * Vector3.forward;
                 var cand = aim + dir * 11 + Vector3.up * 6.5f;
-                if (Physics.Linecast(cand, aim, CS.WorldMask & ~(1 << 10), QueryTriggerInteraction.Ignore)) continue;
+                if (Physics.Linecast(cand, aim, CS.WorldMask & ~(1 << CS.LayerInteractable), QueryTriggerInteraction.Ignore)) continue;
                 if (Physics.CheckSphere(cand, 0.5f, CS.WorldMask, QueryTriggerInteraction.Ignore)) continue;
                 float dist = Physics.Raycast(aim, (cand - aim).normalized, out var hit, 40f,
-                    CS.WorldMask & ~(1 << 10), QueryTriggerInteraction.Ignore) ? hit.distance : 40f;
+                    CS.WorldMask & ~(1 << CS.LayerInteractable), QueryTriggerInteraction.Ignore) ? hit.distance : 40f;
                 dist += 30f * Mathf.Max(0, Vector3.Dot(dir, Flat(view))); // prefer the camera's look direction
                 if (dist > bestScore) { bestScore = dist; best = cand; }
             }
@@ -274,7 +274,7 @@ namespace PelmeTec
                 var c = Me.transform.position + dir * 1.1f;
                 c.y = GroundAt(c) + 0.5f; // on the ground
                 if (Mathf.Abs(c.y - Me.transform.position.y) < 1.2f &&
-                    !Physics.CheckSphere(c, 0.4f, ~((1 << 2) | (1 << 12)), QueryTriggerInteraction.Ignore)) { spot = c; break; }
+                    !Physics.CheckSphere(c, 0.4f, ~((1 << 2) | (1 << CS.LayerTrigger)), QueryTriggerInteraction.Ignore)) { spot = c; break; }
             }
             g.ServerRespawn(spot, Quaternion.identity);
             BringWasherMotor(hose);
@@ -309,7 +309,7 @@ namespace PelmeTec
                 var c = p + Quaternion.Euler(0, side, 0) * Flat(back).normalized * dist;
                 c.y = y;
                 if (!Physics.CheckCapsule(c + Vector3.up * 0.5f, c + Vector3.up * 1.6f, 0.4f,
-                        CS.WorldMask & ~(1 << 10), QueryTriggerInteraction.Ignore)) return c;
+                        CS.WorldMask & ~(1 << CS.LayerInteractable), QueryTriggerInteraction.Ignore)) return c;
             }
             var back8 = p + Flat(back).normalized * desire; back8.y = y;
             return back8;

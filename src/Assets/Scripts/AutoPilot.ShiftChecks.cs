@@ -84,7 +84,7 @@ namespace PelmeTec
             CrewRecord rec = SM.Record.Value;
             string results = h.ResultsTotalText ?? "", record = h.ResultsRecordText ?? "", inv = h.InvoiceText ?? "";
             Log($"paycheck: wages {ShiftManager.Money(gross)} - bill ${dmg:N0} = take-home {ShiftManager.Money(take)}; board '{results}'; record '{record}' (shifts {rec.Shifts}, best {rec.Best}, new {rec.NewBest}, streak {rec.Streak})");
-            if (gross != SM.TotalScore.Value * 10 || take != gross - dmg) { Fail("paycheck: take-home isn't wages minus the bill"); yield break; }
+            if (gross != SM.TotalScore.Value * ShiftManager.PayPerPoint || take != gross - dmg) { Fail("paycheck: take-home isn't wages minus the bill"); yield break; }
             if (!results.Contains(take < 0 ? "YOU OWE" : "TAKE-HOME") || !results.Contains($"${Mathf.Abs(take):N0}")) { Fail("paycheck: board doesn't show the take-home"); yield break; }
             if (take < 0 && SM.RatingText != "Please Return the Truck") { Fail($"paycheck: in the red but rated '{SM.RatingText}'"); yield break; }
             if (rec.Shifts < 1 || string.IsNullOrEmpty(record)) { Fail("paycheck: crew record not updated"); yield break; }
@@ -174,7 +174,7 @@ namespace PelmeTec
             yield return new WaitForSecondsRealtime(0.6f);
             Capture($"j{id:00}_calledoff");
             Log($"call off: job {id} banner '{hud.BannerText}', score {SM.Plan.Value.Score(pos)}, paused {hud.Paused}");
-            if (hud.BannerText != "JOB CALLED OFF" || SM.Plan.Value.Score(pos) != -1) { Fail($"call off: not recorded as called off"); yield break; }
+            if (hud.BannerText != "JOB CALLED OFF" || SM.Plan.Value.Score(pos) != ShiftManager.CalledOffScore) { Fail($"call off: not recorded as called off"); yield break; }
         }
 
         // a small loose item of the job should be gettable again even with nobody around to do it

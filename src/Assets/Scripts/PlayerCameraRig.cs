@@ -108,11 +108,11 @@ namespace PelmeTec
             easedDist = Mathf.Lerp(easedDist, goalDist, 1f - Mathf.Exp(-4f * dt));
             var rot = Quaternion.Euler(pitch, yaw, 0f);
             var dir = rot * Vector3.back;
-            // sphere cast against the world, ignoring layers 9 and 10 and triggers
+            // sphere cast against the world, ignoring the vehicle and pickup layers and triggers
             const float camPad = 0.2f;
             float dist = easedDist;
             if (Physics.SphereCast(focus, 0.35f, dir, out var hit, easedDist,
-                CS.WorldMask & ~(1 << 10) & ~(1 << 9), QueryTriggerInteraction.Ignore))
+                CS.WorldMask & ~(1 << CS.LayerInteractable) & ~(1 << CS.LayerVehicle), QueryTriggerInteraction.Ignore))
                 dist = Mathf.Max(1.2f, hit.distance - camPad);
             // pull in instantly when blocked, ease back out when clear
             collisionDist = dist < collisionDist ? dist : Mathf.Lerp(collisionDist, dist, 1f - Mathf.Exp(-4f * dt));

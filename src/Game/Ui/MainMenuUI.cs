@@ -396,7 +396,7 @@ namespace PelmeTec
             if (LooksLikeAddress(code))
             {
                 string ip = code;
-                ushort port = 7777;
+                ushort port = CS.DefaultPort;
                 int colon = code.LastIndexOf(':');
                 if (colon > 0 && ushort.TryParse(code.Substring(colon + 1), out ushort p) && p != 0)
                 {

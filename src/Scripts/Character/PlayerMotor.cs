@@ -158,7 +158,7 @@ namespace PelmeTec
             NetVelocity = Vector3.Lerp(NetVelocity, v, 1f - Mathf.Exp(-12f * dt));
 
             // What the feet stand on: its own motion is taken out of the measured velocity.
-            Transform under = Physics.Raycast(transform.position + Vector3.up * 0.3f, Vector3.down, out var hit, 0.7f, 512, QueryTriggerInteraction.Ignore)
+            Transform under = Physics.Raycast(transform.position + Vector3.up * 0.3f, Vector3.down, out var hit, 0.7f, 1 << CS.LayerVehicle, QueryTriggerInteraction.Ignore)
                 ? (hit.rigidbody ? hit.rigidbody.transform : hit.transform) : null;
             Vector3 platformRel = v;
             if (under && under == rideOn)
@@ -344,7 +344,7 @@ namespace PelmeTec
             TrackPlatform();
             PublishRide();
 
-            if (transform.position.y < -5f) Respawn();
+            if (transform.position.y < CS.KillY) Respawn();
         }
 
         void PublishRide()
@@ -411,7 +411,7 @@ namespace PelmeTec
         {
             WorkTruck t = WorkTruck.Instance;
             bool over = t && player && !player.Driving.Value && t.OverBed(transform.position);
-            int mask = over ? 1024 : 0;
+            int mask = over ? 1 << CS.LayerInteractable : 0;
             if (cc && cc.excludeLayers.value != mask) cc.excludeLayers = mask;
         }
 
@@ -441,7 +441,7 @@ namespace PelmeTec
             if (Grounded)
             {
                 if (Physics.SphereCast(transform.position + Vector3.up * 0.6f, 0.3f, Vector3.down,
-                    out var hit, 0.9f, 512, QueryTriggerInteraction.Ignore))
+                    out var hit, 0.9f, 1 << CS.LayerVehicle, QueryTriggerInteraction.Ignore))
                     platform = hit.collider.attachedRigidbody
                         ? hit.collider.attachedRigidbody.transform : hit.collider.transform;
             }

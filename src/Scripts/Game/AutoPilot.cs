@@ -186,7 +186,7 @@ namespace PelmeTec
                         : fwd * 6f + right * 0.4f;
                     var spot = host.transform.position + offset;
                     var open = !Physics.CheckCapsule(spot + Vector3.up * 0.8f, spot + Vector3.up * 2f, 0.6f,
-                        CS.WorldMask & ~256, QueryTriggerInteraction.Ignore);
+                        CS.WorldMask & ~(1 << CS.LayerPlayer), QueryTriggerInteraction.Ignore);
                     var byTruck = WorkTruck.Instance && Vector3.Distance(WorkTruck.Instance.transform.position, host.transform.position) < 9f;
                     var yard = LobbyFence.YardRect;
                     var atFence = SM.State.Value == ShiftState.Lobby
@@ -280,7 +280,7 @@ namespace PelmeTec
                         }
                         yield return new WaitForSecondsRealtime(0.6f);
                         Capture("results");
-                        var skipped = Enumerable.Range(0, SM.Plan.Value.Count).Count(i => SM.Plan.Value.Score(i) == -1);
+                        var skipped = Enumerable.Range(0, SM.Plan.Value.Count).Count(i => SM.Plan.Value.Score(i) == ShiftManager.CalledOffScore);
                         Log(jobs + skipped == SM.Plan.Value.Count ? "PASS" : "FAIL client jobs mismatch");
                         yield return new WaitForSecondsRealtime(1f);
                         Application.Quit();
@@ -312,7 +312,7 @@ namespace PelmeTec
 
         internal static bool TruckSpotClear()
             => !Physics.CheckBox(new Vector3(-146f, 1.5f, -24f), new Vector3(6f, 1.4f, 2.5f), Quaternion.identity,
-                1280, QueryTriggerInteraction.Ignore);
+                (1 << CS.LayerPlayer) | (1 << CS.LayerInteractable), QueryTriggerInteraction.Ignore);
 
         class StraySample
         {

@@ -250,7 +250,7 @@ namespace PelmeTec
         static float GroundAt(Vector3 p)
         {
             if (Physics.Raycast(p + Vector3.up * 5f, Vector3.down, out var h, 20f,
-                CS.WorldMask & ~(1 << 9) & ~(1 << 10), QueryTriggerInteraction.Ignore))
+                CS.WorldMask & ~(1 << CS.LayerVehicle) & ~(1 << CS.LayerInteractable), QueryTriggerInteraction.Ignore))
                 return h.point.y;
             return p.y;
         }

@@ -22,7 +22,7 @@ namespace PelmeTec
             var c = box.transform.TransformPoint(box.center + Vector3.up * (box.size.y * 0.5f + 0.3f));
             var rot = box.transform.rotation;
             var n = 0;
-            foreach (var col in Physics.OverlapBox(c, half, rot, 1024))
+            foreach (var col in Physics.OverlapBox(c, half, rot, 1 << CS.LayerInteractable))
             {
                 if (col.attachedRigidbody && col.attachedRigidbody.TryGetComponent<Grabbable>(out var g) && !g.IsHeld)
                     g.ServerRespawn(BedDrop(n++), WorkTruck.Instance.transform.rotation);

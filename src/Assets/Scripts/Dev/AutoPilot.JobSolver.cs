@@ -18,7 +18,7 @@ namespace PelmeTec
 
             Log($"job {id} {job.Def.Title}: {job.Stages.Length} stages, {job.Items.Count} items spawned");
             // Anything a placement mark stands inside is scenery; layers 9 and 10 are left out of the test.
-            int sceneryMask = CS.WorldMask & ~(1 << 10) & ~(1 << 9);
+            int sceneryMask = CS.WorldMask & ~(1 << CS.LayerInteractable) & ~(1 << CS.LayerVehicle);
             var scenicMarks = new List<string>();
             foreach (var st in job.Stages)
                 foreach (var t in st.Tasks)

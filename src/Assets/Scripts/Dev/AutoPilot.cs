@@ -163,7 +163,7 @@ namespace PelmeTec
                 CS.WorldMask, QueryTriggerInteraction.Ignore);
             if (!ground || down.point.y > 0.6f) return false;
             var hits = Physics.BoxCastAll(start + Vector3.up * 1.6f, new Vector3(1.2f, 0.9f, 0.5f), d,
-                Quaternion.LookRotation(d), dist, CS.WorldMask & ~(1 << 8), QueryTriggerInteraction.Ignore);
+                Quaternion.LookRotation(d), dist, CS.WorldMask & ~(1 << CS.LayerPlayer), QueryTriggerInteraction.Ignore);
             return hits.All(h => h.collider.transform.IsChildOf(Truck.transform)
                                  || h.collider.GetComponentInParent<StreetPole>()
                                  || h.collider.GetComponentInParent<StreetProp>()
@@ -207,7 +207,7 @@ namespace PelmeTec
         private Vector3 FindLane(Vector3 target)
         {
             var hull = new Vector3(1.4f, 1.1f, 3.6f);
-            int mask = CS.WorldMask & ~(1 << 8);
+            int mask = CS.WorldMask & ~(1 << CS.LayerPlayer);
             for (int deg = 0; deg < 360; deg += 30)
             {
                 var d = Quaternion.Euler(0f, deg, 0f) * Vector3.right;

@@ -44,7 +44,7 @@ namespace PelmeTec
         // Swing the camera around and up from the pose until nothing solid blocks the sight line to
         // look. Checked with physics against the world mask minus two layers, ignoring the truck and
         // player bodies, with walkers standing on the sight line counted too.
-        int ViewMask => CS.WorldMask & ~(1 << 8) & ~(1 << 10);
+        int ViewMask => CS.WorldMask & ~(1 << CS.LayerPlayer) & ~(1 << CS.LayerInteractable);
         WorkTruck Truck => WorkTruck.Instance;
         bool Blocks(Collider c) => (!Truck || !c.transform.IsChildOf(Truck.transform))
                                    && !c.GetComponentInParent<NetworkPlayer>();

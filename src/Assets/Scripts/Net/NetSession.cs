@@ -78,7 +78,7 @@ namespace PelmeTec
                 Debug.Log($"[NetSession] refused client {req.ClientNetworkId}: version {(v ?? "none")} vs {mine}");
                 return;
             }
-            bool full = nm.ConnectedClientsIds.Count >= 4;
+            bool full = nm.ConnectedClientsIds.Count >= CS.MaxPlayers;
             res.Approved = !full;
             res.Reason = full ? "Crew is full. Union rules: 4 to a truck." : null;
         }
@@ -99,7 +99,7 @@ namespace PelmeTec
         public void RestartShift()
         {
             if (!nm.IsServer) return;
-            nm.SceneManager.LoadScene("CS_Town", LoadSceneMode.Single);
+            nm.SceneManager.LoadScene(CS.TownScene, LoadSceneMode.Single);
         }
 
         void Awake()
@@ -140,7 +140,7 @@ namespace PelmeTec
             Transport.SetConnectionData("0.0.0.0", port, "0.0.0.0");
             if (!nm.StartHost()) { LastMessage = "Could not start host (port in use?)."; return false; }
             ApplyNetSim();
-            nm.SceneManager.LoadScene("CS_Town", LoadSceneMode.Single);
+            nm.SceneManager.LoadScene(CS.TownScene, LoadSceneMode.Single);
             return true;
         }
 
@@ -161,7 +161,7 @@ namespace PelmeTec
                 GUIUtility.systemCopyBuffer = code;
                 Debug.Log($"[NetSession] hosting online, crew code {code}");
                 CrewCodeBadge.Create(transform);
-                nm.SceneManager.LoadScene("CS_Town", LoadSceneMode.Single);
+                nm.SceneManager.LoadScene(CS.TownScene, LoadSceneMode.Single);
                 return true;
             }
             catch (System.Exception e) { return Fail(e); }
@@ -211,7 +211,7 @@ namespace PelmeTec
             }
             SteamPlatform.CreateLobby(GameVersion);
             CrewCodeBadge.Create(transform);
-            nm.SceneManager.LoadScene("CS_Town", LoadSceneMode.Single);
+            nm.SceneManager.LoadScene(CS.TownScene, LoadSceneMode.Single);
             return true;
         }
 
@@ -343,7 +343,7 @@ namespace PelmeTec
             if (nm.IsListening) nm.Shutdown(false);
             SteamPlatform.LeaveLobby();
             Object.Destroy(nm.gameObject);
-            SceneManager.LoadScene("CS_MainMenu");
+            SceneManager.LoadScene(CS.MenuScene);
         }
 
     }

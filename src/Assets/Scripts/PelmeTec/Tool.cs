@@ -135,7 +135,7 @@ namespace PelmeTec
             if (!holder) return;
             var fwd = holder.transform.forward;
             var n = Physics.OverlapBoxNonAlloc(holder.transform.position + fwd * 1.3f + Vector3.up * 0.3f,
-                new Vector3(0.7f, 0.5f, 0.6f), hits, holder.transform.rotation, 1024, QueryTriggerInteraction.Ignore);
+                new Vector3(0.7f, 0.5f, 0.6f), hits, holder.transform.rotation, 1 << CS.LayerInteractable, QueryTriggerInteraction.Ignore);
             for (var i = 0; i < n; i++)
             {
                 var rb = hits[i].attachedRigidbody;
@@ -157,7 +157,7 @@ namespace PelmeTec
             var dir = holder.transform.forward;
             holder.PushRpc(-dir * 0.4f, false);   // recoil
             var shift = ShiftManager.Instance;
-            var n = Physics.OverlapCapsuleNonAlloc(origin + dir * 1f, origin + dir * WasherRange, 0.9f, hits, 1280,
+            var n = Physics.OverlapCapsuleNonAlloc(origin + dir * 1f, origin + dir * WasherRange, 0.9f, hits, (1 << CS.LayerPlayer) | (1 << CS.LayerInteractable),
                 QueryTriggerInteraction.Ignore);
             for (var i = 0; i < n; i++)
             {

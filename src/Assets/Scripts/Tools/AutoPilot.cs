@@ -92,7 +92,7 @@ namespace PelmeTec
                     // Say what the truck ran into instead.
                     var t = truck.transform;
                     var blockers = Physics.OverlapBox(t.position + t.forward * 4.2f + Vector3.up * 1.2f,
-                        new(1.4f, 1f, 0.8f), t.rotation, CS.WorldMask & ~512, QueryTriggerInteraction.Ignore)
+                        new(1.4f, 1f, 0.8f), t.rotation, CS.WorldMask & ~(1 << CS.LayerVehicle), QueryTriggerInteraction.Ignore)
                         .Select(c =>
                         {
                             var prop = c.GetComponentInParent<StreetPole>();
@@ -163,7 +163,7 @@ namespace PelmeTec
         static bool RunUp(WorkTruck truck, Vector3 target, Transform ignore, out Vector3 dir,
             Func<Collider, bool> alsoOk = null)
         {
-            int m = CS.WorldMask & ~512 & ~256;
+            int m = CS.WorldMask & ~(1 << CS.LayerVehicle) & ~(1 << CS.LayerPlayer);
             for (int s = 0; s < 12; s++)
             {
                 dir = Quaternion.Euler(0f, s * 30f, 0f) * Vector3.forward;

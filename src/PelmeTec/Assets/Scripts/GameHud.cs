@@ -65,9 +65,9 @@ namespace PelmeTec
             bannerText.text = cl ? "JOB CALLED OFF" : "JOB COMPLETE";
             if (Changed(ref bannerKey, (cl, sm.CalledOffBy, sm.LastScore.Value, FmtKey(sm.IncidentFinalTime.Value))))
                 bannerSub.text = cl ? sm.CalledOffBy + " CALLED IT  •  NO WAGES  •  " + Fmt(sm.IncidentFinalTime.Value)
-                                    : "+" + ShiftManager.Money(sm.LastScore.Value * 10) + " WAGES  •  " + Fmt(sm.IncidentFinalTime.Value) +
+                                    : "+" + ShiftManager.Money(sm.LastScore.Value * ShiftManager.PayPerPoint) + " WAGES  •  " + Fmt(sm.IncidentFinalTime.Value) +
                                       (sm.LastCareLost.Value > 0
-                                           ? "  •  -" + ShiftManager.Money(sm.LastCareLost.Value * 10) + " FOR THE MESS" : "");
+                                           ? "  •  -" + ShiftManager.Money(sm.LastCareLost.Value * ShiftManager.PayPerPoint) + " FOR THE MESS" : "");
 
             // Punch-in: overshoot, snap back, then settle - not a straight scale-in.
             float u = Time.unscaledTime - completeAt;
@@ -88,7 +88,7 @@ namespace PelmeTec
         private void UpdateWageFly(ShiftManager sm, float t)
         {
             bool any = !sm.LastCalledOff && sm.LastScore.Value > 0 && DamageCatalog.Billing && !paused;
-            heldWage = any ? sm.LastScore.Value * 10 : 0;
+            heldWage = any ? sm.LastScore.Value * ShiftManager.PayPerPoint : 0;
             if (!any)
             {
                 payHoldUntil = 0f;
@@ -104,7 +104,7 @@ namespace PelmeTec
             if (p >= 1f && !wageLanded) { wageLanded = true; payPunch = 1f; Sfx.Play(SfxId.Cash, HintFade, 1f); }
             if (!on) return;
 
-            string show = "+" + ShiftManager.Money(sm.LastScore.Value * 10);
+            string show = "+" + ShiftManager.Money(sm.LastScore.Value * ShiftManager.PayPerPoint);
             if (wageFly.text != show) wageFly.text = show;
 
             Vector3 a = root.InverseTransformPoint(bannerSub.rectTransform.position);
@@ -154,11 +154,11 @@ namespace PelmeTec
                 string name = inc && inc.Def ? System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(inc.Def.Title.ToLower())
                                              : "Job " + id;
                 int s = plan.Score(i);
-                b.Append(L(name, s > 0 ? ShiftManager.Money(s * 10) : s == -1 ? "<color=#8a5a00>Called off</color>" : "—"));
+                b.Append(L(name, s > 0 ? ShiftManager.Money(s * ShiftManager.PayPerPoint) : s == ShiftManager.CalledOffScore ? "<color=#8a5a00>Called off</color>" : "—"));
             }
             if (sm.HaulTotal.Value > 0)
-                b.Append(L("Cleanup Hauled Back", ShiftManager.Money(sm.Hauled.Value * 50 * 10)));
-            if (sm.StraysRescued.Value) b.Append(L("Animal Shelter Bonus", ShiftManager.Money(10000)));
+                b.Append(L("Cleanup Hauled Back", ShiftManager.Money(sm.Hauled.Value * ShiftManager.HaulValue * ShiftManager.PayPerPoint)));
+            if (sm.StraysRescued.Value) b.Append(L("Animal Shelter Bonus", ShiftManager.Money(ShiftManager.StrayBonus * ShiftManager.PayPerPoint)));
             b.Append(L("<color=#d22b1f>Damage Invoice</color>", $"<color=#d22b1f>-${st.PropertyDamage:N0}</color>"));
             // Then the job count and the haul figure.
             b.Append("<size=10>\n</size>").Append(L("Jobs Completed", $"{st.JobsCompleted}/{plan.Count}"));

@@ -8,7 +8,7 @@ namespace PelmeTec
     // interact/use/throw buttons.
     public class PlayerInteractor : NetworkBehaviour
     {
-        private const int PickupLayer = 10;
+        private const int PickupLayer = CS.LayerInteractable;
         private const int PickupMask = 1 << PickupLayer;
 
         public static PlayerInteractor Local { get; private set; }

@@ -75,8 +75,8 @@ namespace PelmeTec
         public static void IgnoreCollisions()
         {
             for (int a = 0; a < 32; a++)
-                Physics.IgnoreLayerCollision(13, a,
-                    a != 0 && a != 1 && a != 9);
+                Physics.IgnoreLayerCollision(CS.LayerRagdoll, a,
+                    a != 0 && a != 1 && a != CS.LayerVehicle);
         }
 
         private void Build()
@@ -92,7 +92,7 @@ namespace PelmeTec
                 if (parent != HumanBodyBones.LastBone)
                     part.Parent = parts.Find(x => x.Bone == parent);
 
-                t.gameObject.layer = 13;
+                t.gameObject.layer = CS.LayerRagdoll;
                 part.Rb = t.gameObject.AddComponent<Rigidbody>();
                 part.Rb.mass = mass;
                 part.Rb.linearDamping = 0.05f;

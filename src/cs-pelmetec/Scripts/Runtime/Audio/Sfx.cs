@@ -88,7 +88,7 @@ namespace PelmeTec
             // A line still waiting out its delay must not be spoken in the
             // scene that followed; the generation goes.
             voiceEpoch++;
-            if (to.name == "CS_MainMenu" && voice) voice.Stop();
+            if (to.name == CS.MenuScene && voice) voice.Stop();
         }
 
         void OnDestroy() => SceneManager.activeSceneChanged -= OnSceneChanged;
